@@ -5,9 +5,9 @@ using System.Text.RegularExpressions;
 
 using Lucene.Net.Util;
 using Lucene.Net.Analysis;
-using Lucene.Net.Analysis.Tokenattributes;
+using Lucene.Net.Analysis.Core;
+using Lucene.Net.Analysis.Util;
 using Lucene.Net.Analysis.NGram;
-using Lucene.Net.Analysis.Standard;
 
 namespace Evraria.Belvania.Lucene
 {
@@ -25,9 +25,9 @@ namespace Evraria.Belvania.Lucene
         }
 
         public NgramAnalyzer(string indexDir){
-            if (System.IO.File.Exists(indexDir + @"\stop.lists")) {
+            if (System.IO.File.Exists(System.IO.Path.Combine(indexDir, "stop.lists"))) {
                 stopNgrams = new Dictionary<string, ISet<string>>();
-                using (System.IO.TextReader store = new System.IO.StreamReader(indexDir + @"\stop.lists", Encoding.Unicode)) {
+                using (System.IO.TextReader store = new System.IO.StreamReader(System.IO.Path.Combine(indexDir, "stop.lists"), Encoding.Unicode)) {
                     string line;
                     Match m;
                     ISet<string> stopWords = null;
@@ -40,16 +40,17 @@ namespace Evraria.Belvania.Lucene
             }
         }
 
-        public override TokenStream TokenStream(System.String fieldName, System.IO.TextReader reader)
+        protected override TokenStreamComponents CreateComponents(System.String fieldName, System.IO.TextReader reader)
         {
-            TokenStream result = new LowerCaseFilter(new NGramTokenizer(reader, 4, 4));
+            Tokenizer source = new NGramTokenizer(LuceneVersion.LUCENE_48, reader, 4, 4);
+            TokenStream result = new LowerCaseFilter(LuceneVersion.LUCENE_48, source);
             if (stopNgrams != null) {
                 try {
-                    result = new StopFilter(true, result, stopNgrams[fieldName], true);
+                    result = new StopFilter(LuceneVersion.LUCENE_48, result, new CharArraySet(LuceneVersion.LUCENE_48, stopNgrams[fieldName], true));
                 }
                 catch { }
             }
-            return result;
+            return new TokenStreamComponents(source, result);
         }
     }
 }

@@ -12,6 +12,7 @@ using Sdl.Core.Globalization;
 
 using Lucene.Net.Search;
 using Lucene.Net.Documents;
+using Lucene.Net.Index;
 
 namespace StudioPlugin.TranslationProvider.TmIndex
 {
@@ -146,13 +147,13 @@ namespace StudioPlugin.TranslationProvider.TmIndex
             TranslationUnit tu = new TranslationUnit();
 
             tu.SourceSegment = new Segment(_languageDirection.SourceCulture);
-            tu.SourceSegment.Add(doc.GetField(srcField).StringValue);
+            tu.SourceSegment.Add(doc.GetField(srcField).GetStringValue());
 
             tu.TargetSegment = new Segment(_languageDirection.TargetCulture);
-            IFieldable field;
+            IIndexableField field;
             try
             {
-                tu.TargetSegment.Add(doc.GetField(traField).StringValue);
+                tu.TargetSegment.Add(doc.GetField(traField).GetStringValue());
             }
             catch (Exception)
             {
@@ -162,24 +163,24 @@ namespace StudioPlugin.TranslationProvider.TmIndex
             tu.ResourceId = new PersistentObjectToken(tu.GetHashCode(), Guid.Empty);
 
             if ((field = doc.GetField(".a.creationid")) != null)
-                tu.SystemFields.CreationUser = field.StringValue;
+                tu.SystemFields.CreationUser = field.GetStringValue();
             if ((field = doc.GetField(".a.changeid")) != null)
-                tu.SystemFields.ChangeUser = field.StringValue;
+                tu.SystemFields.ChangeUser = field.GetStringValue();
             if ((field = doc.GetField(".a.creationdate")) != null)
             {
-                try { tu.SystemFields.CreationDate = DateTime.ParseExact(field.StringValue, "yyyyMMdd'T'HHmmss'Z'", CultureInfo.InvariantCulture); }
+                try { tu.SystemFields.CreationDate = DateTime.ParseExact(field.GetStringValue(), "yyyyMMdd'T'HHmmss'Z'", CultureInfo.InvariantCulture); }
                 catch { }
             }
             if ((field = doc.GetField(".a.changedate")) != null)
             {
-                try { tu.SystemFields.ChangeDate = DateTime.ParseExact(field.StringValue, "yyyyMMdd'T'HHmmss'Z'", CultureInfo.InvariantCulture); }
+                try { tu.SystemFields.ChangeDate = DateTime.ParseExact(field.GetStringValue(), "yyyyMMdd'T'HHmmss'Z'", CultureInfo.InvariantCulture); }
                 catch { }
             }
 
             Match m;
-            foreach (IFieldable fill in doc.GetFields())
+            foreach (IIndexableField fill in doc.Fields)
                 if ((m = Regex.Match(fill.Name, @"^([a-zA-Z\-])*?\.p\.(.+)$")).Success)
-                    tu.FieldValues.Add(new SingleStringFieldValue(m.Groups[2].Value, fill.StringValue));
+                    tu.FieldValues.Add(new SingleStringFieldValue(m.Groups[2].Value, fill.GetStringValue()));
 
             // in general the translation unit data
             tu.Origin = TranslationUnitOrigin.TM;

@@ -2,8 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using Lucene.Net.Analysis;
-using Lucene.Net.Analysis.Tokenattributes;
+using Lucene.Net.Analysis.TokenAttributes;
 using Lucene.Net.Index;
 using Lucene.Net.Search;
 using Lucene.Net.Store;
@@ -18,15 +19,14 @@ namespace Evraria.Belvania.Lucene
     private ICollection<string> fields;
     public LuceneReader(string indexDirectory)
     {
-      indexReader = IndexReader.Open(FSDirectory.Open(indexDirectory), /* readonly: */ true);
+      indexReader = DirectoryReader.Open(FSDirectory.Open(indexDirectory));
       searcher = new IndexSearcher(indexReader);
       analyzer = new NgramAnalyzer(indexDirectory);
-      fields = indexReader.GetFieldNames(IndexReader.FieldOption.ALL);
+      fields = MultiFields.GetMergedFieldInfos(indexReader).Select(fi => fi.Name).ToList();
     }
 
     public void Dispose()
     {
-      searcher.Dispose();
       indexReader.Dispose();
     }
     
@@ -36,12 +36,12 @@ namespace Evraria.Belvania.Lucene
 
       var fieldName = findFieldName(lang);
       if (fieldName == null) fieldName = "x-src.t";
-      var stream = analyzer.TokenStream(fieldName, new StringReader(text));
-      var termAttribute = stream.GetAttribute<ITermAttribute>();
+      var stream = analyzer.GetTokenStream(fieldName, new StringReader(text));
+      var termAttribute = stream.GetAttribute<ICharTermAttribute>();
       stream.Reset();
       var tokens = new HashSet<String>();
       while (stream.IncrementToken())
-        tokens.Add(termAttribute.Term);
+        tokens.Add(termAttribute.ToString());
       stream.End();
       stream.Dispose();
       foreach (var t in tokens)
@@ -56,7 +56,7 @@ namespace Evraria.Belvania.Lucene
 
       searcher.Search(query, topScoreCollector);
 
-      var docs = topScoreCollector.TopDocs();
+      var docs = topScoreCollector.GetTopDocs();
       return docs.ScoreDocs;
     }
 

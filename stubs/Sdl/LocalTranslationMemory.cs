@@ -1,0 +1,194 @@
+// Stand-in for Trados Studio's API (Sdl.LanguagePlatform.TranslationMemoryApi local TMs): a small local TM
+// that keeps the units added and scores them against a searched segment with a simple word-based fuzzy
+// score. Not the real SDK's engine.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Text.RegularExpressions;
+using Sdl.LanguagePlatform.Core;
+using Sdl.LanguagePlatform.Core.Tokenization;
+using Sdl.LanguagePlatform.TranslationMemory;
+
+namespace Sdl.LanguagePlatform.TranslationMemoryApi
+{
+    public class FieldDefinition
+    {
+        public FieldDefinition(string name, FieldValueType valueType) { Name = name; ValueType = valueType; }
+        public string Name { get; private set; }
+        public FieldValueType ValueType { get; private set; }
+    }
+
+    public class FieldDefinitionCollection : List<FieldDefinition>
+    {
+        /// <summary>Null when no field has that name.</summary>
+        public FieldDefinition this[string name] { get { return this.FirstOrDefault(f => f.Name == name); } }
+    }
+
+    public interface ITranslationMemoryLanguageDirection : ITranslationProviderLanguageDirection
+    {
+        int GetTranslationUnitCount();
+        void DeleteAllTranslationUnits();
+    }
+
+    public abstract class AbstractLocalTranslationMemory
+    {
+        internal readonly LocalLanguageDirection direction;
+
+        protected AbstractLocalTranslationMemory(string name, CultureInfo source, CultureInfo target)
+        {
+            Name = name;
+            CreationDate = DateTime.Now;
+            FieldDefinitions = new FieldDefinitionCollection();
+            direction = new LocalLanguageDirection(this, source, target);
+        }
+
+        public string Name { get; private set; }
+        public DateTime CreationDate { get; set; }
+        public FieldDefinitionCollection FieldDefinitions { get; private set; }
+        public ITranslationMemoryLanguageDirection LanguageDirection { get { return direction; } }
+
+        public virtual void Save() { }
+    }
+
+    public class InMemoryTranslationMemory : AbstractLocalTranslationMemory
+    {
+        public InMemoryTranslationMemory(string name, CultureInfo source, CultureInfo target, FuzzyIndexes indexes, BuiltinRecognizers recognizers)
+            : base(name, source, target) { }
+    }
+
+    internal class LocalLanguageDirection : ITranslationMemoryLanguageDirection
+    {
+        private readonly List<TranslationUnit> _units = new List<TranslationUnit>();
+        private readonly AbstractLocalTranslationMemory _memory;
+
+        internal LocalLanguageDirection(AbstractLocalTranslationMemory memory, CultureInfo source, CultureInfo target)
+        {
+            _memory = memory; SourceLanguage = source; TargetLanguage = target;
+        }
+
+        internal List<TranslationUnit> Units { get { return _units; } }
+
+        public bool CanReverseLanguageDirection { get { return false; } }
+        public CultureInfo SourceLanguage { get; private set; }
+        public CultureInfo TargetLanguage { get; private set; }
+        public ITranslationProvider TranslationProvider { get { return null; } }
+
+        public int GetTranslationUnitCount() { return _units.Count; }
+        public void DeleteAllTranslationUnits() { _units.Clear(); }
+
+        private static string[] Words(Segment s)
+        {
+            return s == null ? new string[0]
+                : Regex.Matches(s.ToPlain().ToLowerInvariant(), @"\w+").Cast<Match>().Select(m => m.Value).ToArray();
+        }
+
+        /// <summary>100 less the word edit distance as a percentage of the longer side; 99 at most when the texts differ.</summary>
+        internal static int Score(Segment query, Segment unit)
+        {
+            string[] a = Words(query), b = Words(unit);
+            int n = Math.Max(a.Length, b.Length);
+            if (n == 0) return 0;
+            var d = new int[a.Length + 1, b.Length + 1];
+            for (int i = 0; i <= a.Length; i++) d[i, 0] = i;
+            for (int j = 0; j <= b.Length; j++) d[0, j] = j;
+            for (int i = 1; i <= a.Length; i++)
+                for (int j = 1; j <= b.Length; j++)
+                    d[i, j] = Math.Min(Math.Min(d[i - 1, j] + 1, d[i, j - 1] + 1), d[i - 1, j - 1] + (a[i - 1] == b[j - 1] ? 0 : 1));
+            int score = (int)Math.Round(100.0 * (n - d[a.Length, b.Length]) / n);
+            if (score == 100 && query.ToPlain() != unit.ToPlain()) score = 99;
+            return score;
+        }
+
+        private static TranslationUnit Tokenized(TranslationUnit tu)
+        {
+            var copy = new TranslationUnit(tu);
+            foreach (var seg in new[] { copy.SourceSegment, copy.TargetSegment })
+                if (seg != null && seg.Tokens == null) seg.Tokens = Tokenizer.Tokenize(seg);
+            return copy;
+        }
+
+        public ImportResult AddTranslationUnit(TranslationUnit translationUnit, ImportSettings settings)
+        {
+            string src = translationUnit.SourceSegment.ToPlain(), tra = translationUnit.TargetSegment.ToPlain();
+            int i = _units.FindIndex(u => u.SourceSegment.ToPlain() == src && u.TargetSegment.ToPlain() == tra);
+            if (i >= 0)
+            {
+                _units[i] = Tokenized(translationUnit);
+                return new ImportResult(Sdl.LanguagePlatform.TranslationMemory.Action.Overwrite);
+            }
+            _units.Add(Tokenized(translationUnit));
+            return new ImportResult(Sdl.LanguagePlatform.TranslationMemory.Action.Add);
+        }
+
+        public ImportResult[] AddTranslationUnits(TranslationUnit[] translationUnits, ImportSettings settings)
+        {
+            return translationUnits.Select(tu => AddTranslationUnit(tu, settings)).ToArray();
+        }
+
+        public ImportResult[] AddTranslationUnitsMasked(TranslationUnit[] translationUnits, ImportSettings settings, bool[] mask)
+        {
+            return translationUnits.Select((tu, i) => mask == null || mask[i] ? AddTranslationUnit(tu, settings) : null).ToArray();
+        }
+
+        public ImportResult[] AddOrUpdateTranslationUnits(TranslationUnit[] translationUnits, int[] previousTranslationHashes, ImportSettings settings)
+        {
+            return AddTranslationUnits(translationUnits, settings);
+        }
+
+        public ImportResult[] AddOrUpdateTranslationUnitsMasked(TranslationUnit[] translationUnits, int[] previousTranslationHashes, ImportSettings settings, bool[] mask)
+        {
+            return AddTranslationUnitsMasked(translationUnits, settings, mask);
+        }
+
+        public ImportResult UpdateTranslationUnit(TranslationUnit translationUnit) { return AddTranslationUnit(translationUnit, new ImportSettings()); }
+
+        public ImportResult[] UpdateTranslationUnits(TranslationUnit[] translationUnits) { return AddTranslationUnits(translationUnits, new ImportSettings()); }
+
+        public SearchResults SearchSegment(SearchSettings settings, Segment segment)
+        {
+            var results = new SearchResults { SourceSegment = segment.Duplicate() };
+            bool onTarget = settings.Mode == SearchMode.TargetConcordanceSearch;
+            var scored = _units
+                .Select(u => new { Unit = u, Score = Score(segment, onTarget ? u.TargetSegment : u.SourceSegment) })
+                .Where(s => s.Score >= Math.Max(1, settings.MinScore) && (settings.Mode != SearchMode.ExactSearch || s.Score == 100))
+                .OrderByDescending(s => s.Score)
+                .Take(settings.MaxResults > 0 ? settings.MaxResults : int.MaxValue);
+            foreach (var s in scored)
+                results.Add(new SearchResult(new TranslationUnit(s.Unit)) { ScoringResult = new ScoringResult { BaseScore = s.Score } });
+            return results;
+        }
+
+        public SearchResults[] SearchSegments(SearchSettings settings, Segment[] segments)
+        {
+            return segments.Select(s => SearchSegment(settings, s)).ToArray();
+        }
+
+        public SearchResults[] SearchSegmentsMasked(SearchSettings settings, Segment[] segments, bool[] mask)
+        {
+            return segments.Select((s, i) => mask == null || mask[i] ? SearchSegment(settings, s) : null).ToArray();
+        }
+
+        public SearchResults SearchText(SearchSettings settings, string segment)
+        {
+            var s = new Segment(SourceLanguage);
+            s.Add(segment);
+            return SearchSegment(settings, s);
+        }
+
+        public SearchResults SearchTranslationUnit(SearchSettings settings, TranslationUnit translationUnit)
+        {
+            return SearchSegment(settings, translationUnit.SourceSegment);
+        }
+
+        public SearchResults[] SearchTranslationUnits(SearchSettings settings, TranslationUnit[] translationUnits)
+        {
+            return translationUnits.Select(tu => SearchTranslationUnit(settings, tu)).ToArray();
+        }
+
+        public SearchResults[] SearchTranslationUnitsMasked(SearchSettings settings, TranslationUnit[] translationUnits, bool[] mask)
+        {
+            return translationUnits.Select((tu, i) => mask == null || mask[i] ? SearchTranslationUnit(settings, tu) : null).ToArray();
+        }
+    }
+}
