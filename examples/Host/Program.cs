@@ -50,6 +50,16 @@ namespace Host
             return provider.GetLanguageDirection(new LanguagePair(CultureInfo.GetCultureInfo(src), CultureInfo.GetCultureInfo(tgt)));
         }
 
+        /// <summary>A unit as the editor hands it over when a segment is confirmed.</summary>
+        public static TranslationUnit Unit(string src, string tgt, string source, string target)
+        {
+            var s = new Segment(CultureInfo.GetCultureInfo(src));
+            s.Add(source);
+            var t = new Segment(CultureInfo.GetCultureInfo(tgt));
+            t.Add(target);
+            return new TranslationUnit(s, t) { ResourceId = new PersistentObjectToken(0, Guid.NewGuid()) };
+        }
+
         public static void Print(SearchResults results)
         {
             Console.WriteLine(results.Count + " result(s)");
@@ -71,6 +81,11 @@ namespace Host
                     case "index":
                         Console.WriteLine(TmIndexer.Indexer.Index(args[1], args[2]) + " units indexed into " + args[2]);
                         return 0;
+                    case "add":
+                        var tu = Unit(args[2], args[3], args[4], args[5]);
+                        var result = Direction(args[1], args[2], args[3]).AddOrUpdateTranslationUnits(new[] { tu }, new[] { 0 }, new ImportSettings { OverwriteExistingTUs = true })[0];
+                        Console.WriteLine(result.Action + " " + result.ErrorCode);
+                        return 0;
                     case "search":
                         var settings = new SearchSettings { Mode = (SearchMode)Enum.Parse(typeof(SearchMode), args[4] + "Search", true) };
                         Print(Direction(args[1], args[2], args[3]).SearchText(settings, args[5]));
@@ -79,6 +94,7 @@ namespace Host
             }
             catch (IndexOutOfRangeException) { }
             Console.Error.WriteLine("usage: Host index <file.tmx> <folder>\n"
+                + "       Host add <uri> <src> <tgt> <source text> <target text>\n"
                 + "       Host search <uri> <src> <tgt> <Exact|Normal|Full|Concordance|TargetConcordance> <text>");
             return 2;
         }

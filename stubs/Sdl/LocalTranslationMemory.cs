@@ -192,3 +192,45 @@ namespace Sdl.LanguagePlatform.TranslationMemoryApi
         }
     }
 }
+
+namespace Sdl.LanguagePlatform.TranslationMemoryApi
+{
+    using System.IO;
+    using System.Xml.Linq;
+
+    /// <summary>A local TM kept in a file: the units are written by Save and read back when the file is opened.</summary>
+    public class FileBasedTranslationMemory : AbstractLocalTranslationMemory
+    {
+        private readonly string _path;
+
+        /// <summary>Opens an existing file.</summary>
+        public FileBasedTranslationMemory(string path) : this(path, XDocument.Load(path).Root) { }
+
+        private FileBasedTranslationMemory(string path, XElement root)
+            : base(path, CultureInfo.GetCultureInfo((string)root.Attribute("src")), CultureInfo.GetCultureInfo((string)root.Attribute("tgt")))
+        {
+            _path = path;
+            foreach (var tu in root.Elements("tu"))
+            {
+                var src = new Segment(direction.SourceLanguage); src.Add((string)tu.Element("src"));
+                var tgt = new Segment(direction.TargetLanguage); tgt.Add((string)tu.Element("tgt"));
+                direction.AddTranslationUnit(new TranslationUnit(src, tgt), new ImportSettings());
+            }
+        }
+
+        /// <summary>Creates the file.</summary>
+        public FileBasedTranslationMemory(string path, string description, CultureInfo source, CultureInfo target, FuzzyIndexes indexes, BuiltinRecognizers recognizers)
+            : base(path, source, target)
+        {
+            _path = path;
+            Save();
+        }
+
+        public override void Save()
+        {
+            new XElement("tm", new XAttribute("src", direction.SourceLanguage.Name), new XAttribute("tgt", direction.TargetLanguage.Name),
+                direction.Units.Select(u => new XElement("tu", new XElement("src", u.SourceSegment.ToPlain()), new XElement("tgt", u.TargetSegment.ToPlain()))))
+                .Save(_path);
+        }
+    }
+}

@@ -55,7 +55,7 @@ namespace StudioPlugin.TranslationProvider.Common {
     /// _Exclude: fields to exclude
     /// 
     /// </summary>
-	public class VarInterpolation {
+	public partial class VarInterpolation {
 	
 		// Variables and their optional filters-formatters in ANT style: ${propname|filters|substring} - Message boxes
 		public static readonly Regex Regex_Variables = new Regex(@"\$\{(?:((?:\@\w+)|(?:\/.+?\/))\#)?([\w\.,]+?)(?:\|([^\|]+)\|([\+\-]?\d+))?(?:\:([\+\-]?\d+)(?:(,|\.\.)([\+\-]?\d+))?)?(?:\!([ifs])([\+\-\d\.\,\:\s\w]+))?(\;[^\}]+)?\}");

@@ -79,7 +79,7 @@ namespace StudioPlugin.TranslationProvider.Database
 				if (type.StartsWith("dyn:",StringComparison.CurrentCultureIgnoreCase))
 				{
 					logger.log("config-detail",param+" : Trying from recognition (URI = "+Options.Uri+")");
-					var dyn = DialogConfigDynamicInstance.recognize(Options.Uri);
+					var dyn = DynamicDialogs.RecognizerExpression.recognize(Options.Uri);
 					if (dyn != null && dyn.Values != null)
 					{
 						try

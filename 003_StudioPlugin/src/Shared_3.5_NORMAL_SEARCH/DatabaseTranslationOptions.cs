@@ -2,6 +2,7 @@ using System;
 using Sdl.LanguagePlatform.TranslationMemory;
 using Sdl.LanguagePlatform.TranslationMemoryApi;
 using StudioPlugin.TranslationProvider.Common;
+using StudioPlugin.TranslationProvider.DynamicDialogs;
 
 namespace StudioPlugin.TranslationProvider.Database
 {
@@ -173,7 +174,9 @@ namespace StudioPlugin.TranslationProvider.Database
 			}
 		}
 
-		public abstract DatabaseTranslationProvider BuildProvider();
+		public abstract DatabaseTranslationProvider BuildTranslationMemoryProvider();
+		public abstract DatabaseTerminologyProvider BuildTerminologyProvider();
+		public abstract void validate(DatabaseProvider provider, bool readStructure);
 		public abstract OptionsDialog CreateDialog();
 		public Uri Uri
 		{

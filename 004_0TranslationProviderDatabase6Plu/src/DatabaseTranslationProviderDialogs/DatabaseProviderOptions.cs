@@ -186,10 +186,10 @@ namespace StudioPlugin.TranslationProvider.Database
 								OptionsDialog theDialog=optionsDialog;
 								if (theDialog is ButtonsForm)
 									theDialog=((ButtonsForm) theDialog).SelectedDialog;
-								var configRef=((DynamicOptionsForm) theDialog).Config;
+								var configRef=(theDialog as DynamicOptionsForm) != null ? ((DynamicOptionsForm) theDialog).Config : null;
 								string failureMessage=e.Message;
 								// errors and keywords replacers
-								if (configRef.Changers.Count>0) {
+								if (configRef != null && configRef.Changers.Count>0) {
 									foreach(string change in configRef.Changers)
 										failureMessage=Regex.Replace(failureMessage, "\\b"+change+"\\b\\s\\S+", change+" "+configRef.ChangerValueLabel(change), RegexOptions.IgnoreCase);
 								}

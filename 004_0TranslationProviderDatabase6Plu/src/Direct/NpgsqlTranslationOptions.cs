@@ -5,7 +5,6 @@ using System.IO;
 using System.Reflection;
 using StudioPlugin.TranslationProvider.Common;
 using StudioPlugin.TranslationProvider.DynamicDialogs;
-using StudioPlugin.TranslationProvider.TradosOperations;
 using StudioPlugin.TranslationProvider.DynamicDialogs;
 using System.Diagnostics;
 using Sdl.LanguagePlatform.Core;
@@ -68,10 +67,10 @@ namespace StudioPlugin.TranslationProvider.Database.Direct {
 
 		public override DbProviderFactory Driver {
 			get {	if (!IsInstalled) throw new Exception("Driver Npgsql is not installed");
-					Type drv = Type.GetType("Npgsql.NpgsqlFactory");
+					Type drv = System.Type.GetType("Npgsql.NpgsqlFactory");
 					if (drv==null) {
 						try {
-							Assembly asm = Assembly.LoadFrom(AppConfig.Install_Dir+"\\Npgsql.dll");
+							Assembly asm = Assembly.LoadFrom(Path.Combine(AppConfig.Install_Dir,"Npgsql.dll"));
 							drv = asm.GetType("Npgsql.NpgsqlFactory",true);
 						} catch (Exception e) { AppConfig.commonLogger.log("",e.Message+"\n"+e.StackTrace);  }
 					}
@@ -82,7 +81,7 @@ namespace StudioPlugin.TranslationProvider.Database.Direct {
 			get { Assembly asm=Assembly.GetAssembly(this.Driver.GetType());
 					return new string[] { asm.GetName().Name+" version "+asm.GetName().Version+" for CLR "+asm.ImageRuntimeVersion }; }
 		}
-		public static bool IsInstalled { get { return File.Exists(AppConfig.Install_Dir+"\\Npgsql.dll");} }
+		public static bool IsInstalled { get { return File.Exists(Path.Combine(AppConfig.Install_Dir,"Npgsql.dll"));} }
 		
 		public override void CommandRedefine(DbCommand command, ILogger logger) {
 		}

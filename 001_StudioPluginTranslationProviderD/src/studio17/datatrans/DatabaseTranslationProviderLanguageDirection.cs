@@ -132,8 +132,8 @@ namespace StudioPlugin.TranslationProvider.Database {
                     AppConfig.commonLogger.log("config", "For " + _options.LongName + ", Short name is " + fileName);
                     fileName = fileName.Replace('/', '_') + ".ini";
                     try {
-                        FileInfo f1 = new FileInfo(path + @"\" + fileName);
-                        FileInfo f2 = new FileInfo(tmp + @"\" + fileName);
+                        FileInfo f1 = new FileInfo(System.IO.Path.Combine(path, fileName));
+                        FileInfo f2 = new FileInfo(System.IO.Path.Combine(tmp, fileName));
                         if (f2.Exists) {
                             if (f1.Exists && f1.LastWriteTime.Ticks < f2.LastWriteTime.Ticks) {
                                 AppConfig.commonLogger.log("config", "Found more recent in " + f2.FullName);

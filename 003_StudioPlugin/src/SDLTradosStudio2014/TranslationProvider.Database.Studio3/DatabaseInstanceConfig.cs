@@ -26,15 +26,15 @@ namespace StudioPlugin.TranslationProvider.Database
             memories = new CiTable<AbstractLocalTranslationMemory>();//stockage TM
             try
             {
-                GlobalInstancesConfig = new IniFile(AppConfig.Install_Dir + "\\Instances-Config.ini");
+                GlobalInstancesConfig = new IniFile(Path.Combine(AppConfig.Install_Dir, "Instances-Config.ini"));
                 AppConfig.commonLogger.log("start", "Global instances config sucessfully loaded from " +
-                                       AppConfig.Install_Dir + ("\\Instances-Config.ini"));
+                                       Path.Combine(AppConfig.Install_Dir, "Instances-Config.ini"));
             }
             catch (Exception e)
             {
                 GlobalInstancesConfig = new IniFile();
                 AppConfig.commonLogger.log("start", "Could not read instances config from " +
-                                       AppConfig.Install_Dir + ("\\Instances-Config.ini") + " (" + e.Message + "), use default");
+                                       Path.Combine(AppConfig.Install_Dir, "Instances-Config.ini") + " (" + e.Message + "), use default");
             }
         }
 
@@ -75,7 +75,17 @@ namespace StudioPlugin.TranslationProvider.Database
             get { return this.INI_FILE["Fields"]; }
         }
 
-        public int Limit(string name, string server, int? defaultValue = null)
+        public CiTable<string> TerminologyConfig
+        {
+            get
+            {
+                CiTable<string> section = this.INI_FILE["Terminology"];
+                foreach (string key in new[] { "SrcLang", "TraLang" }) if (section[key] == null) section[key] = "db";
+                return section;
+            }
+        }
+
+        public int Limit(string name, string server = null, int? defaultValue = null)
         {
             AppConfig.commonLogger.log("config-detail", "Checking " + name + " server " + server + " default " + defaultValue);
             if (limits[name] == -2)
@@ -285,7 +295,7 @@ namespace StudioPlugin.TranslationProvider.Database
             if (ini["Proxy.User"] != null
                 && ini["Proxy.User"].Length > 0)
             {
-                string proxyUser = ini["Proxy.User"].Vars_Interpolation(ini, null, AppConfig.commonLogger, null);
+                string proxyUser = VarInterpolation.Vars_Interpolation(ini["Proxy.User"], ini, new CiTable<string>(), AppConfig.commonLogger, null);
                 AppConfig.commonLogger.log("config", "Setting proxy credentials to " + ini["Proxy.User"]);
                 if ("#Ask".Equals(proxyUser, StringComparison.CurrentCultureIgnoreCase)) proxyUser = "";
                 if (ini["Proxy.Password"] != null
@@ -320,7 +330,7 @@ namespace StudioPlugin.TranslationProvider.Database
             {
                 CiTable<string> prop = new CiTable<string>();
                 opt.fillProperties(prop);
-                dest = dest.Vars_Interpolation(prop, new CiTable<string>(), logger, null);
+                dest = VarInterpolation.Vars_Interpolation(dest, prop, new CiTable<string>(), logger, null);
             }
             if (dest.Contains(','))
 
@@ -454,7 +464,7 @@ namespace StudioPlugin.TranslationProvider.Database
                 catch { }
             }
             if ((hv = INI_FILE["Sdltm.Proxy"]["Import.InvalidTranslationUnitsExportPath"]) != null)
-                config.InvalidTranslationUnitsExportPath = INI_FILE["Sdltm.Proxy"]["Import.InvalidTranslationUnitsExportPath"].Vars_Interpolation(new CiTable<string>(), new CiTable<string>(), AppConfig.commonLogger, null);
+                config.InvalidTranslationUnitsExportPath = VarInterpolation.Vars_Interpolation(INI_FILE["Sdltm.Proxy"]["Import.InvalidTranslationUnitsExportPath"], new CiTable<string>(), new CiTable<string>(), AppConfig.commonLogger, null);
             return config;
         }
 
@@ -627,17 +637,17 @@ namespace StudioPlugin.TranslationProvider.Database
             if (filename == null) return new NullLogger();
             if (!System.Text.RegularExpressions.Regex.IsMatch(filename, @"^[A-Z]:\\", System.Text.RegularExpressions.RegexOptions.IgnoreCase))
                 if ("InstallDir".Equals(AppConfig.COMMON_INI_FILE["Logging.Common"]["SpecificLogging.Location"], StringComparison.CurrentCultureIgnoreCase))
-                    filename = AppConfig.Install_Dir + '\\' + filename;
+                    filename = Path.Combine(AppConfig.Install_Dir, filename);
                 else
                 {
                     string currentSDLProject = VarInterpolation.GetStandardVariable("ProjectsView.CurrentProject.Path", (AppConfig.commonLogger != null ? AppConfig.commonLogger : new NullLogger()));
                     if (currentSDLProject != null && currentSDLProject.Length > 0)
-                        filename = currentSDLProject + '\\' + filename;
+                        filename = Path.Combine(currentSDLProject, filename);
                     else
-                        filename = AppConfig.Install_Dir + '\\' + filename;
+                        filename = Path.Combine(AppConfig.Install_Dir, filename);
                 }
             if (filename.Contains("$"))
-                filename = filename.Vars_Interpolation(new CiTable<string>(), new CiTable<string>(), new NullLogger(), null);
+                filename = VarInterpolation.Vars_Interpolation(filename, new CiTable<string>(), new CiTable<string>(), new NullLogger(), null);
             short ignored = 0;
             try
             {

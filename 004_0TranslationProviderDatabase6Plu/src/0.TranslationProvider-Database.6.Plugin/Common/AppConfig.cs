@@ -48,7 +48,7 @@ namespace StudioPlugin.TranslationProvider.Common
             string fileName;
             try
             {
-                COMMON_INI_FILE = new IniFile(Install_Dir + @"\Plugin-Config.ini");
+                COMMON_INI_FILE = new IniFile(Path.Combine(Install_Dir, "Plugin-Config.ini"));
             }
             catch
             {
@@ -67,7 +67,7 @@ namespace StudioPlugin.TranslationProvider.Common
                 if (fileName == null) fileName = "database.log";
                 if(fileName.Contains("$")) fileName = commonInterpolation.Vars_Interpolation(fileName,new CiTable<string>());
                 if (!Regex.IsMatch(fileName, @"^[A-Z]:\\", RegexOptions.IgnoreCase))
-                    fileName = Install_Dir + @"\" + fileName;
+                    fileName = Path.Combine(Install_Dir, fileName);
                 HashSet<string> conditions = new HashSet<string>();
                 conditions.Add("");
                 if (logConfig["conditions"] != null && logConfig["conditions"].Length > 0)

@@ -1,6 +1,6 @@
 using StudioPlugin.TranslationProvider.Common;
 using StudioPlugin.TranslationProvider.Database;
-using StudioPlugin.TranslationProvider.Database.DatabaseProviderWinFormsUI;
+using static StudioPlugin.TranslationProvider.Database.DatabaseProviderWinFormsUI;
 using StudioPlugin.TranslationProvider.DynamicDialogs;
 using System;
 using System.Linq;

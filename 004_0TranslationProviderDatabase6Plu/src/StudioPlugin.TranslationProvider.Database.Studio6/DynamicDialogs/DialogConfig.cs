@@ -7,7 +7,7 @@ using System.Windows.Forms;
 using System.Net;
 using System.Text.RegularExpressions;
 
-using StudioPlugin.TranslationProvider.Database.DatabaseProviderWinFormsUI;
+using static StudioPlugin.TranslationProvider.Database.DatabaseProviderWinFormsUI;
 using StudioPlugin.TranslationProvider.Common;
 using StudioPlugin.TranslationProvider.Database;
 

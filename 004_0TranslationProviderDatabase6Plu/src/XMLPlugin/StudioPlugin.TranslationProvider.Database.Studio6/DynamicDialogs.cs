@@ -438,7 +438,7 @@ namespace StudioPlugin.TranslationProvider.DynamicDialogs
             object sel = (ctrl as ComboBox).SelectedItem;
             if (sel is string) _lastSetVal = sel.ToString();
             if (sel is ListItem) _lastSetVal = (sel as ListItem).Value;
-            IniFile.ChangeOneValue(AppConfig.Install_Dir + "\\Plugin-Config.ini", "DialogAlternatives", "Changers.Field." + Name + ".Default", _lastSetVal);
+            IniFile.ChangeOneValue(System.IO.Path.Combine(AppConfig.Install_Dir, "Plugin-Config.ini"), "DialogAlternatives", "Changers.Field." + Name + ".Default", _lastSetVal);
           }
           catch (Exception ex)
           {

@@ -432,9 +432,9 @@ namespace StudioPlugin.TranslationProvider.DynamicDialogs
 
         protected void btnConfig_Click(object sender, EventArgs e)
         {
-            String fileSrc = AppConfig.Install_Dir + "\\Instances-Config.ini";
+            String fileSrc = Path.Combine(AppConfig.Install_Dir, "Instances-Config.ini");
 
-            List<String> altFiles = DatabaseProviderConfig.ConfigFiles;
+            var altFiles = DatabaseProviderConfig.ConfigFiles;
             if (altFiles.Count > 0)
             {
                 ListFilesForm lff = new ListFilesForm(altFiles);
@@ -460,12 +460,12 @@ namespace StudioPlugin.TranslationProvider.DynamicDialogs
             if (fileName.Length == 0) fileName = "_temp_";
             fileName = fileName + ".ini";
 
-            FileInfo projFile = new FileInfo(folderProj + "\\" + fileName);
-            FileInfo tempFile = new FileInfo(folderBak + "\\" + fileName);
+            FileInfo projFile = new FileInfo(Path.Combine(folderProj ?? "", fileName));
+            FileInfo tempFile = new FileInfo(Path.Combine(folderBak, fileName));
             if (tempFile.Exists)
             {
                 if (projFile.Exists && projFile.LastWriteTime.Ticks > tempFile.LastWriteTime.Ticks)
-                    File.Move(projFile.FullName, tempFile.FullName);
+                    File.Copy(projFile.FullName, tempFile.FullName, true);
             }
             else
             {
@@ -474,7 +474,7 @@ namespace StudioPlugin.TranslationProvider.DynamicDialogs
 
             String ed = DatabaseProviderConfig.DialogDefault("all", "editor", "");
             if (ed.Length > 0)
-                Process.Start(ed, tempFile.FullName);
+                Process.Start(ed, "\"" + tempFile.FullName + "\"");
             else Process.Start(tempFile.FullName);
         }
 

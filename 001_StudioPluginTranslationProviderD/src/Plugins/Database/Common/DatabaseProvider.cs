@@ -11,7 +11,6 @@ using Sdl.LanguagePlatform.TranslationMemory;
 using Sdl.LanguagePlatform.TranslationMemoryApi;
 using Sdl.Terminology.TerminologyProvider.Core;
 using StudioPlugin.TranslationProvider.Common;
-using PluginResources = StudioPlugin.TranslationProvider.Database.Studio4.PluginResources;
 namespace StudioPlugin.TranslationProvider.Database.Direct
 {
     /// <summary>

@@ -18,7 +18,6 @@ using Sdl.LanguagePlatform.TranslationMemoryApi;
 using Sdl.Terminology.TerminologyProvider.Core;
 using System.Windows.Forms;
 using StudioPlugin.TranslationProvider.Common;
-using PluginResources = StudioPlugin.TranslationProvider.Database.Studio4.PluginResources;
 
 namespace StudioPlugin.TranslationProvider.Database.Direct
 {

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using PluginResources = StudioPlugin.TranslationProvider.Database.Studio4.PluginResources;
+using StudioPlugin.TranslationProvider.DynamicDialogs;
 using System.Data.Common;
 using System.Text.RegularExpressions;
 using System.Data;

@@ -14,6 +14,7 @@ using StudioPlugin.TranslationProvider.Database;
 using StudioPlugin.TranslationProvider.Common;
 using StudioPlugin.TranslationProvider.Database.Rest;
 using StudioPlugin.TranslationProvider.Database.Direct;
+using StudioPlugin.TranslationProvider.DynamicDialogs;
 
 namespace StudioPlugin.TranslationProvider.Database.Rest
 {

@@ -27,28 +27,8 @@ using Sdl.LanguagePlatform.Core.Tokenization;
 
 namespace StudioPlugin.TranslationProvider.Common
 {
-  public class VarInterpolation
+  public partial class VarInterpolation
   {
-    // GROUPS of VARIABLE REGEX
-    public const int POS_VARTYPE = 1;
-    public const int POS_VARNAME = 2;
-    public const int POS_SPLIT_SEPARATORS = 3;
-    public const int POS_SPLIT_ID = 4;
-    public const int POS_SUBSTR_START = 5;
-    public const int POS_SUBSTR_SYMBOL = 6;
-    public const int POS_SUBSTR_END = 7;
-    public const int POS_FORMAT_CODE = 8;
-    public const int POS_FORMAT_VAL = 9;
-    public const int POS_NEXT_VAR = 10;
-
-    public static readonly Regex Regex_Variables = new Regex(
-        @"\$\{(?:((?:\@\w+)|(?:\/.+?\/))\#)?([\w\.,]+?)(?:\|([^\|]+)\|([\+\-]?\d+))?(?:\:([\+\-]?\d+)(?:(,|\.\.)([\+\-]?\d+))?)?(?:\!([ifs])([\+\-\d\.\,\:\s\w]+))?(\;[^\}]+)?\}")
-    ;
-
-    public static readonly Regex Regex_Error = new Regex(
-      @"\#\#\[(?:((?:\@\w+)|(?:\/.+?\/))\#)?([\w\.\,]+?)(?:\|([^\|]+)\|([\+\-]?\d+))?(?:\:([\+\-]?\d+)(?:(,|\.\.)([\+\-]?\d+))?)?(?:>>.+?)?\]\#\#")
-    ;
-
     public static string GetStandardVariable(string name, ILogger logger)
     {
       // 1 - CURRENT FILE = .Src .Ori
@@ -283,8 +263,6 @@ namespace StudioPlugin.TranslationProvider.Common
       // UNKNOWN
       return null;
     }
-
-    private delegate void AddProperty(String key, String val);
 
     /// <summary>
     /// Interpolates a variable expression.
@@ -635,24 +613,6 @@ namespace StudioPlugin.TranslationProvider.Common
       return res;
     }
 
-    public static string FieldTypeToRegex(String type)
-    {
-      if (type.StartsWith("int", StringComparison.CurrentCultureIgnoreCase))
-        return "(\\d+)";
-      else if (type.StartsWith("string =~ ", StringComparison.CurrentCultureIgnoreCase))
-        return "(" + type.Substring(10) + ")";
-      else if (type.StartsWith("string @@ ", StringComparison.CurrentCultureIgnoreCase))
-      {
-        String expr = type.Substring(10);
-        expr = expr.Replace("0", "\\d").Replace("9", "\\d?").Replace(".", "\\.").Replace("+", "[\\+\\-]").Replace("-", "[\\+\\-]?");
-        expr = expr.Replace("S", "\\s").Replace("A", "\\p{Letter}").Replace("W", "\\w").Replace("L", "\\p{Lower}").Replace("U", "\\p{Upper}");
-        expr = Regex.Replace(expr, "(\\\\d){3,}", m => "\\d{" + (m.Groups[0].Value.Length/2) + "}");
-        return "(" + expr + ")";
-      }
-      else
-        return "([^&]*)";
-    }
-
     public static HashSet<String> ExcludedFields(IEnumerable<String> keys, CiTable<String> spec)
     { HashSet<String> excluded = new HashSet<string>();
       try
@@ -904,5 +864,15 @@ namespace StudioPlugin.TranslationProvider.Common
     }
 
 
+  }
+
+  /// <summary>
+  /// The instance interpolation with the Trados variables and the conversion of properties into Trados fields.
+  /// </summary>
+  public class TradosVarInterpolation : VarInterpolation
+  {
+    public TradosVarInterpolation(ILogger logger, CiTable<string> fieldsSpec) : base(logger, fieldsSpec) { }
+    public override string GetStandardVariable(string name) { return GetStandardVariable(name, logger) ?? base.GetStandardVariable(name); }
+    public void PROPERTIES_TO_TRADOS(FieldValues valuesList, CiTable<string> propMap) { PROPERTIES_TO_TRADOS(valuesList, propMap, fieldsSpec, logger); }
   }
 }

@@ -1,0 +1,54 @@
+// Stand-in for Trados Studio's API (Sdl.TranslationStudioAutomation.IntegrationApi.AutoSuggest): the base of an
+// auto-suggest provider and the types of its suggestions, as the plug-in uses them. Not the real SDK.
+using System;
+using System.Collections.Generic;
+using Sdl.FileTypeSupport.Framework.BilingualApi;
+
+namespace Sdl.TranslationStudioAutomation.IntegrationApi.AutoSuggest
+{
+    public class AutoSuggestProviderSettings
+    {
+        public bool Enabled { get; set; } = true;
+        public int Priority { get; set; }
+    }
+
+    /// <summary>What the translator is typing: the prefixes to complete.</summary>
+    public abstract class AbstractEditingContext
+    {
+        public abstract IEnumerable<string> GetAllPrefixes();
+    }
+
+    public abstract class AbstractAutoSuggestResult
+    {
+        public int Priority { get; set; }
+    }
+
+    public class AutoSuggestTextResult : AbstractAutoSuggestResult
+    {
+        public AutoSuggestTextResult(AbstractEditingContext context, string text) { Context = context; Text = text; }
+        public AbstractEditingContext Context { get; private set; }
+        public string Text { get; private set; }
+    }
+
+    public abstract class AbstractAutoSuggestProvider
+    {
+        public Document ActiveDocument { get; set; }
+        public ISegmentPair ActiveSegmentPair { get; set; }
+        public AutoSuggestProviderSettings Settings { get; } = new AutoSuggestProviderSettings();
+
+        protected virtual void OnActiveDocumentChanged() { }
+        protected virtual void OnActiveSegmentChanged() { }
+        protected virtual void OnSettingsChanged() { }
+        protected abstract IEnumerable<AbstractAutoSuggestResult> GetSuggestions(AbstractEditingContext context);
+
+        /// <summary>The host's call for the suggestions of what is being typed.</summary>
+        public IEnumerable<AbstractAutoSuggestResult> Suggest(AbstractEditingContext context) { return GetSuggestions(context); }
+    }
+
+    [AttributeUsage(AttributeTargets.Class)]
+    public class AutoSuggestProviderAttribute : Attribute
+    {
+        public string Id { get; set; }
+        public string Name { get; set; }
+    }
+}
