@@ -1,0 +1,99 @@
+using System;
+using System.IO;
+using System.Linq;
+using Sdl.LanguagePlatform.TranslationMemory;
+using StudioPlugin.TranslationProvider.Database;
+using Xunit;
+using Action = Sdl.LanguagePlatform.TranslationMemory.Action;
+
+namespace Plugin.Tests
+{
+    public class DirectDatabaseTests
+    {
+        static SearchResults Search(string uri, SearchMode mode, string text)
+        {
+            return Host.Program.Direction(uri, "en-US", "fr-FR").SearchText(new SearchSettings { Mode = mode }, text);
+        }
+
+        static ImportResult Add(string uri, string source, string target)
+        {
+            return Host.Program.Direction(uri, "en-US", "fr-FR").AddOrUpdateTranslationUnits(
+                new[] { Host.Program.Unit("en-US", "fr-FR", source, target) }, new[] { 0 }, new ImportSettings { OverwriteExistingTUs = true })[0];
+        }
+
+        [Fact]
+        public void SearchesFuzzyAndConcordanceMatchesScoredAndOrdered()
+        {
+            string uri = Database.Uri(Database.NewTable("'the red house','la maison rouge','bob'", "'the red car','la voiture rouge','alice'",
+                "'a blue house on the hill','une maison bleue sur la colline','carol'", "'close the door','fermez la porte','dan'"));
+
+            var fuzzy = Search(uri, SearchMode.FullSearch, "the red house");
+            Assert.Equal("la maison rouge", fuzzy[0].MemoryTranslationUnit.TargetSegment.ToPlain());
+            Assert.Equal("bob", fuzzy[0].MemoryTranslationUnit.SystemFields.CreationUser);
+            Assert.Equal(100, fuzzy[0].ScoringResult.BaseScore);
+            Assert.Contains(fuzzy, r => r.MemoryTranslationUnit.TargetSegment.ToPlain() == "la voiture rouge" && r.ScoringResult.BaseScore < 100);
+            Assert.DoesNotContain(fuzzy, r => r.MemoryTranslationUnit.TargetSegment.ToPlain() == "fermez la porte");
+            var scores = fuzzy.Select(r => r.ScoringResult.BaseScore).ToList();
+            Assert.Equal(scores.OrderByDescending(s => s), scores);
+
+            var concordance = Search(uri, SearchMode.ConcordanceSearch, "houses");
+            Assert.Equal(new[] { "a blue house on the hill", "the red house" },
+                concordance.Select(r => r.MemoryTranslationUnit.SourceSegment.ToPlain()).OrderBy(s => s));
+
+            var target = Search(uri, SearchMode.TargetConcordanceSearch, "voiture");
+            Assert.Equal("the red car", target.Single().MemoryTranslationUnit.SourceSegment.ToPlain());
+        }
+
+        [Fact]
+        public void AppliesThePenaltyAndTheLimitsOfTheConfiguration()
+        {
+            string config = Path.GetTempFileName();
+            File.WriteAllText(config, "[Limits]\nPenalty=5\nmaxResultsCount=1\nminScore=60\n");
+            string uri = Database.Uri(Database.NewTable("'the red house','la maison rouge','bob'", "'the red houses','les maisons rouges','bob'",
+                "'the red car','la voiture rouge','alice'"), "&config=" + Uri.EscapeDataString(config));
+
+            var result = Search(uri, SearchMode.FullSearch, "the red house").Single();
+            Assert.Equal("la maison rouge", result.MemoryTranslationUnit.TargetSegment.ToPlain());
+            Assert.Equal(95, result.ScoringResult.Match);
+            Assert.Empty(Search(uri, SearchMode.FullSearch, "the blue car"));
+        }
+
+        [Fact]
+        public void SavesAUnitAndUpdatesItWhenItsTranslationChanges()
+        {
+            string table = Database.NewTable();
+            string uri = Database.Uri(table);
+
+            Assert.Equal(Action.SavedNew, Add(uri, "Open the window.", "Ouvrez la fenêtre.").Action);
+            Assert.Equal("Ouvrez la fenêtre.", Search(uri, SearchMode.ExactSearch, "Open the window.").Single().MemoryTranslationUnit.TargetSegment.ToPlain());
+
+            Assert.Equal(Action.SavedToTranslationMemory, Add(uri, "Open the window.", "Ouvre la fenêtre.").Action);
+            Assert.Equal(Action.Discard, Add(uri, "Open the window.", "Ouvre la fenêtre.").Action);
+            Assert.Equal("Ouvre la fenêtre.", Search(uri, SearchMode.ExactSearch, "Open the window.").Single().MemoryTranslationUnit.TargetSegment.ToPlain());
+            Assert.Equal(1L, Database.Scalar("select count(*) from " + table));
+            Assert.Equal(Environment.UserName, Database.Scalar("select author from " + table));
+        }
+
+        [Fact]
+        public void ValidateFailsOnATableThatDoesNotExist()
+        {
+            var provider = (DatabaseTranslationProvider)Host.Program.Open(new Uri(Database.Uri("no_such_table")), new Host.CredentialStore());
+            var error = Assert.ThrowsAny<Exception>(() => provider.validate(true));
+            Assert.StartsWith("Could not find info about table public.no_such_table", error.Message);
+        }
+
+        [Fact]
+        public void SecurityRulesRejectAUnit()
+        {
+            string config = Path.GetTempFileName();
+            File.WriteAllText(config, "[Security]\nExcludeIf.Source.Contains=CONFIDENTIAL\n");
+            string table = Database.NewTable();
+            string uri = Database.Uri(table, "&config=" + Uri.EscapeDataString(config));
+
+            Add(uri, "CONFIDENTIAL: the plan", "CONFIDENTIEL : le plan");
+            Add(uri, "The public plan", "Le plan public");
+
+            Assert.Equal("The public plan", Database.Scalar("select string_agg(src, ',') from " + table));
+        }
+    }
+}
