@@ -1,6 +1,7 @@
 #!/usr/bin/env bash
 # Installs and starts what the plug-in's tests and examples need on a Debian machine (as root):
-# Mono, libgdiplus and Xvfb for the plug-in and its dialogs, PostgreSQL with the tm database.
+# Mono, libgdiplus and Xvfb for the plug-in and its dialogs, PostgreSQL with the tm database, and the
+# PostgreSQL ODBC driver with the "tm" data source.
 set -euo pipefail
 cd "$(dirname "$0")/.."
 
@@ -11,6 +12,8 @@ command -v mono >/dev/null || need+=(mono-devel)
 command -v xvfb-run >/dev/null || need+=(xvfb xauth)
 command -v pg_ctlcluster >/dev/null || need+=(postgresql)
 [ -e "$(ls -d /usr/share/postgresql/*/extension 2>/dev/null | head -1)/pg_trgm.control" ] || need+=(postgresql-contrib)
+command -v odbcinst >/dev/null || need+=(unixodbc)
+ls /usr/lib/*/odbc/psqlodbcw.so >/dev/null 2>&1 || need+=(odbc-postgresql)
 if [ ${#need[@]} -gt 0 ]; then
   apt-get update -qq
   apt-get install -y -qq "${need[@]}" >/dev/null
@@ -26,3 +29,14 @@ su postgres -c "psql -qtAc \"select 1 from pg_database where datname='tm'\"" | g
   || su postgres -c "createdb -O tm tm"
 su postgres -c "PGOPTIONS=\"-c client_min_messages=warning\" psql -q -d tm -c 'create extension if not exists pg_trgm'"
 PGOPTIONS="-c client_min_messages=warning" PGPASSWORD=tm psql -q -h localhost -U tm -d tm -f config/schema.sql
+
+# ODBC: the "tm" data source for unixODBC, and in the registry where the plug-in looks for it
+odbcinst -i -s -l -n tm -f /dev/stdin >/dev/null <<INI
+[tm]
+Description=Local TM database
+Driver=PostgreSQL Unicode
+Servername=localhost
+Port=5432
+Database=tm
+INI
+csharp scripts/register-odbc.cs
