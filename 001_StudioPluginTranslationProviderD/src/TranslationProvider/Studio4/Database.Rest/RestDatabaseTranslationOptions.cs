@@ -237,7 +237,7 @@ namespace StudioPlugin.TranslationProvider.Database.Rest
 			string url_find = URL;
 			string url_struct = URL.Replace("info", "struct");
 			
-			string findFmt = "line";
+			string findFmt = "undef";
 			url_find = Regex.Replace(url_find, @"findfmt=(\w+)", ev => {
 			                          	provider.logger.log("http-setup", "Found find format as " + ev.Groups[1].Value);
 			                          	findFmt = ev.Groups[1].Value;
@@ -254,7 +254,7 @@ namespace StudioPlugin.TranslationProvider.Database.Rest
             using (HttpWebResponse resp = wr.GetResponse() as HttpWebResponse)	{
             	using (Stream stream = resp.GetResponseStream()) {
 					IResponseFormat results = null;
-					if (resp.ContentType != null && resp.ContentType.Length >= 0) {
+					if (resp.ContentType != null && resp.ContentType.Length > 0) {
 						results = ResultsFormatFactory.ByName(resp.ContentType.ToLower(), stream) as IResponseFormat;
 					} else {
 	                    Match t = Regex.Match(URL, @"\.(line|e?tmx|json)", RegexOptions.IgnoreCase);
@@ -322,10 +322,14 @@ namespace StudioPlugin.TranslationProvider.Database.Rest
 								URL_FIND = URL_FIND + DatabaseSpecificPassword.Left + "=" + DatabaseSpecificPassword.Right + "&";
 								DatabaseSpecificPassword.Left = pair.Value.ToString();
 								AppConfig.commonLogger.log("", "Memory password was in URL");
+								if (CheckPassword(provider) == HttpStatusCode.Unauthorized)
+									throw new Exception("Incorrect db-specific password");
 								return;
 							} else if (pair.Value.ToString().StartsWith("%" + DatabaseSpecificPassword.Left, StringComparison.CurrentCultureIgnoreCase)) {
 								DatabaseSpecificPassword.Left = pair.Value.ToString();
 								AppConfig.commonLogger.log("", "Memory password was in URL");
+								if (CheckPassword(provider) == HttpStatusCode.Unauthorized)
+									throw new Exception("Incorrect db-specific password");
 								return;
 							} else if (DatabaseSpecificPassword.Left.StartsWith("$") || DatabaseSpecificPassword.Left.StartsWith("%"))
 								return;
@@ -340,9 +344,41 @@ namespace StudioPlugin.TranslationProvider.Database.Rest
             		                                                                                    }), null);
             		if (askPassword.ShowDialog() == DialogResult.OK)
             			DatabaseSpecificPassword.Right = askPassword.FieldValue("Password");
+            		else
+            			throw new Exception("Database requires authentication, but none was given");
+            		if (CheckPassword(provider) == HttpStatusCode.Unauthorized) {
+            			if (MessageBox.Show("Unable to access memory " + ShortName + " with this password. Try again?",
+            				"UNAUTHORIZED", MessageBoxButtons.YesNo) == DialogResult.Yes) {
+            				DatabaseSpecificPassword = null;
+            				doReadStructure(provider, structUrl);
+            				return;
+            			}
+            			throw new Exception("Database requires authentication, but given one is not correct");
+            		}
             		if (DatabaseSpecificPassword.Left.StartsWith("$"))
 						URL_FIND = URL_FIND + DatabaseSpecificPassword.Left.Substring(1) + "=" + DatabaseSpecificPassword.Right + "&";
             	}
+		}
+		
+		// Verify the memory's password with an exact search
+		private HttpStatusCode CheckPassword(DatabaseProvider provider) {
+			string url = URL_FIND.Replace(":cmd", "exact") + "query=test";
+			if (DatabaseSpecificPassword.Left.StartsWith("$"))
+				if (!url.Contains(DatabaseSpecificPassword.Left.Substring(1) + "="))
+					url += "&" + DatabaseSpecificPassword.Left.Substring(1) + "=" + DatabaseSpecificPassword.Right + "&";
+			HttpWebRequest wr = WebRequest.Create(url) as HttpWebRequest;
+			addAuthentication(wr.Headers);
+			wr.Method = "GET";
+			if ((provider as IRestProvider).WebProxy != null)
+				wr.Proxy = (provider as IRestProvider).WebProxy;
+			provider.logger.log("http-action", "GET " + url);
+			try {
+				using (HttpWebResponse resp = wr.GetResponse() as HttpWebResponse)
+					return resp.StatusCode;
+			} catch (WebException ex) {
+				if (ex.Response == null) throw;
+				return (ex.Response as HttpWebResponse).StatusCode;
+			}
 		}
 		#endregion Options
 	}

@@ -1,0 +1,103 @@
+using System;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using Sdl.LanguagePlatform.TranslationMemory;
+using Xunit;
+
+namespace Plugin.Tests
+{
+    /// <summary>The REST TM server replacement, on a free port of 127.0.0.1 for the tests of a class.</summary>
+    public sealed class RestServer : IDisposable
+    {
+        public readonly RestTmServer.Server Server;
+
+        public RestServer()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            Server = new RestTmServer.Server(port);
+        }
+
+        /// <summary>A new memory, and the URI of its info URL with the given find format.</summary>
+        public string NewMemory(string findFormat = null)
+        {
+            string name = "m" + Guid.NewGuid().ToString("N").Substring(0, 10);
+            Server.Create(name, "en", "fr");
+            return "restdb://127.0.0.1:" + Server.Port + "/?path=" + Uri.EscapeDataString("/tm/" + name + "/info" + (findFormat == null ? "" : "?findfmt=" + findFormat));
+        }
+
+        public void Dispose() { Server.Dispose(); }
+    }
+
+    public class RestTests : IClassFixture<RestServer>
+    {
+        private readonly RestServer rest;
+
+        public RestTests(RestServer rest) { this.rest = rest; }
+
+        static ImportResult Add(string uri, string source, string target)
+        {
+            return Host.Program.Direction(uri, "en-US", "fr-FR").AddOrUpdateTranslationUnits(
+                new[] { Host.Program.Unit("en-US", "fr-FR", source, target) }, new[] { 0 }, new ImportSettings { OverwriteExistingTUs = true })[0];
+        }
+
+        static SearchResults Search(string uri, SearchMode mode, string text)
+        {
+            return Host.Program.Direction(uri, "en-US", "fr-FR").SearchText(new SearchSettings { Mode = mode }, text);
+        }
+
+        [Fact]
+        public void SavesAndSearchesOnTheServer()
+        {
+            string uri = rest.NewMemory();
+            Assert.Equal(Sdl.LanguagePlatform.TranslationMemory.Action.Add, Add(uri, "The red house is on the hill.", "La maison rouge est sur la colline.").Action);
+            Add(uri, "Close the door.", "Fermez la porte.");
+
+            var fuzzy = Search(uri, SearchMode.NormalSearch, "The red house is on a hill");
+            Assert.Equal("La maison rouge est sur la colline.", fuzzy.Single().MemoryTranslationUnit.TargetSegment.ToPlain());
+            Assert.InRange(fuzzy[0].ScoringResult.BaseScore, 60, 99);
+            Assert.Equal(Environment.UserName, fuzzy[0].MemoryTranslationUnit.SystemFields.CreationUser);
+
+            Add(uri, "Close the door.", "Ferme la porte.");
+            Assert.Equal("Ferme la porte.", Search(uri, SearchMode.ExactSearch, "Close the door.").Single().MemoryTranslationUnit.TargetSegment.ToPlain());
+            Assert.Equal("Close the door.", Search(uri, SearchMode.TargetConcordanceSearch, "porte").Single().MemoryTranslationUnit.SourceSegment.ToPlain());
+        }
+
+        [Fact]
+        public void ReadsEachReplyFormat()
+        {
+            foreach (string format in new[] { "line", "json", "xml", "tmx", "etmx" })
+            {
+                string uri = rest.NewMemory(format);
+                Add(uri, "Save the file before closing.", "Enregistrez le fichier avant de fermer.");
+                Add(uri, "Save the file.", "Enregistrez le fichier.");
+
+                var found = Search(uri, SearchMode.FullSearch, "Save the files before closing");
+                Assert.Equal(new[] { "Enregistrez le fichier avant de fermer.", "Enregistrez le fichier." },
+                    found.Select(r => r.MemoryTranslationUnit.TargetSegment.ToPlain()));
+                Assert.True(found[0].ScoringResult.BaseScore > found[1].ScoringResult.BaseScore, format);
+                Assert.Equal(Environment.UserName, found[0].MemoryTranslationUnit.SystemFields.CreationUser);
+                Assert.Equal(2, Search(uri, SearchMode.ConcordanceSearch, "file").Count);
+            }
+        }
+
+        [Fact]
+        public void ErrorRepliesSurfaceAsExceptions()
+        {
+            string port = rest.Server.Port.ToString();
+            var line = Assert.ThrowsAny<Exception>(() => Host.Program.Direction("restdb://127.0.0.1:" + port + "/?path=/tm/nothere/info", "en-US", "fr-FR"));
+            Assert.StartsWith("Memory nothere does not exist\nPlease check that you targetted server 127.0.0.1", line.Message);
+            var json = Assert.ThrowsAny<Exception>(() => Host.Program.Direction("restdb://127.0.0.1:" + port + "/?path=/tm/nothere/info.json", "en-US", "fr-FR"));
+            Assert.StartsWith("Memory nothere does not exist\nPlease check that you targetted server 127.0.0.1", json.Message);
+
+            string uri = rest.NewMemory();
+            var direction = Host.Program.Direction(uri, "en-US", "fr-FR");
+            lock (rest.Server.Memories) rest.Server.Memories.Clear();
+            var save = Assert.ThrowsAny<Exception>(() => direction.AddTranslationUnit(Host.Program.Unit("en-US", "fr-FR", "a", "b"), new ImportSettings()));
+            Assert.Matches("^Database: Memory m\\w{10} does not exist", save.Message);
+        }
+    }
+}
