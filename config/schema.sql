@@ -19,3 +19,15 @@ create table if not exists glossary (
   note text,
   props text
 );
+
+-- The languages of each table (read by the plug-in's structure reading: the first of meta_view,
+-- meta_info, meta, options that exists).
+create table if not exists meta_info (
+  table_schema text not null default 'public',
+  table_name text not null,
+  src_lang text,
+  tra_lang text
+);
+insert into meta_info (table_name, src_lang, tra_lang)
+  select t, 'en-US', 'fr-FR' from (values ('mem'), ('glossary')) as v(t)
+  where not exists (select 1 from meta_info where table_name = t);

@@ -9,6 +9,10 @@ using System.Reflection;
 using Sdl.LanguagePlatform.Core;
 using Sdl.LanguagePlatform.TranslationMemory;
 using Sdl.LanguagePlatform.TranslationMemoryApi;
+using Sdl.Terminology.TerminologyProvider.Core;
+using SearchMode = Sdl.LanguagePlatform.TranslationMemory.SearchMode;
+using SearchResult = Sdl.LanguagePlatform.TranslationMemory.SearchResult;
+using System.Windows.Forms;
 
 namespace Host
 {
@@ -60,6 +64,43 @@ namespace Host
             return new TranslationUnit(s, t) { ResourceId = new PersistentObjectToken(0, Guid.NewGuid()) };
         }
 
+        public static ITerminologyProvider OpenTermbase(string uri)
+        {
+            var factory = Marked<ITerminologyProviderFactory>(typeof(TerminologyProviderFactoryAttribute)).First(f => f.SupportsTerminologyProviderUri(new Uri(uri)));
+            return factory.CreateTerminologyProvider(new Uri(uri), null);
+        }
+
+        /// <summary>The entries of the termbase whose source term is a word of the text.</summary>
+        public static List<IEntry> Terms(ITerminologyProvider termbase, string text)
+        {
+            var languages = termbase.GetLanguages();
+            return termbase.Search(text, languages[0], languages[1], 10, Sdl.Terminology.TerminologyProvider.Core.SearchMode.Normal, true)
+                .Select(r => termbase.GetEntry(r.Id)).ToList();
+        }
+
+        /// <summary>The term viewer of the plug-in, on the termbase, in a window.</summary>
+        public static ITerminologyProviderViewerWinFormsUI Viewer(ITerminologyProvider termbase, out Form window)
+        {
+            var viewer = Marked<ITerminologyProviderViewerWinFormsUI>(typeof(TerminologyProviderViewerWinFormsUIAttribute)).First();
+            var languages = termbase.GetLanguages();
+            viewer.Initialize(termbase, languages[0].Locale, languages[1].Locale);
+            window = new Form { Text = "Term viewer", Width = 500, Height = 300 };
+            viewer.Control.Dock = DockStyle.Fill;
+            window.Controls.Add(viewer.Control);
+            return viewer;
+        }
+
+        public static IEnumerable<Control> All(Control control)
+        {
+            return control.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
+        }
+
+        public static void Print(IEntry entry)
+        {
+            Console.WriteLine(entry.Languages[0].Terms[0].Value + " => " + entry.Languages[1].Terms[0].Value
+                + string.Concat(entry.Fields.Select(f => ", " + f.Name + "=" + f.Value)));
+        }
+
         public static void Print(SearchResults results)
         {
             Console.WriteLine(results.Count + " result(s)");
@@ -86,6 +127,28 @@ namespace Host
                         var result = Direction(args[1], args[2], args[3]).AddOrUpdateTranslationUnits(new[] { tu }, new[] { 0 }, new ImportSettings { OverwriteExistingTUs = true })[0];
                         Console.WriteLine(result.Action + " " + result.ErrorCode);
                         return 0;
+                    case "terms":
+                        var entries = Terms(OpenTermbase(args[1]), args[2]);
+                        Console.WriteLine(entries.Count + " entr" + (entries.Count == 1 ? "y" : "ies"));
+                        entries.ForEach(Print);
+                        return 0;
+                    case "term-add":
+                        var termbase = OpenTermbase(args[1]);
+                        termbase.GetType().GetMethod("AddTermToGlossary").Invoke(termbase, new object[] { args[2], args[3], args[4], new List<KeyValuePair<string, string>>() });
+                        Console.WriteLine("Added " + args[2] + " => " + args[3]);
+                        return 0;
+                    case "term-view":
+                        Form window;
+                        var shown = OpenTermbase(args[1]);
+                        var viewer = Viewer(shown, out window);
+                        var entry = Terms(shown, args[2]).First();
+                        viewer.JumpToTerm(entry);
+                        foreach (var box in All(viewer.Control).OfType<TextBox>()) Console.WriteLine(box.Name + ": " + box.Text);
+                        var close = new Timer { Interval = 1000 * (args.Length > 3 ? int.Parse(args[3]) : 2) };
+                        close.Tick += (sender, e) => window.Close();
+                        close.Start();
+                        Application.Run(window);
+                        return 0;
                     case "search":
                         var settings = new SearchSettings { Mode = (SearchMode)Enum.Parse(typeof(SearchMode), args[4] + "Search", true) };
                         Print(Direction(args[1], args[2], args[3]).SearchText(settings, args[5]));
@@ -94,6 +157,9 @@ namespace Host
             }
             catch (IndexOutOfRangeException) { }
             Console.Error.WriteLine("usage: Host index <file.tmx> <folder>\n"
+                + "       Host terms <uri> <text>\n"
+                + "       Host term-add <uri> <source term> <target term> <note>\n"
+                + "       Host term-view <uri> <text> [seconds]\n"
                 + "       Host add <uri> <src> <tgt> <source text> <target text>\n"
                 + "       Host search <uri> <src> <tgt> <Exact|Normal|Full|Concordance|TargetConcordance> <text>");
             return 2;

@@ -11,11 +11,11 @@ namespace StudioPlugin.TranslationProvider.Database
     /// </summary>
     public class TermEditor : UserControl
     {
-        internal readonly TextBox source = new TextBox() { Dock = DockStyle.Fill };
-        internal readonly TextBox target = new TextBox() { Dock = DockStyle.Fill };
-        internal readonly TextBox note = new TextBox() { Dock = DockStyle.Fill, Multiline = true };
+        internal readonly TextBox source = new TextBox() { Name = "source", Dock = DockStyle.Fill };
+        internal readonly TextBox target = new TextBox() { Name = "target", Dock = DockStyle.Fill };
+        internal readonly TextBox note = new TextBox() { Name = "note", Dock = DockStyle.Fill, Multiline = true };
         internal readonly DataGridView properties = new DataGridView() { Dock = DockStyle.Fill, ColumnCount = 2, AllowUserToAddRows = true };
-        internal readonly Button save = new Button() { Text = "Save term", Dock = DockStyle.Right };
+        internal readonly Button save = new Button() { Name = "save", Text = "Save term", Dock = DockStyle.Right };
 
         public DatabaseTerminologyProvider Provider { get; set; }
 
