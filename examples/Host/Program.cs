@@ -28,6 +28,14 @@ namespace Host
         public void AddCredential(Uri uri, TranslationProviderCredential credential) { _store[uri.ToString()] = credential; }
     }
 
+    /// <summary>What the translator has typed in the target segment: the prefix to complete.</summary>
+    public class TypedText : Sdl.TranslationStudioAutomation.IntegrationApi.AutoSuggest.AbstractEditingContext
+    {
+        private readonly string prefix;
+        public TypedText(string prefix) { this.prefix = prefix; }
+        public override IEnumerable<string> GetAllPrefixes() { return new[] { prefix }; }
+    }
+
     public static class Program
     {
         public static Assembly Plugin
@@ -95,6 +103,22 @@ namespace Host
             return control.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
         }
 
+        /// <summary>The plug-in's auto-suggest provider, as the host starts it when a document opens.</summary>
+        public static Sdl.TranslationStudioAutomation.IntegrationApi.AutoSuggest.AbstractAutoSuggestProvider AutoSuggest()
+        {
+            var provider = Marked<Sdl.TranslationStudioAutomation.IntegrationApi.AutoSuggest.AbstractAutoSuggestProvider>(
+                typeof(Sdl.TranslationStudioAutomation.IntegrationApi.AutoSuggest.AutoSuggestProviderAttribute)).First();
+            provider.ActiveDocument = new Sdl.TranslationStudioAutomation.IntegrationApi.Document();
+            return provider;
+        }
+
+        public static List<string> Suggestions(Sdl.TranslationStudioAutomation.IntegrationApi.AutoSuggest.AbstractAutoSuggestProvider provider, string prefix)
+        {
+            var found = provider.Suggest(new TypedText(prefix));
+            return found == null ? new List<string>()
+                : found.Cast<Sdl.TranslationStudioAutomation.IntegrationApi.AutoSuggest.AutoSuggestTextResult>().Select(r => r.Text).ToList();
+        }
+
         public static void Print(IEntry entry)
         {
             Console.WriteLine(entry.Languages[0].Terms[0].Value + " => " + entry.Languages[1].Terms[0].Value
@@ -149,6 +173,21 @@ namespace Host
                         close.Start();
                         Application.Run(window);
                         return 0;
+                    case "suggest":
+                        var suggest = AutoSuggest();
+                        Print(Direction(args[1], args[2], args[3]).SearchText(new SearchSettings { Mode = SearchMode.NormalSearch }, args[4]));
+                        Console.WriteLine("Suggestions for \"" + args[5] + "\": " + string.Join(" | ", Suggestions(suggest, args[5])));
+                        return 0;
+                    case "batch":
+                        var segments = args.Skip(5).Select(text => { var seg = new Segment(CultureInfo.GetCultureInfo(args[2])); seg.Add(text); return seg; }).ToArray();
+                        var batch = Direction(args[1], args[2], args[3]).SearchSegmentsMasked(
+                            new SearchSettings { Mode = (SearchMode)Enum.Parse(typeof(SearchMode), args[4] + "Search", true), MinScore = 1 }, segments, segments.Select(seg => true).ToArray());
+                        for (int i = 0; i < segments.Length; i++)
+                        {
+                            Console.WriteLine("-- " + segments[i].ToPlain());
+                            Print(batch[i]);
+                        }
+                        return 0;
                     case "search":
                         var settings = new SearchSettings { Mode = (SearchMode)Enum.Parse(typeof(SearchMode), args[4] + "Search", true) };
                         Print(Direction(args[1], args[2], args[3]).SearchText(settings, args[5]));
@@ -157,6 +196,8 @@ namespace Host
             }
             catch (IndexOutOfRangeException) { }
             Console.Error.WriteLine("usage: Host index <file.tmx> <folder>\n"
+                + "       Host suggest <uri> <src> <tgt> <text> <prefix>\n"
+                + "       Host batch <uri> <src> <tgt> <mode> <text>...\n"
                 + "       Host terms <uri> <text>\n"
                 + "       Host term-add <uri> <source term> <target term> <note>\n"
                 + "       Host term-view <uri> <text> [seconds]\n"

@@ -32,8 +32,14 @@ namespace Sdl.TranslationStudioAutomation.IntegrationApi.AutoSuggest
 
     public abstract class AbstractAutoSuggestProvider
     {
-        public Document ActiveDocument { get; set; }
-        public ISegmentPair ActiveSegmentPair { get; set; }
+        private Document _document;
+        private ISegmentPair _segmentPair;
+
+        /// <summary>Set by the host when the translator opens a document, which tells the provider.</summary>
+        public Document ActiveDocument { get { return _document; } set { _document = value; OnActiveDocumentChanged(); } }
+
+        /// <summary>Set by the host when the translator moves to another segment, which tells the provider.</summary>
+        public ISegmentPair ActiveSegmentPair { get { return _segmentPair; } set { _segmentPair = value; OnActiveSegmentChanged(); } }
         public AutoSuggestProviderSettings Settings { get; } = new AutoSuggestProviderSettings();
 
         protected virtual void OnActiveDocumentChanged() { }
