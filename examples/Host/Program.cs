@@ -119,6 +119,75 @@ namespace Host
                 : found.Cast<Sdl.TranslationStudioAutomation.IntegrationApi.AutoSuggest.AutoSuggestTextResult>().Select(r => r.Text).ToList();
         }
 
+        /// <summary>
+        /// Answers the dialogs that open, as the user would, one step after the other: "name=value" fills the field of
+        /// that name or label, a word clicks the button of that text, a function does what it likes and says if it could.
+        /// What is still open when no step could be applied for 20 s is closed.
+        /// </summary>
+        public static void Answer(params object[] steps)
+        {
+            var queue = new Queue<object>(steps);
+            var timer = new Timer { Interval = 200 };
+            DateTime progress = DateTime.Now;
+            timer.Tick += (sender, e) =>
+            {
+                var form = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Visible);
+                if (form == null) return;
+                if (queue.Count > 0 && Apply(form, queue.Peek()))
+                {
+                    queue.Dequeue();
+                    progress = DateTime.Now;
+                }
+                else if (DateTime.Now - progress > TimeSpan.FromSeconds(20))
+                {
+                    Console.Error.WriteLine("Closing the dialog left open: " + form.Text + " " + string.Join(" ", All(form).OfType<Label>().Select(l => l.Text)));
+                    form.BeginInvoke((System.Action)form.Close);
+                    progress = DateTime.Now;
+                }
+            };
+            timer.Start();
+        }
+
+        static bool Apply(Form form, object step)
+        {
+            if (step is Func<Form, bool>) return ((Func<Form, bool>)step)(form);
+            string text = (string)step;
+            int eq = text.IndexOf('=');
+            if (eq < 0)
+            {
+                var button = All(form).OfType<Button>().FirstOrDefault(b => b.Enabled && (b.Text == text || b.Name == text));
+                if (button != null) form.BeginInvoke((System.Action)button.PerformClick);
+                return button != null;
+            }
+            var field = Field(form, text.Substring(0, eq));
+            string value = text.Substring(eq + 1);
+            if (field is ComboBox)
+            {
+                var box = (ComboBox)field;
+                box.SelectedItem = box.Items.Cast<object>().FirstOrDefault(i => i.ToString() == value || (string)i.GetType().GetProperty("Value")?.GetValue(i) == value);
+                if (box.SelectedItem == null) box.Text = value;
+            }
+            else if (field is NumericUpDown) ((NumericUpDown)field).Value = decimal.Parse(value);
+            else if (field != null) field.Text = value;
+            return field != null;
+        }
+
+        /// <summary>The control of that name, or the one after the label of that text.</summary>
+        public static Control Field(Control root, string name)
+        {
+            var all = All(root).ToList();
+            var named = all.FirstOrDefault(c => c.Name == name && !(c is Label));
+            if (named != null) return named;
+            var label = all.OfType<Label>().FirstOrDefault(l => l.Text == name || l.Text == name + ":");
+            return label == null ? null : label.Parent.Controls.Cast<Control>().SkipWhile(c => c != label).Skip(1).FirstOrDefault();
+        }
+
+        public static void Print(TranslationProviderDisplayInfo info)
+        {
+            Console.WriteLine("Name: " + info.Name + "\nTooltip: " + info.TooltipText
+                + (info.TranslationProviderIcon == null ? "" : "\nIcon: " + info.TranslationProviderIcon.Width + "x" + info.TranslationProviderIcon.Height));
+        }
+
         public static void Print(IEntry entry)
         {
             Console.WriteLine(entry.Languages[0].Terms[0].Value + " => " + entry.Languages[1].Terms[0].Value
@@ -188,6 +257,30 @@ namespace Host
                             Print(batch[i]);
                         }
                         return 0;
+                    case "browse":
+                        Answer(args.Skip(2).ToArray<object>());
+                        if (args[1] == "tb")
+                        {
+                            var tbUi = Marked<ITerminologyProviderWinFormsUI>(typeof(TerminologyProviderWinFormsUIAttribute)).First();
+                            var termbases = tbUi.Browse(null, null);
+                            if (termbases == null) { Console.WriteLine("Cancelled"); return 1; }
+                            Console.WriteLine("URI: " + termbases[0].Uri + "\nName: " + tbUi.GetDisplayInfo(termbases[0].Uri).Name);
+                            return 0;
+                        }
+                        var ui = Marked<ITranslationProviderWinFormsUI>(typeof(TranslationProviderWinFormsUiAttribute)).First(u => u.TypeName != null && (args[1] == "index") == u.GetType().Name.StartsWith("TmIndex"));
+                        var browsed = ui.Browse(null, new[] { new LanguagePair(CultureInfo.GetCultureInfo("en-US"), CultureInfo.GetCultureInfo("fr-FR")) }, new CredentialStore());
+                        if (browsed == null) { Console.WriteLine("Cancelled"); return 1; }
+                        Console.WriteLine("URI: " + browsed[0].Uri);
+                        Print(ui.GetDisplayInfo(browsed[0].Uri, null));
+                        return 0;
+                    case "edit":
+                        Answer(args.Skip(2).ToArray<object>());
+                        var edited = Open(new Uri(args[1]), new CredentialStore());
+                        var editor = Marked<ITranslationProviderWinFormsUI>(typeof(TranslationProviderWinFormsUiAttribute)).First(u => u.SupportsTranslationProviderUri(edited.Uri));
+                        bool changed = editor.Edit(null, edited, new[] { new LanguagePair(CultureInfo.GetCultureInfo("en-US"), CultureInfo.GetCultureInfo("fr-FR")) }, new CredentialStore());
+                        Console.WriteLine((changed ? "Changed" : "Unchanged") + "\nURI: " + edited.Uri);
+                        Print(editor.GetDisplayInfo(edited.Uri, null));
+                        return changed ? 0 : 1;
                     case "search":
                         var settings = new SearchSettings { Mode = (SearchMode)Enum.Parse(typeof(SearchMode), args[4] + "Search", true) };
                         Print(Direction(args[1], args[2], args[3]).SearchText(settings, args[5]));
@@ -198,6 +291,8 @@ namespace Host
             Console.Error.WriteLine("usage: Host index <file.tmx> <folder>\n"
                 + "       Host suggest <uri> <src> <tgt> <text> <prefix>\n"
                 + "       Host batch <uri> <src> <tgt> <mode> <text>...\n"
+                + "       Host browse tm|tb|index [field=value|button]...\n"
+                + "       Host edit <uri> [field=value|button]...\n"
                 + "       Host terms <uri> <text>\n"
                 + "       Host term-add <uri> <source term> <target term> <note>\n"
                 + "       Host term-view <uri> <text> [seconds]\n"

@@ -288,7 +288,7 @@ namespace StudioPlugin.TranslationProvider.DynamicDialogs
         return t;
       }
       else
-        ctrl = new TextBox() { Text = DefaultVal };
+        ctrl = new TextBox() { Text = (value != null) ? value : DefaultVal };
       return ctrl;
     }
 
