@@ -121,7 +121,8 @@ namespace Host
 
         /// <summary>
         /// Answers the dialogs that open, as the user would, one step after the other: "name=value" fills the field of
-        /// that name or label, a word clicks the button of that text, a function does what it likes and says if it could.
+        /// that name or label, "pick:value" selects that value of a list, a word clicks the button of that text, a function
+        /// does what it likes and says if it could.
         /// What is still open when no step could be applied for 20 s is closed.
         /// </summary>
         public static void Answer(params object[] steps)
@@ -152,6 +153,12 @@ namespace Host
         {
             if (step is Func<Form, bool>) return ((Func<Form, bool>)step)(form);
             string text = (string)step;
+            if (text.StartsWith("pick:"))
+            {
+                var list = All(form).OfType<ListBox>().FirstOrDefault();
+                if (list != null) list.SelectedItem = text.Substring(5);
+                return list != null && list.SelectedItem != null;
+            }
             int eq = text.IndexOf('=');
             if (eq < 0)
             {
@@ -291,8 +298,8 @@ namespace Host
             Console.Error.WriteLine("usage: Host index <file.tmx> <folder>\n"
                 + "       Host suggest <uri> <src> <tgt> <text> <prefix>\n"
                 + "       Host batch <uri> <src> <tgt> <mode> <text>...\n"
-                + "       Host browse tm|tb|index [field=value|button]...\n"
-                + "       Host edit <uri> [field=value|button]...\n"
+                + "       Host browse tm|tb|index [field=value|pick:value|button]...\n"
+                + "       Host edit <uri> [field=value|pick:value|button]...\n"
                 + "       Host terms <uri> <text>\n"
                 + "       Host term-add <uri> <source term> <target term> <note>\n"
                 + "       Host term-view <uri> <text> [seconds]\n"

@@ -30,6 +30,7 @@ namespace RestTmServer
         {
             Port = port;
             listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
+            listener.Prefixes.Add("http://localhost:" + port + "/");
             listener.Start();
             thread = new Thread(Serve) { IsBackground = true };
             thread.Start();
