@@ -8,6 +8,7 @@ cd "$(dirname "$0")/.."
 export DEBIAN_FRONTEND=noninteractive
 need=()
 command -v mono >/dev/null || need+=(mono-devel)
+command -v csharp >/dev/null || need+=(mono-csharp-shell)
 [ -e /usr/lib/libgdiplus.so ] || [ -e /usr/lib/libgdiplus.so.0 ] || ls /usr/lib/*/libgdiplus.so* >/dev/null 2>&1 || need+=(libgdiplus)
 command -v xvfb-run >/dev/null || need+=(xvfb xauth)
 command -v pg_ctlcluster >/dev/null || need+=(postgresql)

@@ -29,7 +29,7 @@ namespace Plugin.Tests
         /// <summary>A new memory table like MEM, with the given rows (src, tra, author).</summary>
         public static string NewTable(params string[] rows)
         {
-            string table = "mem_" + Guid.NewGuid().ToString("N").Substring(0, 12);
+            string table = "t" + Guid.NewGuid().ToString("N").Substring(0, 12);
             Sql("create table " + table + " (like mem including defaults)");
             foreach (string row in rows) Sql("insert into " + table + "(src, tra, author) values (" + row + ")");
             return table;

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using Sdl.LanguagePlatform.Core;
 using Sdl.LanguagePlatform.TranslationMemory;
 using StudioPlugin.TranslationProvider.Database;
 using Xunit;
@@ -72,6 +73,39 @@ namespace Plugin.Tests
             Assert.Equal("Ouvre la fenêtre.", Search(uri, SearchMode.ExactSearch, "Open the window.").Single().MemoryTranslationUnit.TargetSegment.ToPlain());
             Assert.Equal(1L, Database.Scalar("select count(*) from " + table));
             Assert.Equal(Environment.UserName, Database.Scalar("select author from " + table));
+        }
+
+        static Segment Tagged(string culture, string before, string inside, string after)
+        {
+            var segment = new Segment(System.Globalization.CultureInfo.GetCultureInfo(culture));
+            segment.Add(before);
+            segment.Add(new Tag(TagType.Start, "b", 1));
+            segment.Add(inside);
+            segment.Add(new Tag(TagType.End, "b", 1));
+            segment.Add(after);
+            return segment;
+        }
+
+        [Fact]
+        public void StoresTagsAndRebuildsThemFromTheSearchedSegment()
+        {
+            string config = Path.GetTempFileName();
+            File.WriteAllText(config, "[Fields]\ntext=TAGGED format=trados\n");
+            string table = Database.NewTable();
+            var direction = Host.Program.Direction(Database.Uri(table, "&config=" + Uri.EscapeDataString(config)), "en-US", "fr-FR");
+
+            direction.AddTranslationUnit(new TranslationUnit(Tagged("en-US", "Click ", "here", "."), Tagged("fr-FR", "Cliquez ", "ici", "."))
+                { ResourceId = new PersistentObjectToken(0, Guid.NewGuid()) }, new ImportSettings());
+            Assert.Equal("Click <1>here</1>.", Database.Scalar("select src from " + table));
+
+            var found = direction.SearchSegment(new SearchSettings { Mode = SearchMode.ExactSearch }, Tagged("en-US", "Click ", "here", ".")).Single();
+            var target = found.MemoryTranslationUnit.TargetSegment;
+            Assert.Equal("Cliquez ici.", target.ToPlain());
+            Assert.Equal(new[] { TagType.Start, TagType.End }, target.Elements.OfType<Tag>().Select(t => t.Type).ToArray());
+            Assert.DoesNotContain(found.ScoringResult.AppliedPenalties, p => p.PenaltyType == PenaltyType.TagMismatch);
+
+            var untagged = direction.SearchText(new SearchSettings { Mode = SearchMode.FullSearch }, "Click here.").Single();
+            Assert.Contains(untagged.ScoringResult.AppliedPenalties, p => p.PenaltyType == PenaltyType.TagMismatch);
         }
 
         [Fact]

@@ -16,7 +16,7 @@ namespace Plugin.Tests
 
         static string NewGlossary()
         {
-            string table = "glos_" + Guid.NewGuid().ToString("N").Substring(0, 12);
+            string table = "g" + Guid.NewGuid().ToString("N").Substring(0, 12);
             Database.Sql("create table " + table + " (like glossary)");
             Database.Sql("insert into meta_info (table_name, src_lang, tra_lang) values ('" + table + "', 'en-US', 'fr-FR')");
             Database.Sql("insert into " + table + " (src, tra, note) values ('door', 'porte', 'of a room')");
@@ -71,7 +71,7 @@ namespace Plugin.Tests
         {
             string config = Path.GetTempFileName();
             File.WriteAllText(config, "[Terminology]\nSrcLang=text:en-GB:British English\nTraLang=db,ci:de-DE\n");
-            string table = "glos_" + Guid.NewGuid().ToString("N").Substring(0, 12);
+            string table = "g" + Guid.NewGuid().ToString("N").Substring(0, 12);
             Database.Sql("create table " + table + " (like glossary)");
 
             var termbase = (DatabaseTerminologyProvider)Host.Program.OpenTermbase(Database.Uri(table));
