@@ -123,7 +123,7 @@ namespace Host
         /// Answers the dialogs that open, as the user would, one step after the other: "name=value" fills the field of
         /// that name or label, "pick:value" selects that value of a list, a word clicks the button of that text, a function
         /// does what it likes and says if it could.
-        /// What is still open when no step could be applied for 20 s is closed.
+        /// What is still open when no step could be applied for 20 s is closed; the answering ends with the dialogs.
         /// </summary>
         public static void Answer(params object[] steps)
         {
@@ -133,7 +133,11 @@ namespace Host
             timer.Tick += (sender, e) =>
             {
                 var form = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Visible);
-                if (form == null) return;
+                if (form == null)
+                {
+                    if (queue.Count == 0) timer.Stop();
+                    return;
+                }
                 if (queue.Count > 0 && Apply(form, queue.Peek()))
                 {
                     queue.Dequeue();

@@ -48,11 +48,11 @@ namespace StudioPlugin.TranslationProvider.Common
         private readonly string format;
         private readonly string name;
         private readonly HashSet<string> conditions;
-        private readonly bool asynchronous;
-        private readonly short ignored;
 
         /// <param name="format">line format: {0} time, {1} logger name, {2} condition, {3} message</param>
         /// <param name="append">"false" empties the file first</param>
+        /// <param name="asynchronous">not used: the lines are written as they come</param>
+        /// <param name="ignored">not used</param>
         public FileLogger(string fileName, string format, string name, HashSet<string> conditions, string append, bool asynchronous, short ignored)
         {
             this.fileName = fileName;
@@ -61,8 +61,6 @@ namespace StudioPlugin.TranslationProvider.Common
             this.name = name;
             this.conditions = conditions ?? new HashSet<string>();
             this.conditions.Add("");
-            this.asynchronous = asynchronous;
-            this.ignored = ignored;
             if ("false".Equals(append, StringComparison.OrdinalIgnoreCase)) File.WriteAllText(fileName, "");
         }
 
@@ -80,8 +78,6 @@ namespace StudioPlugin.TranslationProvider.Common
             this.name = name;
             this.conditions = conditions ?? parent.conditions;
             this.conditions.Add("");
-            this.asynchronous = parent.asynchronous;
-            this.ignored = parent.ignored;
         }
 
         public bool IsActive(string condition)
