@@ -50,9 +50,16 @@ namespace StudioPlugin.TranslationProvider.Common
         public virtual char StartChar { get { return '<'; } }
         public virtual char EndChar { get { return '>'; } }
 
+        private List<KeyValuePair<TagType, Regex>> tagTypesAsso;
+
         public virtual IEnumerable<KeyValuePair<TagType, Regex>> TagTypesAsso
         {
-            get { return patterns.Select(p => new KeyValuePair<TagType, Regex>(p.Key, new Regex("^" + string.Format(p.Value, @"(\d+)")))).ToList(); }
+            get
+            {
+                if (tagTypesAsso == null)
+                    tagTypesAsso = patterns.Select(p => new KeyValuePair<TagType, Regex>(p.Key, new Regex("^" + string.Format(p.Value, @"(\d+)")))).ToList();
+                return tagTypesAsso;
+            }
         }
 
         public virtual ITagsFormat isThisFormat(string text)
@@ -211,12 +218,16 @@ namespace StudioPlugin.TranslationProvider.Common
         public char StartChar { get { return start; } }
         public char EndChar { get { return end; } }
 
+        private List<KeyValuePair<TagType, Regex>> tagTypesAsso;
+
         public IEnumerable<KeyValuePair<TagType, Regex>> TagTypesAsso
         {
             get
             {
-                return inner.TagTypesAsso.Select(p => new KeyValuePair<TagType, Regex>(p.Key,
-                    new Regex(p.Value.ToString().Replace("<", Regex.Escape(start.ToString())).Replace(">", Regex.Escape(end.ToString()))))).ToList();
+                if (tagTypesAsso == null)
+                    tagTypesAsso = inner.TagTypesAsso.Select(p => new KeyValuePair<TagType, Regex>(p.Key,
+                        new Regex(p.Value.ToString().Replace("<", Regex.Escape(start.ToString())).Replace(">", Regex.Escape(end.ToString()))))).ToList();
+                return tagTypesAsso;
             }
         }
 
