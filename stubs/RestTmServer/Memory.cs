@@ -18,6 +18,8 @@ namespace RestTmServer
     public class Memory
     {
         public string Name, SrcLang, TraLang, Password;
+        /// <summary>The find requests that the memory still allows, counted down; null when it has no allowance.</summary>
+        public int? Remaining;
         public readonly List<Unit> Units = new List<Unit>();
         public readonly List<Unit> Terms = new List<Unit>();
 
@@ -63,12 +65,12 @@ namespace RestTmServer
                 case "concTra": found = Units.Where(u => ContainsWords(u.Tra, query)); break;
                 case "all": found = Units; break;
                 case "glosSrc":
-                    var words = new HashSet<string>(query.ToLowerInvariant().Split(' '));
-                    found = Terms.Where(t => words.Contains(t.Src.ToLowerInvariant()) || query.ToLowerInvariant().Contains(t.Src.ToLowerInvariant()));
+                    found = Terms.Where(t => Regex.IsMatch(query, @"(?<!\w)" + Regex.Escape(t.Src) + @"(?!\w)", RegexOptions.IgnoreCase));
                     break;
                 default: throw new ArgumentException("unknown command " + cmd);
             }
             var list = found.ToList();
+            if (Remaining > 0) Remaining--;
             foreach (var u in list) u.Score = constantScore || cmd == "glosSrc" ? 1.0 : cmd == "concTra" ? Similarity(u.Tra, query) : Similarity(u.Src, query);
             Match m = Regex.Match(view ?? "", @"(best|page)-(\d+)");
             if (m.Success && m.Groups[1].Value == "best") list = list.OrderByDescending(u => u.Score).Take(int.Parse(m.Groups[2].Value)).ToList();

@@ -78,7 +78,7 @@ namespace RestTmServer
             switch (fmt)
             {
                 case "json":
-                    return JsonObject(options.Concat(new[] { P("props", "text"), P("propsstore", JsonObject(store)) })).Text;
+                    return JsonObject(options.Concat(new[] { P("propsstore", JsonObject(store)), P("props", "text") })).Text;
                 case "xml": case "etmx": case "tmx":
                     return new XElement(XName.Get("response", Cyclotis),
                         new XElement(XName.Get("col", Cyclotis), new XAttribute("name", "props"), new XAttribute("type", "text")),
@@ -100,18 +100,27 @@ namespace RestTmServer
                         : JsonObject(new[] { P("src", u.Src), P("tra", u.Tra), P("author", u.Author), P("date", Date(u.Date)),
                             P("changer", u.Changer), P("changedate", Date(u.ChangeDate)), P("score", Num(u.Score)), P("mem_name", m.Name),
                             P("context", u.Context), P("props", JsonObject(u.Props.Select(p => P(p.Key, p.Value)))) }))) + "]" }) }).Text;
-                case "tmx": return Tmx(m, units).ToString();
-                case "etmx": return new XElement(XName.Get("response", Cyclotis), new XElement(XName.Get("contents", Cyclotis), Tmx(m, units))).ToString();
+                case "tmx":
+                    var tmx = Tmx(m, units);
+                    if (m.Remaining != null) tmx.AddFirst(new XComment(" remaining " + m.Remaining + " queries "));
+                    return tmx.ToString();
+                case "etmx": return new XElement(XName.Get("response", Cyclotis), Queries(m), new XElement(XName.Get("contents", Cyclotis), Tmx(m, units))).ToString();
                 case "xml":
-                    return new XElement(XName.Get("response", Cyclotis),
+                    return new XElement(XName.Get("response", Cyclotis), Queries(m),
                         new XElement(XName.Get("contents", Cyclotis), new XAttribute("format", "tmx"), Tmx(m, units))).ToString();
                 default:
+                    string remaining = m.Remaining == null ? "" : "; remaining " + m.Remaining + " queries\n";
                     if (terms)
-                        return "; columns: src,tra,note,score,props\n" + string.Concat(units.Select(u =>
+                        return remaining + "; columns: src,tra,note,score,props\n" + string.Concat(units.Select(u =>
                             string.Join("|", Esc(u.Src), Esc(u.Tra), Esc(u.Note), Num(u.Score), Props(u)) + "\n"));
-                    return string.Concat(units.Select(u => string.Join("|", Esc(u.Src), Esc(u.Tra), Esc(u.Author), Esc(Date(u.Date)),
-                        Num(u.Score), Esc(u.Changer), Esc(Date(u.ChangeDate)), "{" + Props(u) + "}", Esc(u.Context), m.Name, m.SrcLang, m.TraLang) + "\n"));
+                    return remaining + string.Concat(units.Select(u => string.Join("|", Esc(u.Src), Esc(u.Tra), Esc(u.Author), Esc(Date(u.Date)),
+                        Num(u.Score), Esc(u.Changer), Date(u.ChangeDate), "{" + Props(u) + "}", Esc(u.Context), m.Name, m.SrcLang, m.TraLang) + "\n"));
             }
+        }
+
+        static XElement Queries(Memory m)
+        {
+            return m.Remaining == null ? null : new XElement(XName.Get("saas-queries", Cyclotis), new XAttribute("remaining", m.Remaining));
         }
 
         static string Props(Unit u) { return string.Join("&", u.Props.Select(p => Esc(p.Key) + "=" + Esc(p.Value))); }

@@ -7,6 +7,7 @@
 //   GET  /create?mem=<mem>&src=<l>&tra=<l>    the creation service ("created <mem>")
 //   GET  /list                                the list service (one memory a line)
 // <fmt> is line, json, xml (envelope around TMX), etmx or tmx. A memory with a password wants pwd=<password>.
+// A memory with an allowance of queries counts its finds down and says in its replies how many remain.
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
@@ -38,9 +39,9 @@ namespace RestTmServer
 
         public int Port { get; private set; }
 
-        public Memory Create(string name, string src, string tra, string password = null)
+        public Memory Create(string name, string src, string tra, string password = null, int? queries = null)
         {
-            lock (Memories) return Memories[name] = new Memory { Name = name, SrcLang = src, TraLang = tra, Password = password };
+            lock (Memories) return Memories[name] = new Memory { Name = name, SrcLang = src, TraLang = tra, Password = password, Remaining = queries };
         }
 
         private void Serve()
@@ -51,7 +52,11 @@ namespace RestTmServer
                 try { context = listener.GetContext(); }
                 catch (Exception) { return; }
                 try { Answer(context); }
-                catch (Exception e) { Reply(context, 500, "text/plain", "! " + e.Message); }
+                catch (Exception e)
+                {
+                    try { Reply(context, 500, "text/plain", "! " + e.Message); }
+                    catch (Exception) { } // the client is gone
+                }
             }
         }
 
@@ -98,10 +103,11 @@ namespace RestTmServer
                 return;
             }
             string fmt = m.Groups[2].Success ? m.Groups[2].Value : m.Groups[4].Success ? m.Groups[4].Value : "line";
-            lock (Memories) Memories.TryGetValue(m.Groups[1].Value, out memory);
+            string memoryName = Uri.UnescapeDataString(m.Groups[1].Value);
+            lock (Memories) Memories.TryGetValue(memoryName, out memory);
             if (memory == null)
             {
-                Reply(context, 200, Replies.ContentType(fmt), Replies.Error(fmt, "Memory " + m.Groups[1].Value + " does not exist"));
+                Reply(context, 200, Replies.ContentType(fmt), Replies.Error(fmt, "Memory " + memoryName + " does not exist"));
                 return;
             }
             string prefix = "/tm/" + Uri.EscapeDataString(memory.Name);
@@ -144,7 +150,8 @@ namespace RestTmServer
             listener.Close();
         }
 
-        /// <summary>RestTmServer [port] [memory[:src:tra[:password]] ...]; the port defaults to TM_SERVER_PORT, else 8090.</summary>
+        /// <summary>RestTmServer [port] [memory[:src:tra[:password[:queries]]] ...]; the port defaults to TM_SERVER_PORT, else 8090.
+        /// An empty password is none; queries is the memory's allowance of finds.</summary>
         public static void Main(string[] args)
         {
             int port = args.Length > 0 ? int.Parse(args[0]) : int.Parse(Environment.GetEnvironmentVariable("TM_SERVER_PORT") ?? "8090");
@@ -153,7 +160,8 @@ namespace RestTmServer
                 foreach (string spec in args.Skip(1))
                 {
                     string[] parts = spec.Split(':');
-                    server.Create(parts[0], parts.Length > 1 ? parts[1] : "en", parts.Length > 2 ? parts[2] : "fr", parts.Length > 3 ? parts[3] : null);
+                    server.Create(parts[0], parts.Length > 1 ? parts[1] : "en", parts.Length > 2 ? parts[2] : "fr",
+                        parts.Length > 3 && parts[3] != "" ? parts[3] : null, parts.Length > 4 ? int.Parse(parts[4]) : (int?)null);
                 }
                 Console.WriteLine("REST TM server listening on http://127.0.0.1:" + port + "/");
                 Thread.Sleep(Timeout.Infinite);

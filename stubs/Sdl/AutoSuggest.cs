@@ -25,8 +25,7 @@ namespace Sdl.TranslationStudioAutomation.IntegrationApi.AutoSuggest
 
     public class AutoSuggestTextResult : AbstractAutoSuggestResult
     {
-        public AutoSuggestTextResult(AbstractEditingContext context, string text) { Context = context; Text = text; }
-        public AbstractEditingContext Context { get; private set; }
+        public AutoSuggestTextResult(AbstractEditingContext context, string text) { Text = text; }
         public string Text { get; private set; }
     }
 

@@ -6,7 +6,6 @@ namespace Sdl.FileTypeSupport.Framework.BilingualApi
 {
     public struct SegmentId
     {
-        public SegmentId(string id) { Id = id; }
         public string Id { get; }
         public override string ToString() { return Id; }
     }

@@ -27,7 +27,6 @@ namespace Sdl.LanguagePlatform.Core
 
     public class Text : SegmentElement
     {
-        public Text() { }
         public Text(string value) { Value = value; }
         public string Value { get; set; }
         public override void AcceptSegmentElementVisitor(ISegmentElementVisitor visitor) { visitor.VisitText(this); }
@@ -39,7 +38,6 @@ namespace Sdl.LanguagePlatform.Core
 
     public class Tag : SegmentElement
     {
-        public Tag() { }
         public Tag(TagType type, string tagId, int anchor) { Type = type; TagID = tagId; Anchor = anchor; }
         public TagType Type { get; set; }
         public string TagID { get; set; }
@@ -110,7 +108,6 @@ namespace Sdl.LanguagePlatform.Core
 
     public class LanguagePair
     {
-        public LanguagePair() { }
         public LanguagePair(CultureInfo source, CultureInfo target) { SourceCulture = source; TargetCulture = target; }
         public CultureInfo SourceCulture { get; set; }
         public CultureInfo TargetCulture { get; set; }
@@ -151,7 +148,6 @@ namespace Sdl.LanguagePlatform.Core.Tokenization
 
     public class MeasureToken : NumberToken
     {
-        public string Unit { get; set; }
         public override void AcceptSegmentElementVisitor(ISegmentElementVisitor visitor) { visitor.VisitMeasureToken(this); }
     }
 

@@ -14,9 +14,8 @@ namespace Sdl.LanguagePlatform.TranslationMemoryApi
 {
     public class FieldDefinition
     {
-        public FieldDefinition(string name, FieldValueType valueType) { Name = name; ValueType = valueType; }
+        public FieldDefinition(string name, FieldValueType valueType) { Name = name; }
         public string Name { get; private set; }
-        public FieldValueType ValueType { get; private set; }
     }
 
     public class FieldDefinitionCollection : List<FieldDefinition>
@@ -35,15 +34,13 @@ namespace Sdl.LanguagePlatform.TranslationMemoryApi
     {
         internal readonly LocalLanguageDirection direction;
 
-        protected AbstractLocalTranslationMemory(string name, CultureInfo source, CultureInfo target)
+        protected AbstractLocalTranslationMemory(CultureInfo source, CultureInfo target)
         {
-            Name = name;
             CreationDate = DateTime.Now;
             FieldDefinitions = new FieldDefinitionCollection();
             direction = new LocalLanguageDirection(this, source, target);
         }
 
-        public string Name { get; private set; }
         public DateTime CreationDate { get; set; }
         public FieldDefinitionCollection FieldDefinitions { get; private set; }
         public ITranslationMemoryLanguageDirection LanguageDirection { get { return direction; } }
@@ -54,7 +51,7 @@ namespace Sdl.LanguagePlatform.TranslationMemoryApi
     public class InMemoryTranslationMemory : AbstractLocalTranslationMemory
     {
         public InMemoryTranslationMemory(string name, CultureInfo source, CultureInfo target, FuzzyIndexes indexes, BuiltinRecognizers recognizers)
-            : base(name, source, target) { }
+            : base(source, target) { }
     }
 
     internal class LocalLanguageDirection : ITranslationMemoryLanguageDirection
@@ -83,10 +80,16 @@ namespace Sdl.LanguagePlatform.TranslationMemoryApi
                 : Regex.Matches(s.ToPlain().ToLowerInvariant(), @"\w+").Cast<Match>().Select(m => m.Value).ToArray();
         }
 
-        /// <summary>100 less the word edit distance as a percentage of the longer side; 99 at most when the texts differ.</summary>
-        internal static int Score(Segment query, Segment unit)
+        /// <summary>100 less the word edit distance as a percentage of the longer side; 99 at most when the texts differ.
+        /// A concordance search scores the share of the searched words that the unit holds.</summary>
+        internal static int Score(Segment query, Segment unit, bool concordance = false)
         {
             string[] a = Words(query), b = Words(unit);
+            if (concordance)
+            {
+                var held = b.ToList();
+                return a.Length == 0 ? 0 : (int)Math.Round(100.0 * a.Count(w => held.Remove(w)) / a.Length);
+            }
             int n = Math.Max(a.Length, b.Length);
             if (n == 0) return 0;
             var d = new int[a.Length + 1, b.Length + 1];
@@ -111,7 +114,7 @@ namespace Sdl.LanguagePlatform.TranslationMemoryApi
         public ImportResult AddTranslationUnit(TranslationUnit translationUnit, ImportSettings settings)
         {
             string src = translationUnit.SourceSegment.ToPlain(), tra = translationUnit.TargetSegment.ToPlain();
-            int i = _units.FindIndex(u => u.SourceSegment.ToPlain() == src && u.TargetSegment.ToPlain() == tra);
+            int i = _units.FindIndex(u => u.SourceSegment.ToPlain() == src && (settings.OverwriteExistingTUs || u.TargetSegment.ToPlain() == tra));
             if (i >= 0)
             {
                 _units[i] = Tokenized(translationUnit);
@@ -141,16 +144,17 @@ namespace Sdl.LanguagePlatform.TranslationMemoryApi
             return AddTranslationUnitsMasked(translationUnits, settings, mask);
         }
 
-        public ImportResult UpdateTranslationUnit(TranslationUnit translationUnit) { return AddTranslationUnit(translationUnit, new ImportSettings()); }
+        public ImportResult UpdateTranslationUnit(TranslationUnit translationUnit) { return AddTranslationUnit(translationUnit, new ImportSettings { OverwriteExistingTUs = true }); }
 
-        public ImportResult[] UpdateTranslationUnits(TranslationUnit[] translationUnits) { return AddTranslationUnits(translationUnits, new ImportSettings()); }
+        public ImportResult[] UpdateTranslationUnits(TranslationUnit[] translationUnits) { return AddTranslationUnits(translationUnits, new ImportSettings { OverwriteExistingTUs = true }); }
 
         public SearchResults SearchSegment(SearchSettings settings, Segment segment)
         {
             var results = new SearchResults { SourceSegment = segment.Duplicate() };
             bool onTarget = settings.Mode == SearchMode.TargetConcordanceSearch;
+            bool concordance = onTarget || settings.Mode == SearchMode.ConcordanceSearch;
             var scored = _units
-                .Select(u => new { Unit = u, Score = Score(segment, onTarget ? u.TargetSegment : u.SourceSegment) })
+                .Select(u => new { Unit = u, Score = Score(segment, onTarget ? u.TargetSegment : u.SourceSegment, concordance) })
                 .Where(s => s.Score >= Math.Max(1, settings.MinScore) && (settings.Mode != SearchMode.ExactSearch || s.Score == 100))
                 .OrderByDescending(s => s.Score)
                 .Take(settings.MaxResults > 0 ? settings.MaxResults : int.MaxValue);
@@ -207,7 +211,7 @@ namespace Sdl.LanguagePlatform.TranslationMemoryApi
         public FileBasedTranslationMemory(string path) : this(path, XDocument.Load(path).Root) { }
 
         private FileBasedTranslationMemory(string path, XElement root)
-            : base(path, CultureInfo.GetCultureInfo((string)root.Attribute("src")), CultureInfo.GetCultureInfo((string)root.Attribute("tgt")))
+            : base(CultureInfo.GetCultureInfo((string)root.Attribute("src")), CultureInfo.GetCultureInfo((string)root.Attribute("tgt")))
         {
             _path = path;
             foreach (var tu in root.Elements("tu"))
@@ -220,7 +224,7 @@ namespace Sdl.LanguagePlatform.TranslationMemoryApi
 
         /// <summary>Creates the file.</summary>
         public FileBasedTranslationMemory(string path, string description, CultureInfo source, CultureInfo target, FuzzyIndexes indexes, BuiltinRecognizers recognizers)
-            : base(path, source, target)
+            : base(source, target)
         {
             _path = path;
             Save();

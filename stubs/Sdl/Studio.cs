@@ -36,11 +36,6 @@ namespace Sdl.Desktop.IntegrationApi
     }
 }
 
-namespace Sdl.Desktop.IntegrationApi.Extensions
-{
-    internal class Placeholder { }
-}
-
 namespace Sdl.Desktop.IntegrationApi.Interfaces
 {
     internal class Placeholder { }

@@ -32,8 +32,7 @@ namespace Sdl.Terminology.TerminologyProvider.Core
 
     public class Definition : IDefinition
     {
-        public Definition(IList<IDescriptiveField> fields, IList<IDefinitionLanguage> languages) { Fields = fields; Languages = languages; }
-        public IList<IDescriptiveField> Fields { get; private set; }
+        public Definition(IList<IDescriptiveField> fields, IList<IDefinitionLanguage> languages) { Languages = languages; }
         public IList<IDefinitionLanguage> Languages { get; private set; }
     }
 
@@ -99,9 +98,8 @@ namespace Sdl.Terminology.TerminologyProvider.Core
 
     public class TerminologyProviderCredential
     {
-        public TerminologyProviderCredential(string credentialString, bool persist) { CredentialString = credentialString; Persist = persist; }
+        public TerminologyProviderCredential(string credentialString, bool persist) { CredentialString = credentialString; }
         public string CredentialString { get; private set; }
-        public bool Persist { get; private set; }
     }
 
     public interface ITerminologyProviderCredentialStore
@@ -135,10 +133,7 @@ namespace Sdl.Terminology.TerminologyProvider.Core
         bool SupportsTerminologyProviderUri(Uri terminologyProviderUri);
     }
 
-    public class EntryEventArgs : EventArgs
-    {
-        public IEntry Entry { get; set; }
-    }
+    public class EntryEventArgs : EventArgs { }
 
     public interface ITerminologyProviderViewerWinFormsUI
     {

@@ -46,7 +46,6 @@ namespace Sdl.LanguagePlatform.TranslationMemory
     {
         private readonly List<FieldValue> _values = new List<FieldValue>();
         public void Add(FieldValue value) { _values.Add(value); }
-        public int Count { get { return _values.Count; } }
         public IEnumerator<FieldValue> GetEnumerator() { return _values.GetEnumerator(); }
         IEnumerator IEnumerable.GetEnumerator() { return _values.GetEnumerator(); }
     }
@@ -145,8 +144,7 @@ namespace Sdl.LanguagePlatform.TranslationMemory
     public class SearchResults : IEnumerable<SearchResult>
     {
         public SearchResults() { Results = new List<SearchResult>(); }
-        public SearchResults(SortSpecification sort) : this() { SortSpecification = sort; }
-        public SortSpecification SortSpecification { get; set; }
+        public SearchResults(SortSpecification sort) : this() { }
         public Segment SourceSegment { get; set; }
         public List<SearchResult> Results { get; set; }
         public int Count { get { return Results.Count; } }
@@ -162,7 +160,6 @@ namespace Sdl.LanguagePlatform.TranslationMemory
 
     public class ImportResult
     {
-        public ImportResult() { }
         public ImportResult(Action action) { Action = action; }
         public Action Action { get; set; }
         public ErrorCode ErrorCode { get; set; }

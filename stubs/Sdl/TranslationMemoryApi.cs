@@ -15,9 +15,7 @@ namespace Sdl.LanguagePlatform.TranslationMemoryApi
 
     public class ProviderStatusInfo
     {
-        public ProviderStatusInfo(bool available, string statusMessage) { Available = available; StatusMessage = statusMessage; }
-        public bool Available { get; private set; }
-        public string StatusMessage { get; private set; }
+        public ProviderStatusInfo(bool available, string statusMessage) { }
     }
 
     public interface ITranslationProvider
@@ -93,9 +91,8 @@ namespace Sdl.LanguagePlatform.TranslationMemoryApi
 
     public class TranslationProviderCredential
     {
-        public TranslationProviderCredential(string credential, bool persist) { Credential = credential; Persist = persist; }
+        public TranslationProviderCredential(string credential, bool persist) { Credential = credential; }
         public string Credential { get; private set; }
-        public bool Persist { get; private set; }
     }
 
     public interface ITranslationProviderCredentialStore

@@ -57,6 +57,10 @@ namespace Plugin.Tests
             Assert.Equal("la maison rouge", result.MemoryTranslationUnit.TargetSegment.ToPlain());
             Assert.Equal(95, result.ScoringResult.Match);
             Assert.Empty(Search(uri, SearchMode.FullSearch, "the blue car"));
+
+            var tagged = Host.Program.Direction(uri, "en-US", "fr-FR").SearchSegment(new SearchSettings { Mode = SearchMode.FullSearch },
+                Tagged("en-US", "the ", "red", " house")).Single();
+            Assert.Equal(94, tagged.ScoringResult.Match);
         }
 
         [Fact]

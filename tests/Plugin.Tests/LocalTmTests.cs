@@ -45,6 +45,19 @@ namespace Plugin.Tests
         }
 
         [Fact]
+        public void SavesWithPlaceholdersAndFindsConcordancesThroughTheProxy()
+        {
+            string table = Database.NewTable();
+            var direction = Host.Program.Direction(Database.Uri(table, Config("[Fields]\ntext=PLACEHOLDERS\n[Sdltm.Proxy]\nLocation=#Memory\n")), "en-US", "fr-FR");
+            foreach (string target in new[] { "Fermez la porte à 5 h.", "Ferme la porte à 5 h." })
+                direction.AddOrUpdateTranslationUnits(new[] { Host.Program.Unit("en-US", "fr-FR", "Close the door at 5 pm.", target) }, new[] { 0 },
+                    new ImportSettings { OverwriteExistingTUs = true });
+
+            Assert.Equal("Close the door at {N:0;0} pm.|Ferme la porte à {N:0;0} h.", Database.Scalar("select string_agg(src || '|' || tra, ',') from " + table));
+            Assert.NotEmpty(direction.SearchText(new SearchSettings { Mode = SearchMode.ConcordanceSearch }, "door"));
+        }
+
+        [Fact]
         public void ABatchIsAnsweredFromTheCache()
         {
             string table = Database.NewTable("'the red house','la maison rouge','bob'", "'save the file','enregistrez le fichier','alice'");

@@ -1,7 +1,9 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text.RegularExpressions;
 using Sdl.LanguagePlatform.TranslationMemory;
 using Xunit;
 
@@ -21,12 +23,13 @@ namespace Plugin.Tests
             Server = new RestTmServer.Server(port);
         }
 
-        /// <summary>A new memory, and the URI of its info URL with the given find format.</summary>
-        public string NewMemory(string findFormat = null)
+        /// <summary>A new memory, and the URI of its info URL with the given find format (a JSON one asks for JSON info and struct too).</summary>
+        public string NewMemory(string findFormat = null, int? queries = null)
         {
             string name = "m" + Guid.NewGuid().ToString("N").Substring(0, 10);
-            Server.Create(name, "en", "fr");
-            return "restdb://127.0.0.1:" + Server.Port + "/?path=" + Uri.EscapeDataString("/tm/" + name + "/info" + (findFormat == null ? "" : "?findfmt=" + findFormat));
+            Server.Create(name, "en", "fr", null, queries);
+            return "restdb://127.0.0.1:" + Server.Port + "/?path=" + Uri.EscapeDataString("/tm/" + name + "/info"
+                + (findFormat == "json" ? ".json" : "") + (findFormat == null ? "" : "?findfmt=" + findFormat));
         }
 
         public void Dispose() { Server.Dispose(); }
@@ -81,6 +84,24 @@ namespace Plugin.Tests
                 Assert.True(found[0].ScoringResult.BaseScore > found[1].ScoringResult.BaseScore, format);
                 Assert.Equal(Environment.UserName, found[0].MemoryTranslationUnit.SystemFields.CreationUser);
                 Assert.Equal(2, Search(uri, SearchMode.ConcordanceSearch, "file").Count);
+            }
+        }
+
+        [Fact]
+        public void RemindsOfTheRemainingQueriesAtThePaymentSteps()
+        {
+            string memory = rest.NewMemory("line", 6), config = Path.GetTempFileName();
+            File.WriteAllText(config, "[Payment]\nsteps=5,3:2\nmode=log\n");
+            string log = Path.Combine(StudioPlugin.TranslationProvider.Common.AppConfig.Install_Dir, "Database.log");
+            long start = File.Exists(log) ? new FileInfo(log).Length : 0;
+
+            foreach (string format in new[] { "line", "xml", "tmx", "line", "xml", "tmx" })
+                Search(memory.Replace("line", format) + "&config=" + Uri.EscapeDataString(config), SearchMode.FullSearch, "door");
+
+            using (var reader = new StreamReader(new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+            {
+                reader.BaseStream.Seek(start, SeekOrigin.Begin);
+                Assert.Equal(new[] { "5", "3", "1" }, Regex.Matches(reader.ReadToEnd(), @": (\d+) remaining queries").Cast<Match>().Select(m => m.Groups[1].Value));
             }
         }
 

@@ -31,6 +31,14 @@ namespace Plugin.Tests
         }
 
         [Fact]
+        public void ShowsTheDisplayInfoWithoutOpeningTheIndex()
+        {
+            string missing = Path.Combine(Path.GetTempPath(), "tmindex-none-" + Guid.NewGuid().ToString("N"));
+            var info = new StudioPlugin.TranslationProvider.TmIndex.TmIndexWinFormsUI().GetDisplayInfo(new Uri("tmindex://" + missing), null);
+            Assert.Equal("Index " + missing, info.Name);
+        }
+
+        [Fact]
         public void RefusesAUriOfAnotherScheme()
         {
             var error = Assert.Throws<ArgumentException>(() => Host.Program.Open(new Uri("file://" + Index), new Host.CredentialStore()));

@@ -26,21 +26,29 @@ namespace StudioPlugin.TranslationProvider.TmIndex
             Path = folderPath;
         }
 
+        private LuceneReader _reader;
+
         /// <summary>
-        /// The index folder; setting it reopens the reader.
+        /// The index folder; setting it closes the reader.
         /// </summary>
         public string Path
         {
             get { return _path; }
             set
             {
-                if (Reader != null) Reader.Dispose();
+                if (_reader != null) _reader.Dispose();
+                _reader = null;
                 _path = value;
-                Reader = new LuceneReader(value);
             }
         }
 
-        public LuceneReader Reader { get; private set; }
+        /// <summary>
+        /// The reader of the index, opened when it is first needed.
+        /// </summary>
+        public LuceneReader Reader
+        {
+            get { return _reader ?? (_reader = new LuceneReader(_path)); }
+        }
 
         public Uri Uri
         {

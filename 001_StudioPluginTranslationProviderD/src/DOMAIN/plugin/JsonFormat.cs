@@ -92,10 +92,10 @@ namespace StudioPlugin.TranslationProvider.Database.Rest
 								inFields = true;
 							break;
 						case XmlNodeType.EndElement:
-							if (markupName.StartsWith("props") && !markupName.Equals("props"))
+							if (markupName.Contains("/"))
 								markupName = markupName.Substring(0, markupName.LastIndexOf('/'));
 							else
-								markupName = jsonReader.LocalName;
+								markupName = "";
 							if (jsonReader.LocalName.Equals("fields"))
 								inFields = false;
 							break;

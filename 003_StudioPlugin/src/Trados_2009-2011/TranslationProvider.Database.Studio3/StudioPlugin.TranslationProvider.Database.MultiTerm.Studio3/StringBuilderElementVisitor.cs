@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.Linq;
 using System.Text;
 using Sdl.LanguagePlatform.Core;
 using Sdl.LanguagePlatform.Core.Tokenization;
@@ -28,12 +29,13 @@ namespace StudioPlugin.TranslationProvider.Common
         }
 
         /// <summary>
-        /// Fills the target from the stored text, with the tags of the source segment; true when the tags were all restored.
+        /// Fills the target from the stored text, with the tags of the source segment; true when the tags were all restored,
+        /// which a text without tags does only for a source without tags.
         /// </summary>
         public virtual bool RebuildSegmentTags(Segment target, string text, Segment source, ILogger logger)
         {
             target.Add(text);
-            return true;
+            return !source.Elements.OfType<Tag>().Any();
         }
 
         protected virtual string tagToString(Tag tag)
