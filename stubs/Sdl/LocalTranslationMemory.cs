@@ -1,6 +1,7 @@
 // Stand-in for Trados Studio's API (Sdl.LanguagePlatform.TranslationMemoryApi local TMs): a small local TM
 // that keeps the units added and scores them against a searched segment with a simple word-based fuzzy
-// score. Not the real SDK's engine.
+// score, in which a number, date or measure that its recognizers cover counts as a word of its kind and takes
+// the searched value in the hit's target. Not the real SDK's engine.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -34,14 +35,16 @@ namespace Sdl.LanguagePlatform.TranslationMemoryApi
     {
         internal readonly LocalLanguageDirection direction;
 
-        protected AbstractLocalTranslationMemory(CultureInfo source, CultureInfo target)
+        protected AbstractLocalTranslationMemory(CultureInfo source, CultureInfo target, BuiltinRecognizers recognizers)
         {
+            Recognizers = recognizers;
             CreationDate = DateTime.Now;
             FieldDefinitions = new FieldDefinitionCollection();
             direction = new LocalLanguageDirection(this, source, target);
         }
 
         public DateTime CreationDate { get; set; }
+        internal BuiltinRecognizers Recognizers { get; private set; }
         public FieldDefinitionCollection FieldDefinitions { get; private set; }
         public ITranslationMemoryLanguageDirection LanguageDirection { get { return direction; } }
 
@@ -51,7 +54,7 @@ namespace Sdl.LanguagePlatform.TranslationMemoryApi
     public class InMemoryTranslationMemory : AbstractLocalTranslationMemory
     {
         public InMemoryTranslationMemory(string name, CultureInfo source, CultureInfo target, FuzzyIndexes indexes, BuiltinRecognizers recognizers)
-            : base(source, target) { }
+            : base(source, target, recognizers) { }
     }
 
     internal class LocalLanguageDirection : ITranslationMemoryLanguageDirection
@@ -74,17 +77,31 @@ namespace Sdl.LanguagePlatform.TranslationMemoryApi
         public int GetTranslationUnitCount() { return _units.Count; }
         public void DeleteAllTranslationUnits() { _units.Clear(); }
 
-        private static string[] Words(Segment s)
+        private static List<Token> Tokens(Segment s) { return s.Tokens ?? Tokenizer.Tokenize(s); }
+
+        /// <summary>The kind of a token that the recognizers cover, or null.</summary>
+        private string Kind(Token t)
         {
-            return s == null ? new string[0]
-                : Regex.Matches(s.ToPlain().ToLowerInvariant(), @"\w+").Cast<Match>().Select(m => m.Value).ToArray();
+            var r = _memory.Recognizers;
+            if (t is MeasureToken) return (r & BuiltinRecognizers.RecognizeMeasurements) != 0 ? "measure" : null;
+            if (t is NumberToken) return (r & BuiltinRecognizers.RecognizeNumbers) != 0 ? "number" : null;
+            if (t is DateTimeToken) return (r & BuiltinRecognizers.RecognizeDates) != 0 ? "date" : null;
+            return null;
+        }
+
+        /// <summary>The lower-cased words of a segment; with recognized, a recognized token is one word of its kind.</summary>
+        private string[] Words(Segment s, bool recognized)
+        {
+            return s == null ? new string[0] : Tokens(s).Where(t => !(t is TagToken))
+                .SelectMany(t => recognized && Kind(t) != null ? new[] { "\0" + Kind(t) }
+                    : Regex.Matches(t.Text.ToLowerInvariant(), @"\w+").Cast<Match>().Select(m => m.Value)).ToArray();
         }
 
         /// <summary>100 less the word edit distance as a percentage of the longer side; 99 at most when the texts differ.
         /// A concordance search scores the share of the searched words that the unit holds.</summary>
-        internal static int Score(Segment query, Segment unit, bool concordance = false)
+        private int Score(Segment query, Segment unit, bool concordance)
         {
-            string[] a = Words(query), b = Words(unit);
+            string[] a = Words(query, !concordance), b = Words(unit, !concordance);
             if (concordance)
             {
                 var held = b.ToList();
@@ -101,6 +118,31 @@ namespace Sdl.LanguagePlatform.TranslationMemoryApi
             int score = (int)Math.Round(100.0 * (n - d[a.Length, b.Length]) / n);
             if (score == 100 && query.ToPlain() != unit.ToPlain()) score = 99;
             return score;
+        }
+
+        /// <summary>A copy of the unit whose target takes the searched segment's recognized values in place of
+        /// its source's, paired in order kind by kind; its target stays as stored when they don't pair up.</summary>
+        private TranslationUnit Localized(TranslationUnit unit, Segment query)
+        {
+            var copy = new TranslationUnit(unit);
+            var searched = Tokens(query).Where(t => Kind(t) != null).ToList();
+            var held = Tokens(copy.SourceSegment).Where(t => Kind(t) != null).ToList();
+            if (copy.TargetSegment == null || !searched.Select(Kind).OrderBy(k => k).SequenceEqual(held.Select(Kind).OrderBy(k => k)))
+                return copy;
+            var pairs = held.GroupBy(Kind).SelectMany(g => g.Zip(searched.Where(t => Kind(t) == g.Key), (h, s) => new { Held = h, Searched = s })).ToList();
+            var target = new Segment(copy.TargetSegment.Culture) { Tokens = new List<Token>() };
+            foreach (var t in Tokens(copy.TargetSegment))
+            {
+                var pair = pairs.FirstOrDefault(p => Kind(p.Held) == Kind(t) && p.Held.Text == t.Text);
+                pairs.Remove(pair);
+                var token = pair == null ? t : (Token)pair.Searched.Duplicate();
+                target.Tokens.Add(token);
+                if (token is TagToken) target.Add(((TagToken)token).Tag.Duplicate());
+                else if (target.Elements.LastOrDefault() is Text) ((Text)target.Elements.Last()).Value += token.Text;
+                else target.Add(token.Text);
+            }
+            copy.TargetSegment = target;
+            return copy;
         }
 
         private static TranslationUnit Tokenized(TranslationUnit tu)
@@ -159,7 +201,7 @@ namespace Sdl.LanguagePlatform.TranslationMemoryApi
                 .OrderByDescending(s => s.Score)
                 .Take(settings.MaxResults > 0 ? settings.MaxResults : int.MaxValue);
             foreach (var s in scored)
-                results.Add(new SearchResult(new TranslationUnit(s.Unit)) { ScoringResult = new ScoringResult { BaseScore = s.Score } });
+                results.Add(new SearchResult(concordance ? new TranslationUnit(s.Unit) : Localized(s.Unit, segment)) { ScoringResult = new ScoringResult { BaseScore = s.Score } });
             return results;
         }
 
@@ -211,7 +253,8 @@ namespace Sdl.LanguagePlatform.TranslationMemoryApi
         public FileBasedTranslationMemory(string path) : this(path, XDocument.Load(path).Root) { }
 
         private FileBasedTranslationMemory(string path, XElement root)
-            : base(CultureInfo.GetCultureInfo((string)root.Attribute("src")), CultureInfo.GetCultureInfo((string)root.Attribute("tgt")))
+            : base(CultureInfo.GetCultureInfo((string)root.Attribute("src")), CultureInfo.GetCultureInfo((string)root.Attribute("tgt")),
+                  (BuiltinRecognizers)Enum.Parse(typeof(BuiltinRecognizers), (string)root.Attribute("recognizers") ?? "RecognizeNone"))
         {
             _path = path;
             foreach (var tu in root.Elements("tu"))
@@ -224,7 +267,7 @@ namespace Sdl.LanguagePlatform.TranslationMemoryApi
 
         /// <summary>Creates the file.</summary>
         public FileBasedTranslationMemory(string path, string description, CultureInfo source, CultureInfo target, FuzzyIndexes indexes, BuiltinRecognizers recognizers)
-            : base(source, target)
+            : base(source, target, recognizers)
         {
             _path = path;
             Save();
@@ -233,6 +276,7 @@ namespace Sdl.LanguagePlatform.TranslationMemoryApi
         public override void Save()
         {
             new XElement("tm", new XAttribute("src", direction.SourceLanguage.Name), new XAttribute("tgt", direction.TargetLanguage.Name),
+                new XAttribute("recognizers", Recognizers),
                 direction.Units.Select(u => new XElement("tu", new XElement("src", u.SourceSegment.ToPlain()), new XElement("tgt", u.TargetSegment.ToPlain()))))
                 .Save(_path);
         }

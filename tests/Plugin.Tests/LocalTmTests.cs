@@ -55,6 +55,8 @@ namespace Plugin.Tests
 
             Assert.Equal("Close the door at {N:0;0} pm.|Ferme la porte à {N:0;0} h.", Database.Scalar("select string_agg(src || '|' || tra, ',') from " + table));
             Assert.NotEmpty(direction.SearchText(new SearchSettings { Mode = SearchMode.ConcordanceSearch }, "door"));
+            Assert.Equal(new[] { "Ferme la porte à 7 h.:99" }, direction.SearchText(new SearchSettings { Mode = SearchMode.FullSearch }, "Close the door at 7 pm.")
+                .Select(r => r.MemoryTranslationUnit.TargetSegment.ToPlain() + ":" + r.ScoringResult.BaseScore).Distinct());
         }
 
         [Fact]
