@@ -98,10 +98,10 @@ namespace Sdl.LanguagePlatform.TranslationMemoryApi
         }
 
         /// <summary>100 less the word edit distance as a percentage of the longer side; 99 at most when the texts differ.
-        /// A concordance search scores the share of the searched words that the unit holds.</summary>
-        private int Score(Segment query, Segment unit, bool concordance)
+        /// A concordance search scores the share of the searched words (a, those of query) that the unit holds.</summary>
+        private int Score(Segment query, string[] a, Segment unit, bool concordance)
         {
-            string[] a = Words(query, !concordance), b = Words(unit, !concordance);
+            string[] b = Words(unit, !concordance);
             if (concordance)
             {
                 var held = b.ToList();
@@ -120,14 +120,13 @@ namespace Sdl.LanguagePlatform.TranslationMemoryApi
             return score;
         }
 
-        /// <summary>A copy of the unit whose target takes the searched segment's recognized values in place of
+        /// <summary>A copy of the unit whose target takes the searched segment's recognized tokens in place of
         /// its source's, paired in order kind by kind; its target stays as stored when they don't pair up.</summary>
-        private TranslationUnit Localized(TranslationUnit unit, Segment query)
+        private TranslationUnit Localized(TranslationUnit unit, List<Token> searched)
         {
             var copy = new TranslationUnit(unit);
-            var searched = Tokens(query).Where(t => Kind(t) != null).ToList();
             var held = Tokens(copy.SourceSegment).Where(t => Kind(t) != null).ToList();
-            if (copy.TargetSegment == null || !searched.Select(Kind).OrderBy(k => k).SequenceEqual(held.Select(Kind).OrderBy(k => k)))
+            if (copy.TargetSegment == null || held.Count == 0 || !searched.Select(Kind).OrderBy(k => k).SequenceEqual(held.Select(Kind).OrderBy(k => k)))
                 return copy;
             var pairs = held.GroupBy(Kind).SelectMany(g => g.Zip(searched.Where(t => Kind(t) == g.Key), (h, s) => new { Held = h, Searched = s })).ToList();
             var target = new Segment(copy.TargetSegment.Culture) { Tokens = new List<Token>() };
@@ -195,13 +194,15 @@ namespace Sdl.LanguagePlatform.TranslationMemoryApi
             var results = new SearchResults { SourceSegment = segment.Duplicate() };
             bool onTarget = settings.Mode == SearchMode.TargetConcordanceSearch;
             bool concordance = onTarget || settings.Mode == SearchMode.ConcordanceSearch;
+            string[] words = Words(segment, !concordance);
             var scored = _units
-                .Select(u => new { Unit = u, Score = Score(segment, onTarget ? u.TargetSegment : u.SourceSegment, concordance) })
+                .Select(u => new { Unit = u, Score = Score(segment, words, onTarget ? u.TargetSegment : u.SourceSegment, concordance) })
                 .Where(s => s.Score >= Math.Max(1, settings.MinScore) && (settings.Mode != SearchMode.ExactSearch || s.Score == 100))
                 .OrderByDescending(s => s.Score)
                 .Take(settings.MaxResults > 0 ? settings.MaxResults : int.MaxValue);
+            var searched = Tokens(segment).Where(t => Kind(t) != null).ToList();
             foreach (var s in scored)
-                results.Add(new SearchResult(concordance ? new TranslationUnit(s.Unit) : Localized(s.Unit, segment)) { ScoringResult = new ScoringResult { BaseScore = s.Score } });
+                results.Add(new SearchResult(concordance ? new TranslationUnit(s.Unit) : Localized(s.Unit, searched)) { ScoringResult = new ScoringResult { BaseScore = s.Score } });
             return results;
         }
 
