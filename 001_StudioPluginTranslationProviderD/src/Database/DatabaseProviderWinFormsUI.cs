@@ -129,6 +129,7 @@ namespace StudioPlugin.TranslationProvider.Database
                                 return null;
                             } else {    //ignore-spell
                                 Boolean? response = tryCreate(dialog);
+                            if (response != true) editProvider.Options = oldOptions;
                                 if (response == null) return null;
                                 if (response == false) {
                                     MessageBox.Show("Creation of " + BuildInstanceName(dialog.Options.Uri, false) + " failed.");

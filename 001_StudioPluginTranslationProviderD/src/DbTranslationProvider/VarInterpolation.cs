@@ -113,9 +113,9 @@ namespace StudioPlugin.TranslationProvider.Common {
                 if (name.Equals("Environment.MachineName",StringComparison.CurrentCultureIgnoreCase)) return System.Environment.MachineName;
                 if (name.Equals("Environment.HostName",StringComparison.CurrentCultureIgnoreCase)) return System.Net.Dns.GetHostName();
                 if (name.Equals("Environment.IP")) return System.Net.Dns.GetHostEntry(System.Net.Dns.GetHostName()).AddressList[0].ToString();
-                if (name.StartsWith("Environment.Var.User",StringComparison.CurrentCultureIgnoreCase)) return System.Environment.GetEnvironmentVariable(name.Substring("Environment.Var.User.".Length),EnvironmentVariableTarget.User);
-                if (name.StartsWith("Environment.Var.Machine",StringComparison.CurrentCultureIgnoreCase)) return System.Environment.GetEnvironmentVariable(name.Substring("Environment.Var.Machine.".Length),EnvironmentVariableTarget.Machine);
-                if (name.StartsWith("Environment.Var.Process",StringComparison.CurrentCultureIgnoreCase)) return System.Environment.GetEnvironmentVariable(name.Substring("Environment.Var.Process.".Length),EnvironmentVariableTarget.Process);
+                if (name.StartsWith("Environment.Var.User.",StringComparison.CurrentCultureIgnoreCase)) return System.Environment.GetEnvironmentVariable(name.Substring("Environment.Var.User.".Length),EnvironmentVariableTarget.User);
+                if (name.StartsWith("Environment.Var.Machine.",StringComparison.CurrentCultureIgnoreCase)) return System.Environment.GetEnvironmentVariable(name.Substring("Environment.Var.Machine.".Length),EnvironmentVariableTarget.Machine);
+                if (name.StartsWith("Environment.Var.Process.",StringComparison.CurrentCultureIgnoreCase)) return System.Environment.GetEnvironmentVariable(name.Substring("Environment.Var.Process.".Length),EnvironmentVariableTarget.Process);
                 if (name.StartsWith("Environment.Var.",StringComparison.CurrentCultureIgnoreCase)) return System.Environment.GetEnvironmentVariable(name.Substring("Environment.Var.".Length));
                 if (name.StartsWith("Environment.Process.Id",StringComparison.CurrentCultureIgnoreCase)) return System.Diagnostics.Process.GetCurrentProcess().Id.ToString();
             }
@@ -173,6 +173,7 @@ namespace StudioPlugin.TranslationProvider.Common {
                     else {
                         variables.Add(prop);
                         varValue = Vars_Interpolation(fieldsSpec[prop],propMap,variables);
+                        variables.Remove(prop);
                     }
                 }
 				logger.log("var-value-detailed","Value of "+prop+" = '"+varValue+"'");
@@ -205,7 +206,8 @@ namespace StudioPlugin.TranslationProvider.Common {
                         if (end < 0) end += varValue.Length;
                         try { varValue = varValue.Substring(start,end); }
                         catch { varValue = "##["+match.Groups[2].Value+"="+varValue+":"+start+","+end+"]##"; }
-                    } else varValue = varValue.Substring(start);
+                    } else try { varValue = varValue.Substring(start); }
+                        catch { varValue = "##["+match.Groups[2].Value+"="+varValue+":"+start+"]##"; }
                 }
 				
                 if (match.Groups[POS_FORMAT_CODE].Length > 0) {
@@ -244,16 +246,16 @@ namespace StudioPlugin.TranslationProvider.Common {
                                 varValue = varValue.ToLower(); remainingFormat=remainingFormat.Substring(0,remainingFormat.LastIndexOf(':'));
                             }
                             if (remainingFormat.EndsWith(":U1",StringComparison.CurrentCultureIgnoreCase)) {
-                                varValue=varValue.Substring(0,1).ToUpper()+varValue.Substring(1); remainingFormat=remainingFormat.Substring(0,remainingFormat.LastIndexOf(':'));
+                                if (varValue.Length>0) varValue=varValue.Substring(0,1).ToUpper()+varValue.Substring(1); remainingFormat=remainingFormat.Substring(0,remainingFormat.LastIndexOf(':'));
                             }
                             if (remainingFormat.EndsWith(":L1",StringComparison.CurrentCultureIgnoreCase)) {
-                                varValue=varValue.Substring(0,1).ToLower()+varValue.Substring(1); remainingFormat=remainingFormat.Substring(0,remainingFormat.LastIndexOf(':'));
+                                if (varValue.Length>0) varValue=varValue.Substring(0,1).ToLower()+varValue.Substring(1); remainingFormat=remainingFormat.Substring(0,remainingFormat.LastIndexOf(':'));
                             }
                             if (remainingFormat.EndsWith(":U1L",StringComparison.CurrentCultureIgnoreCase)) {
-                                varValue=varValue.Substring(0,1).ToUpper()+varValue.Substring(1).ToLower(); remainingFormat=remainingFormat.Substring(0,remainingFormat.LastIndexOf(':'));
+                                if (varValue.Length>0) varValue=varValue.Substring(0,1).ToUpper()+varValue.Substring(1).ToLower(); remainingFormat=remainingFormat.Substring(0,remainingFormat.LastIndexOf(':'));
                             }
                             if (remainingFormat.EndsWith(":L1U",StringComparison.CurrentCultureIgnoreCase)) {
-                                varValue=varValue.Substring(0,1).ToLower()+varValue.Substring(1).ToUpper(); remainingFormat=remainingFormat.Substring(0,remainingFormat.LastIndexOf(':'));
+                                if (varValue.Length>0) varValue=varValue.Substring(0,1).ToLower()+varValue.Substring(1).ToUpper(); remainingFormat=remainingFormat.Substring(0,remainingFormat.LastIndexOf(':'));
                             }
                             if (remainingFormat.ToLower().Contains(":id")) {
                                 varValue = varValue.Trim().Replace(' ','_').Replace('-','_'); remainingFormat=remainingFormat.Substring(0,remainingFormat.LastIndexOf(':'));
@@ -346,7 +348,7 @@ namespace StudioPlugin.TranslationProvider.Common {
 		}
 
 		public HashSet<string> ExcludedFields(IEnumerable<string> keys) {
-                HashSet<string> excludeFields = new HashSet<string>();
+                HashSet<string> excludeFields = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 try {
                     foreach(string op in fieldsSpec["_Exclude"].Split(',')) 
                         if (op.Contains("*")) {
@@ -387,7 +389,7 @@ namespace StudioPlugin.TranslationProvider.Common {
                 HashSet<string> excludeFields = ExcludedFields(keys);
                 foreach(string f in keys) if (!excludeFields.Contains(f.ToLower())) order.AddLast(f);
                 foreach(string f in fieldsSpec.Keys) 
-                    if (!excludeFields.Contains(f.ToLower())) order.AddLast(f);
+                    if (!excludeFields.Contains(f.ToLower()) && !f.StartsWith("_") && !order.Contains(f)) order.AddLast(f);
             }
             return order;
         }
@@ -421,7 +423,8 @@ namespace StudioPlugin.TranslationProvider.Common {
                 try {val = fieldsSpec[field];}
                 catch {}
             }
-            if (val!=null) while (Regex_Variables.IsMatch(val)) val = Vars_Interpolation(val,propMap);
+            HashSet<string> seen = new HashSet<string>(); // values already met: a value referring to itself stops the loop
+            if (val!=null) while (Regex_Variables.IsMatch(val) && seen.Add(val)) val = Vars_Interpolation(val,propMap);
             else val="";
             
             if (val.Length==0) {

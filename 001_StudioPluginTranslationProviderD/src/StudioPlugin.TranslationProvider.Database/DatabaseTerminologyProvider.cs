@@ -118,7 +118,7 @@ namespace StudioPlugin.TranslationProvider.Database
 					{
 						Locale = culture,
 						IsBidirectional = true,
-						Name = info[2],
+						Name = info.Length > 2 ? info[2] : culture.EnglishName,
 						TargetOnly = false
 					};
 				}

@@ -45,7 +45,8 @@ namespace StudioPlugin.TranslationProvider.Database
 			RestDatabaseTranslationProvider.Register();
 			
 			// Then try again
-			var cons2 = OPTIONS[uri.Scheme.ToLower()];
+			ConstructorInfo cons2;
+			OPTIONS.TryGetValue(uri.Scheme.ToLower(), out cons2);
 			if (cons2 != null)
 				return cons2.Invoke(new object[]{uri}) as DatabaseTranslationOptions;
 

@@ -343,7 +343,7 @@ namespace StudioPlugin.TranslationProvider.Database.Rest
                     throw e;
                 }
                 while (msg.StartsWith(";"))
-                    msg = msg.Substring(msg.IndexOf("\n") + 1);
+                    msg = msg.IndexOf("\n") < 0 ? "" : msg.Substring(msg.IndexOf("\n") + 1);
                 if (msg.StartsWith("!"))
                 {
                     _logger.log("", "Error on update: " + msg.Substring(2));

@@ -149,7 +149,7 @@ namespace StudioPlugin.TranslationProvider.Database.Rest {
         results.Add((ISearchResult)provider.CreateSearchResult(
           cur[offs], cur[offt],
           cur[offn],
-          (int)(100 * float.Parse(cur[offc])),
+          (int)(100 * float.Parse(cur[offc], CultureInfo.InvariantCulture)),
           ct
         ));
       }
@@ -323,7 +323,7 @@ namespace StudioPlugin.TranslationProvider.Database.Rest {
               string name = reader.GetAttribute("name");
               if (name.EndsWith("lang", StringComparison.CurrentCultureIgnoreCase)) // Fix incorrect capitalization
                 name = name.Substring(0, 3) + "Lang";
-              receiver[name] = reader.Value;
+              receiver[name] = reader.IsEmptyElement ? null : reader.ReadString();
               if (receiver[name] == null) receiver[name] = new CiTable<string>();
             }
             if (reader.LocalName.Equals("property")) {
@@ -357,7 +357,7 @@ namespace StudioPlugin.TranslationProvider.Database.Rest {
 
     #region XML format implementation
     public override void StartElement(XmlTextReader reader, RestDatabaseTranslationProviderLanguageDirection ld, ILogger _logger) {
-      if (reader.LocalName.StartsWith("tu")) { // The tmx item has changed
+      if (reader.LocalName.Equals("tu")) { // The tmx item has changed
         attributes["Tu.Author"] = author = reader.GetAttribute("creationid");
         creationDate = parseDate(reader.GetAttribute("creationdate"));
         attributes["Tu.Changer"] = changer = reader.GetAttribute("changeid");
@@ -391,7 +391,7 @@ namespace StudioPlugin.TranslationProvider.Database.Rest {
             creationDate == null ? new DateTime(0L) : creationDate.Value, author, changeDate, changer,
             attributes, context));
           attributes.Clear();
-          context = source = target = lang = ""; creationDate = changeDate = new DateTime(0); score = 0;
+          context = source = target = lang = ""; creationDate = changeDate = new DateTime(0); score = 100;
         }
     }
     public override void OnText(XmlTextReader reader, string prefixProperties, RestDatabaseTranslationProviderLanguageDirection ld, ILogger _logger) {

@@ -43,7 +43,7 @@ namespace StudioPlugin.TranslationProvider.TmIndex
             srcField = _provider.Reader.findFieldName(_languageDirection.SourceCulture);
             if (srcField == null) srcField = "x-src.t";
             traField = _provider.Reader.findFieldName(_languageDirection.TargetCulture);
-            if (traField == null) traField = "x-src.t";
+            if (traField == null) traField = "x-tra.t";
     }
 
         public CultureInfo SourceLanguage

@@ -17,7 +17,7 @@ namespace StudioPlugin.TranslationProvider.TmIndex
         private string _path;
 
         public TmIndexTranslationProvider(Uri uri)
-            : this(new Uri("file://" + uri.AbsolutePath).LocalPath)
+            : this(new Uri("file://" + uri.Authority + uri.AbsolutePath).LocalPath)
         {
         }
 

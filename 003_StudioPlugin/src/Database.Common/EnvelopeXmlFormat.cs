@@ -156,7 +156,7 @@ namespace StudioPlugin.TranslationProvider.Database.Rest
                             if (name.EndsWith("lang", StringComparison.CurrentCultureIgnoreCase))
                                 name = name.Substring(0, 3) + "Lang";
 
-                            receiver[name] = reader.Value;
+                            receiver[name] = reader.IsEmptyElement ? null : reader.ReadString();
                             if (receiver[name] == null)
                                 receiver[name] = new StudioPlugin.TranslationProvider.Common.CiTable<String>();
                         }

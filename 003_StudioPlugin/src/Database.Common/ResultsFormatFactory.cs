@@ -11,7 +11,7 @@ namespace StudioPlugin.TranslationProvider.Database.Rest
         {
             if (contentType.Contains("plain") || contentType.Contains("line"))
                 return new LineFormat();
-            if (contentType.Contains("tmx"))
+            if (contentType.Contains("tmx") && !contentType.Contains("etmx"))
                 return new TmxFormat();
             if (contentType.Contains("etmx"))
                 return new EnvelopeXmlFormat(new TmxFormat());

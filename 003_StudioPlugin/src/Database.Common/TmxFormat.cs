@@ -37,7 +37,7 @@ namespace StudioPlugin.TranslationProvider.Database.Rest
 
         public override void StartElement(XmlTextReader reader, Sdl.LanguagePlatform.TranslationMemory.SearchResults results, String prefixProperties, Sdl.LanguagePlatform.Core.Segment searchSegment, RestDatabaseTranslationProviderLanguageDirection ld, StudioPlugin.TranslationProvider.Common.ILogger _logger)
         {
-            if (reader.LocalName.StartsWith("tu"))
+            if (reader.LocalName.Equals("tu"))
             {
                 this.author = attributes["Tu.Author"] = reader.GetAttribute("creationid");
                 creationDate = parseDate(reader.GetAttribute("creationdate"));
@@ -89,13 +89,13 @@ namespace StudioPlugin.TranslationProvider.Database.Rest
         public override void EndElement(XmlTextReader reader, Sdl.LanguagePlatform.TranslationMemory.SearchResults results, String prefixProperties, Sdl.LanguagePlatform.Core.Segment searchSegment, RestDatabaseTranslationProviderLanguageDirection ld, StudioPlugin.TranslationProvider.Common.ILogger _logger)
         {
             if (reader.LocalName.Equals("tu") && (!source.Equals("")
-                || target.Equals("")))
+                && !target.Equals("")))
             {
                 results.Add(ld.CreateSearchResult(searchSegment, score, source, target, creationDate == null ? new DateTime(0) : creationDate.Value, author, changeDate, changer, attributes, context));
                 attributes.Clear();
                 context = lang = target = source = "";
                 creationDate = changeDate = new DateTime(0);
-                score = 0;
+                score = 100;
             }
 
         }

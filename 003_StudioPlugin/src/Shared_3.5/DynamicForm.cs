@@ -12,8 +12,10 @@ namespace StudioPlugin.TranslationProvider.Database
 		protected abstract void AddAdvancedButton(TableLayoutPanel buttonsPanel);
 		protected abstract DialogConfigDynamic Configuration { get; }
 		private CiTable<Control> boxes = new CiTable<Control>();
+		private DialogConfigDynamic constructorConfig; // Configuration of the subclass is not set while this constructor runs
 		public DynamicForm(DialogConfigDynamic config, CiTable<string> values=null)
 		{
+			constructorConfig = config;
 			Text = config.Title;
 			if (values == null) values = new CiTable<string>();
 			AutoSize = true;
@@ -161,7 +163,7 @@ namespace StudioPlugin.TranslationProvider.Database
 		}
 		public string FieldValue(string key)
 		{
-			if (boxes[key] is CheckBox) return ((Configuration.fieldByName(key) as DialogFieldBool)
+			if (boxes[key] is CheckBox) return (((Configuration ?? constructorConfig).fieldByName(key) as DialogFieldBool)
 				.BoolToString((boxes[key] as CheckBox).Checked));
 			else if (boxes[key] is ComboBox)
 			{

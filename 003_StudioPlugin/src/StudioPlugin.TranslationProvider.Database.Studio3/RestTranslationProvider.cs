@@ -103,7 +103,7 @@ namespace StudioPlugin.TranslationProvider.Database.Rest
 				else
 				{
 					String url = this._uriBuilder["url"];
-					url = url.Substring(url.IndexOf(':')+2);
+					url = url.Substring(url.IndexOf(':')+3);
 					Int32 portIdx = url.IndexOf(':');
 					Int32 pathIdx = url.IndexOf('/');
 					
@@ -398,7 +398,7 @@ namespace StudioPlugin.TranslationProvider.Database.Rest
 					if (MessageBox.Show(
 						"Unable to access memory " + RestOptions.ShortName + " with this password."+
 						" Try again?", "UNAUTHORIZED", MessageBoxButtons.YesNo) == DialogResult.Yes)
-					{ AskForPassword(info); return; }
+					{ RestOptions.DatabaseSpecificPassword = null; AskForPassword(info); return; }
 					throw new Exception("Database requires authentication, but given one is not correct");
 				}
 			} else
@@ -419,7 +419,7 @@ namespace StudioPlugin.TranslationProvider.Database.Rest
 			structRequest.Method = "GET";
 			if (this.httpProxy != null) structRequest.Proxy = this.httpProxy;
 			
-			logger.log("http-action", "GET " + url);
+			logger.log("http-action", "GET " + url.Replace("=" + RestOptions.DatabaseSpecificPassword.Right + "&", "=***&"));
 
 			try { return structRequest.GetResponse(); }
 			catch (WebException ex) { return ex.Response; }

@@ -208,11 +208,11 @@ namespace StudioPlugin.TranslationProvider.Database
             string username = System.Environment.UserDomainName + @"\" + System.Environment.UserName;
             foreach (string spec in restrictionSpec.Split(','))
             {
-                if (Regex.IsMatch(spec, @"\d+\.\d+") && isValidIP(spec, addresses, Dns.GetHostName()))
+                if ((Regex.IsMatch(spec, @"\d+\.\d+") || Regex.IsMatch(spec, @"^[\w\.\-\*]+$")) && isValidIP(spec, addresses, Dns.GetHostName()))
                     return true;
                 if (spec.Contains('\\'))
                 {
-                    Regex user_name = new Regex(spec.Replace(@"\", @"\\").Replace("*", @"(\w+)"));
+                    Regex user_name = new Regex("^" + Regex.Escape(spec).Replace(@"\*", @"(\w+)") + "$");
                     commonLogger.log("config-detail", "Checking user " + username + " against " + user_name);
                     if (user_name.IsMatch(username))
                         return true;

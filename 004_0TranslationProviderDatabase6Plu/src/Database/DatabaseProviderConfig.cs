@@ -175,10 +175,10 @@ namespace StudioPlugin.TranslationProvider.Database
       string user = System.Environment.UserDomainName + "\\" + System.Environment.UserName;
       foreach (string spec in restrictionSpec.Split(new char[] { ',' })) // traverse all possible allowances
       {
-        if (Regex.IsMatch(spec, @"\d+\.\d+") && isValidIP(spec, hostAddresses, Dns.GetHostName())) return true;
+        if ((Regex.IsMatch(spec, @"\d+\.\d+") || Regex.IsMatch(spec, @"^[\w\.\-\*]+$")) && isValidIP(spec, hostAddresses, Dns.GetHostName())) return true;
         if (spec.Contains("\\"))
         {
-          Regex x = new Regex(spec.Replace("\\", "\\\\").Replace("*", @"(\w+)"));
+          Regex x = new Regex("^" + Regex.Escape(spec).Replace("\\*", @"(\w+)") + "$");
           commonLogger.log("config-detail", "Checking user " + user + " against " + x);
           if (x.IsMatch(user)) return true;
         }

@@ -246,6 +246,7 @@ namespace StudioPlugin.TranslationProvider.Database
 					}
 					// try to create a database
 					bool? createResult=tryCreate(optionsDialog);
+					if (createResult!=true) editProvider.Options=oldOptions;
 					if (createResult==null)
 						return false; // cancelled
 					if (createResult==false) {

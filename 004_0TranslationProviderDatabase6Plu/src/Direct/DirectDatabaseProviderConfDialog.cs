@@ -22,7 +22,8 @@ namespace StudioPlugin.TranslationProvider.Database.Direct
             AddButtons(() =>
             {
                 options.Server = server.Text;
-                options.Port = int.Parse(port.Text);
+                int portNumber;
+                options.Port = int.TryParse(port.Text, out portNumber) ? portNumber : 0; // 0: the default port
                 options.Catalog = database.Text;
                 options.Table = table.Text;
                 options.UserId = user.Text;

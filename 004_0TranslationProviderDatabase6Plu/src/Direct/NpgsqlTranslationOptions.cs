@@ -40,7 +40,7 @@ namespace StudioPlugin.TranslationProvider.Database.Direct {
 					char[] flds={'/',':','?','=','&'};
 					string[] specsi=specs.Split(flds);
 					string[] urli=url.Split(flds);
-					for (int j=0;j<urli.Length;j++) {
+					for (int j=0;j<urli.Length && j<specsi.Length;j++) {
 						if (specsi[j].Contains("%DB%")) Catalog=urli[j].Substring(specsi[j].IndexOf("%DB%"));
 						if (specsi[j].Contains("%TABLE%")) Table=urli[j].Substring(specsi[j].IndexOf("%TABLE%"));
 						if (specsi[j].Contains("%SERVER%")) Server=urli[j].Substring(specsi[j].IndexOf("%SERVER%"));

@@ -157,7 +157,10 @@ namespace StudioPlugin.TranslationProvider.Database.Rest
 						case XmlNodeType.EndElement:
 							_logger.log("http-response", "Read json: end " + jsonReader.Name+" ("+jsonReader.Depth+")");
 							if (jsonReader.LocalName.Equals("item") && jsonReader.Depth == 2)
+							{
 								results.Add(ld.CreateSearchResult(searchSegment, score, source, target, creationDate ?? new DateTime(0), author, changeDate, changer, attributes, context));
+								source = target = author = context = ""; changer = null; creationDate = changeDate = null; score = 100; attributes = new CiTable<string>();
+							}
 							break;
 						case XmlNodeType.Text:
 							_logger.log("http-response", "Read json: text = " + jsonReader.Value+" ("+jsonReader.Depth+")");
@@ -220,7 +223,10 @@ namespace StudioPlugin.TranslationProvider.Database.Rest
 						case XmlNodeType.EndElement:
 							_logger.log("http-response", "Read json: end " + jsonReader.Name+" ("+jsonReader.Depth+")");
 							if (jsonReader.LocalName.Equals("item") && jsonReader.Depth == 2)
+							{
 								results.Add(provider.CreateSearchResult(source, target, author, score, attributes));
+								source = target = author = ""; score = 100; attributes = new CiTable<string>();
+							}
 							break;
 						case XmlNodeType.Text:
 							_logger.log("http-response", "Read json: text = " + jsonReader.Value+" ("+jsonReader.Depth+")");

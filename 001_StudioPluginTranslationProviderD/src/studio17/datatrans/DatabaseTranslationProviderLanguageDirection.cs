@@ -137,6 +137,7 @@ namespace StudioPlugin.TranslationProvider.Database {
                         if (f2.Exists) {
                             if (f1.Exists && f1.LastWriteTime.Ticks < f2.LastWriteTime.Ticks) {
                                 AppConfig.commonLogger.log("config", "Found more recent in " + f2.FullName);
+                                File.Delete(f1.FullName);
                                 File.Move(f2.FullName, f1.FullName);
                             }
                             else if (!f1.Exists) {
@@ -359,8 +360,7 @@ namespace StudioPlugin.TranslationProvider.Database {
             for (int i = 0; i < segments.Length; i++) {
                 if (i == 0) prev_tu_src = null;
                 else prev_tu_src = segments[i-1];
-                if (mask == null) results[i] = null;
-                else if (!mask[i]) results[i] = null;
+                if (mask != null && !mask[i]) results[i] = null;
                 else {
                     results[i] = new SearchResults(settings.SortSpecification);
                     results[i].SourceSegment = segments[i].Duplicate();

@@ -62,7 +62,7 @@ namespace Evraria.Belvania.Lucene
 
     public String findFieldName(CultureInfo info)
     {
-      var localRegionInfo = new RegionInfo(info.LCID);
+      var localRegionInfo = new RegionInfo(CultureInfo.CreateSpecificCulture(info.Name).LCID);
       foreach (var field in fields)
       {
         var fieldName = findFieldName(info.ThreeLetterISOLanguageName + "-" + localRegionInfo.ThreeLetterISORegionName);

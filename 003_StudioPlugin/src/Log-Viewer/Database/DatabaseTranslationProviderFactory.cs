@@ -34,8 +34,8 @@ namespace StudioPlugin.TranslationProvider.Database
 
     private static DatabaseTranslationProvider BuildProvider(Uri uri)
     {
+      DatabaseTranslationOptions options = BuildOptions(uri); // registers the subtypes when they are not yet
       ConstructorInfo cstr = PROVIDER[uri.Scheme.ToLower()];
-      DatabaseTranslationOptions options = BuildOptions(uri);
       return cstr.Invoke(new object[] { options }) as DatabaseTranslationProvider;
     }
 
@@ -55,7 +55,8 @@ namespace StudioPlugin.TranslationProvider.Database
         }
         RestDatabaseTranslationProvider.Register();
 
-        ConstructorInfo cstr = OPTIONS[uri.Scheme.ToLower()];
+        ConstructorInfo cstr;
+        OPTIONS.TryGetValue(uri.Scheme.ToLower(), out cstr);
         if (cstr != null)
           return cstr.Invoke(new object[] { uri }) as DatabaseTranslationOptions;
         else

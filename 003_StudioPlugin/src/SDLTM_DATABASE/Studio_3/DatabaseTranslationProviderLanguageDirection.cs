@@ -52,6 +52,7 @@ namespace StudioPlugin.TranslationProvider.Database
 					if (tempInfo.Exists) {
 						if (projInfo.Exists && projInfo.LastWriteTime.Ticks < tempInfo.LastWriteTime.Ticks) {
 							AppConfig.commonLogger.log("config", "Found more recent in " + tempInfo.FullName);
+							File.Delete(projInfo.FullName);
 							File.Move(tempInfo.FullName, projInfo.FullName);
 						} else if (!projInfo.Exists) {
 							AppConfig.commonLogger.log("config", "Found temp config in " + tempInfo.FullName);

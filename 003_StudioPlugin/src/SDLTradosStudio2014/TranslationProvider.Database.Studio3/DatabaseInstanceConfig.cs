@@ -184,7 +184,7 @@ namespace StudioPlugin.TranslationProvider.Database
         {
             try
             {
-                if (DateTime.Now.Subtract(startTime).TotalSeconds  >= queryCount * Limit("maxTime", server)) return true;
+                if (DateTime.Now.Subtract(startTime).TotalSeconds  >= queryCount * (double)Limit("maxTime", server)) return true;
             }
             catch {}
             return false;
@@ -473,7 +473,7 @@ namespace StudioPlugin.TranslationProvider.Database
             int res;
             if ((res = Limit("Search.MinScore@Sdltm.Proxy", null)) > 0)
                 settings.MinScore = res;
-            if ((res = Limit("Search.MaxResults@Sdltm.Proxy", null)) > 0)
+            if ((res = Limit("Search.MaxResults@Sdltm.Proxy", null, 0)) > 0)
                 settings.MaxResults = res;
             if ("Limits".Equals(INI_FILE["Sdltm.Proxy"]["Search.Parameters"]))
             {

@@ -32,22 +32,22 @@ namespace StudioPlugin.TranslationProvider.Database.Direct
                 store = new PropertiesStore();
                 store.logger = logger;
                 store.name = type;
-                store.RE = new Regex("\"(.+?)\"\\s*:\\s*\"(.+?)\"");
+                store.RE = new Regex("\"((?:[^\"\\\\]|\\\\.)+)\"\\s*:\\s*\"((?:[^\"\\\\]|\\\\.)+)\"");
                 store.separator = ',';
                 store.start = "{ "; store.end = " }"; store.pairSeparator = ","; store.keyValSeparator = ":";
-                store.keyEncoder = delegate(String value) { return "\"" + value + "\""; };
-                store.valEncoder = delegate(String value) { return "\"" + value + "\""; };
+                store.keyEncoder = delegate(String value) { return "\"" + value.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\""; };
+                store.valEncoder = delegate(String value) { return "\"" + value.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\""; };
                 return store;
             }
             if (type.Equals("HSTORE")) {
                 store = new PropertiesStore();
                 store.logger = logger;
                 store.name = type;
-                store.RE = new Regex("\"(.+?)\"\\s*=>\\s*\"(.+?)\"");
+                store.RE = new Regex("\"((?:[^\"\\\\]|\\\\.)+)\"\\s*=>\\s*\"((?:[^\"\\\\]|\\\\.)+)\"");
                 store.separator = ',';
                 store.start = store.end = ""; store.pairSeparator = ","; store.keyValSeparator = " => ";
-                store.keyEncoder = delegate(String value) { return "\"" + value + "\""; };
-                store.valEncoder = delegate(String value) { return "\"" + value + "\""; };
+                store.keyEncoder = delegate(String value) { return "\"" + value.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\""; };
+                store.valEncoder = delegate(String value) { return "\"" + value.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\""; };
                 return store;
             }
             if (type.Contains("(")) return new CompositeStore(logger, type);
@@ -57,13 +57,15 @@ namespace StudioPlugin.TranslationProvider.Database.Direct
 
         public virtual CiTable<String> mapFromDatabase(String text, CiTable<String> propMap, String prefix) {
             if (text == null || text.Length == 0) return propMap;
-            String[] tokens = text.Split(separator);
+            // quoted pairs (JSON, HSTORE) may hold the separator in their values
+            String[] tokens = RE.ToString().StartsWith("\"") ? RE.Matches(text).Cast<Match>().Select(q => q.Value).ToArray() : text.Split(separator);
             foreach (String token in tokens) {
                 Match m = RE.Match(token);
                 if (m.Success) {
                     String key = m.Groups[1].Value, val = m.Groups[2].Value;
-                    if (keyEncoder == Uri.EscapeUriString) key = Uri.UnescapeDataString(key);
-                    if (valEncoder == Uri.EscapeUriString) val = Uri.UnescapeDataString(val);
+                    if (keyEncoder == Uri.EscapeDataString) key = Uri.UnescapeDataString(key);
+                    if (valEncoder == Uri.EscapeDataString) val = Uri.UnescapeDataString(val);
+                    if (RE.ToString().StartsWith("\"")) { key = Regex.Unescape(key); val = Regex.Unescape(val); }
                     propMap[prefix + key] = val;
                     logger.log("propsFromDb", "properties from db : " + prefix + m.Groups[1].Value + " => " + m.Groups[2].Value);
                 }
@@ -75,7 +77,8 @@ namespace StudioPlugin.TranslationProvider.Database.Direct
             StringBuilder sb = new StringBuilder(start);
             foreach (KeyValuePair<string, string> val in properties)
                 if (!val.Key.StartsWith("_")) sb.Append(keyEncoder(val.Key)).Append(keyValSeparator).Append(valEncoder(val.Value)).Append(pairSeparator);
-            sb.Remove(sb.Length - pairSeparator.Length, pairSeparator.Length).Append(end);
+            if (sb.Length > start.Length) sb.Remove(sb.Length - pairSeparator.Length, pairSeparator.Length);
+            sb.Append(end);
             logger.log("props", "Storing props as " + name + " : " + sb);
             return sb.ToString();
         }
@@ -90,7 +93,7 @@ namespace StudioPlugin.TranslationProvider.Database.Direct
             if (m.Success)
             {
                 separator = '\n';
-                text = text.Substring(text.IndexOf('\n') + "\n".Length);
+                text = text.Substring(text.IndexOf('\n') + "\n".Length).Replace("\r\n", "\n");
                 start = m.Groups[0].Value; end = ""; pairSeparator = m.Groups[2].Value; keyValSeparator = "=";
                 keyEncoder = valEncoder = delegate(string st) { return st; };
             }
@@ -99,7 +102,7 @@ namespace StudioPlugin.TranslationProvider.Database.Direct
                 separator = '&';
                 text = text.Substring(6);
                 start = "TABLE:"; end = ""; pairSeparator = "&"; keyValSeparator = "=";
-                keyEncoder = valEncoder = Uri.EscapeUriString;
+                keyEncoder = valEncoder = Uri.EscapeDataString;
             }
             return base.mapFromDatabase(text, propMap, prefix);
         }

@@ -31,6 +31,7 @@ namespace StudioPlugin.TranslationProvider.Database
         {
           maybeVal = Values["Field." + changer.AsField.Name]; 
           if (maybeVal == null) maybeVal = Values[changer.AsField.Name];
+          if (maybeVal == null) continue;
           ConfigReference.Reconfigure(AppConfig.COMMON_INI_FILE["DialogAlternatives"],
            changer.AsField.Name, maybeVal);
         }

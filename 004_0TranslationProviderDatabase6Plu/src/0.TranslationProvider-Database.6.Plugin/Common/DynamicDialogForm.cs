@@ -12,12 +12,14 @@ namespace StudioPlugin.TranslationProvider.DynamicDialogs
     public abstract class DynamicForm : OptionsDialog
     {
         CiTable<Control> boxes = new CiTable<Control>();
+        DialogConfigDynamic constructorConfig; // Configuration of the subclass is not set while this constructor runs
         protected abstract void AddAdvancedButton(TableLayoutPanel buttonsPanel);
         protected abstract DialogConfigDynamic Configuration { get; }
 
         public DynamicForm(DialogConfigDynamic config,CiTable<string> values = null)
         {
             {
+                constructorConfig = config;
                 Text = config.Title;
                 if (values==null) values = new CiTable<string>();
 
@@ -165,7 +167,7 @@ namespace StudioPlugin.TranslationProvider.DynamicDialogs
 
         public string FieldValue(string key)
         {
-            if (boxes[key] is CheckBox) return ((Configuration.fieldByName(key) as DialogFieldBool).BoolToString((boxes[key] as CheckBox).Checked));
+            if (boxes[key] is CheckBox) return (((Configuration ?? constructorConfig).fieldByName(key) as DialogFieldBool).BoolToString((boxes[key] as CheckBox).Checked));
             if (boxes[key] is ComboBox)
             {
                 Object obj = (boxes[key] as ComboBox).SelectedItem;

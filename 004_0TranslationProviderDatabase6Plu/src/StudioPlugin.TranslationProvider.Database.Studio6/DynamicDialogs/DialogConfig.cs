@@ -71,7 +71,7 @@ namespace StudioPlugin.TranslationProvider.DynamicDialogs
     {
       Name = name;
       Title = Conf[name+".Title"];
-      if (Conf[name+".Mandatory"] != null) Mandatory = Conf[name+".Mandatory"].Split(',');
+      Mandatory = Conf[name+".Mandatory"] != null ? Conf[name+".Mandatory"].Split(',') : new string[0];
       if (Conf[name+".NonReeditableFields"] != null) NonReeditableFields = Conf[name+".NonReeditableFields"].Split(',');
       if (Conf[name+".NonDefaultReadOnly"] != null) NonDefaultReadOnly = Conf[name+".NonDefaultReadOnly"].Split(',');
       if (Conf[name+".AutoResizeLabels"] != null) {

@@ -36,7 +36,7 @@ namespace StudioPlugin.TranslationProvider.DynamicDialogs
           if (values[0].ToLower().Contains("int"))
           {
             TrueRe = new Regex(@"[^0]");
-            FalseRe = new Regex(@"^0(\.0+)?([Ee]0+)$");
+            FalseRe = new Regex(@"^0(\.0+)?([Ee]0+)?$");
             TrueStr = "1";
             FalseStr = "0";
           }
@@ -117,11 +117,11 @@ namespace StudioPlugin.TranslationProvider.DynamicDialogs
             string val = k.Substring(dialogName.Length + fieldName.Length + 24);
             string pat = Conf[k];
             AppConfig.commonLogger.log("config", "Field " + Name + " has restriction for value " + val + " => " + pat);
-            foreach (string p in pat.Split(',')) if (!DatabaseProviderConfig.isValidIP(p, Dns.GetHostEntry(Dns.GetHostName()).AddressList, Dns.GetHostName()))
+            if (!pat.Split(',').Any(p => DatabaseProviderConfig.isValidIP(p, Dns.GetHostEntry(Dns.GetHostName()).AddressList, Dns.GetHostName())))
             {
               // Exclude the value
               AppConfig.commonLogger.log("config", "Our IP is not in the list : deleting " + val);
-              if (Type.StartsWith("list:")) Type = Regex.Replace(Type, @"(\s|,)" + val + @"\1|$", "");
+              if (Type.StartsWith("list:")) Type = Regex.Replace(Type, @"(?<=:)" + val + @"([\s,]|$)|[\s,]" + val + @"(?=[\s,]|$)", "");
               if (Type.StartsWith("map:")) Type = Regex.Replace(Type, val + @"==(.+?)(\||$)", "");
             }
           }
@@ -248,7 +248,7 @@ namespace StudioPlugin.TranslationProvider.DynamicDialogs
       else if (Type.StartsWith("string"))
       {
         TextBox t = new TextBox();
-        if (Type.Length > 7)  //"string %%"
+        if (Type.Length > 10)  //"string %% "
         {
           string mask = Type.Substring(10);
           Match m = Regex.Match(mask, @":(\d+)\s*$");
@@ -571,9 +571,16 @@ namespace StudioPlugin.TranslationProvider.DynamicDialogs
         ListBox values = new ListBox { Height = 150 };
         listForm.Controls.Add(values);
         values.Dock = DockStyle.Top;
-        foreach (string val in GetValues(dialog.ActualValues))
+        try
         {
-          values.Items.Add(val);
+          foreach (string val in GetValues(dialog.ActualValues))
+          {
+            values.Items.Add(val);
+          }
+        }
+        catch (Exception e) // the list stays empty
+        {
+          AppConfig.commonLogger.log("", "List service " + ListServiceUrl + ": " + e.Message);
         }
         TableLayoutPanel but = new TableLayoutPanel
         {
@@ -614,7 +621,7 @@ namespace StudioPlugin.TranslationProvider.DynamicDialogs
       crit[fieldName] = crit["Field." + fieldName] = newValue;
       foreach (string item in GetValues(crit)) newLst.Append(item).Append(sep);
       AppConfig.commonLogger.log("dynamicform-check-detailed", "Type to set: " + newLst);
-      if (!newLst.ToString().EndsWith(":")) Type = newLst.ToString();
+      if (!newLst.ToString().EndsWith(":")) Type = newLst.ToString(0, newLst.Length - 1);
     }
   }
 
@@ -639,6 +646,7 @@ namespace StudioPlugin.TranslationProvider.DynamicDialogs
       {
         val = Values["Field." + chg.AsField.Name];
         if (val == null) val = Values[chg.AsField.Name];
+        if (val == null) continue;
         ConfigReference.Reconfigure(AppConfig.COMMON_INI_FILE["DialogAlternatives"], chg.AsField.Name, val);
       }
     }

@@ -24,12 +24,14 @@ namespace StudioPlugin.TranslationProvider.DynamicDialogs
         {
             List<RecognizerExpression> Out = new List<RecognizerExpression>();
 
-            Out.Add(RecognizerExpression.Build("/"+obj.Name, Conf[obj.Name + ".URI"], obj, Conf));
+            RecognizerExpression mainExpr = RecognizerExpression.Build("/"+obj.Name, Conf[obj.Name + ".URI"], obj, Conf);
+            if (mainExpr != null) Out.Add(mainExpr);
 
-            foreach (String ch in Conf["Changers.List"].Split(','))
+            foreach (String ch in (Conf["Changers.List"] ?? "").Split(','))
             {
                 String type = Conf["Changers.Field." + ch + ".Type"];
                 if (type == null) type = Conf["Common.Field." + ch + ".Type"];
+                if (type == null) continue;
                 if (type.StartsWith("changer", StringComparison.CurrentCultureIgnoreCase))
                     type = type.Substring(type.IndexOf(' ') + 1);
                 if (type.Trim().StartsWith("restricted", StringComparison.CurrentCultureIgnoreCase))
@@ -45,6 +47,7 @@ namespace StudioPlugin.TranslationProvider.DynamicDialogs
                     if (newUri != null && newUri.Length > 0)
                     {
                         RecognizerExpression newOut = RecognizerExpression.Build("/for-server" + patterns[i], newUri, obj, Conf);
+                        if (newOut == null) continue;
                         Out.Add(newOut);
                         newOut.changers[ch] = values[i];
                     }

@@ -499,6 +499,7 @@ namespace StudioPlugin.TranslationProvider.Database.Direct
 			{
                 string co = config.Fields["update-failover"];
                 string sql = sqlUpdate;
+                bool ret = false;
                 if (co != null && co.Length>0)
                 {
                     foreach (string co1 in co.Split(','))
@@ -507,7 +508,7 @@ namespace StudioPlugin.TranslationProvider.Database.Direct
                         sql = Regex.Replace(sql, @",\s*" + co1 + @"\s*=\s*:" + co1 + @"(::\w+)?", "",
                             RegexOptions.IgnoreCase);
                         _logger.log("sql-code", "Failover Update sql string = " + sql);
-                        bool ret = false;
+                        ret = false;
                         try
                         {
                             this.runSQL(sql, translationUnit, settings);
@@ -518,6 +519,7 @@ namespace StudioPlugin.TranslationProvider.Database.Direct
                             break;
                     } // for each field loop
                 }
+                if (!ret) throw; // neither the statement nor a failover saved the unit
             }
 
             return new ImportResult(Sdl.LanguagePlatform.TranslationMemory.Action.SavedToTranslationMemory);
@@ -587,6 +589,7 @@ namespace StudioPlugin.TranslationProvider.Database.Direct
 			{
                 string co = config.Fields["update-failover"];
                 string sql = sqlInsert;
+                bool ret = false;
                 if (co != null && co.Length > 0)
                 {
                     foreach (string co1 in co.Split(','))
@@ -595,7 +598,7 @@ namespace StudioPlugin.TranslationProvider.Database.Direct
                         sql = Regex.Replace(sql, @",\s*:?" + co1 + @"(::\w+)?", "",
                             RegexOptions.IgnoreCase);
                         _logger.log("sql-code", "Failover Insert sql string = " + sql);
-                        bool ret = false;
+                        ret = false;
                         try
                         {
                             this.runSQL(sql, translationUnit, settings);
@@ -606,6 +609,7 @@ namespace StudioPlugin.TranslationProvider.Database.Direct
                             break;
                     } // for each field loop
                 }
+                if (!ret) throw; // neither the statement nor a failover saved the unit
             }
 
             return new ImportResult(Sdl.LanguagePlatform.TranslationMemory.Action.SavedNew);

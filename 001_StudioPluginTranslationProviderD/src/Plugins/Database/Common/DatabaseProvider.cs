@@ -136,11 +136,11 @@ namespace StudioPlugin.TranslationProvider.Database.Direct
                                 }
                                 PropertiesStore propertiesType = meta["props-col-type"] as PropertiesStore;
                                 CiTable<String> propMap = new CiTable<String>();
-                                propertiesType.mapFromDatabase(reader["props"] as String, propMap, "");
+                                if (propertiesType != null && DirectOptions.ColTypes["r.props"] != null) propertiesType.mapFromDatabase(reader["props"] as String, propMap, "");
 
                                 result.Add(CreateSearchResult(reader["src"] as string,
                                                               reader["tra"] as string,
-                                                              reader["note"] as string,
+                                                              DirectOptions.ColTypes.ContainsKey("r.note") ? reader["note"] as string : null,
                                                               score,
                                                               propMap));
 

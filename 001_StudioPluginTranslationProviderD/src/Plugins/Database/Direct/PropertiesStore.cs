@@ -55,25 +55,25 @@ namespace StudioPlugin.TranslationProvider.Database.Direct
                     ret = new PropertiesStore();
                     ret.logger = logger;
                     ret.name = type;
-                    ret.RE = new Regex("\"(.+?)\"\\s*:\\s*\"(.+?)\"");
+                    ret.RE = new Regex("\"((?:[^\"\\\\]|\\\\.)+)\"\\s*:\\s*\"((?:[^\"\\\\]|\\\\.)+)\"");
                     ret.separator = ',';
                     ret.start = "{ ";
                     ret.end = " }";
                     ret.pairSeparator = ",";
                     ret.keyValSeparator = ":";
-                    ret.keyEncoder = ret.valEncoder = (value) => "\"" + value + "\"";
+                    ret.keyEncoder = ret.valEncoder = (value) => "\"" + value.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
                 }
                 else if (type.Equals("HSTORE"))
                 {
                     ret = new PropertiesStore();
                     ret.logger = logger;
                     ret.name = type;
-                    ret.RE = new Regex("\"(.+?)\"\\s*=>\\s*\"(.+?)\"");
+                    ret.RE = new Regex("\"((?:[^\"\\\\]|\\\\.)+)\"\\s*=>\\s*\"((?:[^\"\\\\]|\\\\.)+)\"");
                     ret.separator = ',';
                     ret.start = ret.end = "";
                     ret.pairSeparator = ",";
                     ret.keyValSeparator = " => ";
-                    ret.keyEncoder = ret.valEncoder = (value) => "\"" + value + "\"";
+                    ret.keyEncoder = ret.valEncoder = (value) => "\"" + value.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
                 }
                 else if (type.Contains("("))
                     ret = new CompositeStore(logger, type);
@@ -102,7 +102,8 @@ namespace StudioPlugin.TranslationProvider.Database.Direct
         {
             if (text == null || text.Length == 0)
                 return propMap;
-            String[] pairs = text.Split(separator);
+            // quoted pairs (JSON, HSTORE) may hold the separator in their values
+            String[] pairs = RE.ToString().StartsWith("\"") ? RE.Matches(text).Cast<Match>().Select(q => q.Value).ToArray() : text.Split(separator);
 
             foreach (string pair in pairs)
             {
@@ -111,8 +112,9 @@ namespace StudioPlugin.TranslationProvider.Database.Direct
                 {
                     string key = m.Groups[1].Value;
                     string val = m.Groups[2].Value;
-                    if (keyEncoder == (Func<string, string>)Uri.EscapeUriString) key = Uri.UnescapeDataString(key);
-                    if (valEncoder == (Func<string, string>)Uri.EscapeUriString) val = Uri.UnescapeDataString(val);
+                    if (keyEncoder == (Func<string, string>)Uri.EscapeDataString) key = Uri.UnescapeDataString(key);
+                    if (valEncoder == (Func<string, string>)Uri.EscapeDataString) val = Uri.UnescapeDataString(val);
+                    if (RE.ToString().StartsWith("\"")) { key = Regex.Unescape(key); val = Regex.Unescape(val); }
                     propMap[prefix + key] = val;
 
                     logger.log("propsFromDb", "properties from db : " + prefix + m.Groups[1].Value + " => " + m.Groups[2].Value);

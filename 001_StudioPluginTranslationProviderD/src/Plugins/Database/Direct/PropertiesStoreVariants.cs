@@ -18,7 +18,7 @@ namespace StudioPlugin.TranslationProvider.Database.Direct
             if (header.Success)
             {
                 separator = '\n';
-                text = text.Substring(text.IndexOf('\n') + "\n".Length);
+                text = text.Substring(text.IndexOf('\n') + "\n".Length).Replace("\r\n", "\n");
                 start = header.Groups[0].Value;
                 end = "";
                 pairSeparator = header.Groups[2].Value;
@@ -35,7 +35,7 @@ namespace StudioPlugin.TranslationProvider.Database.Direct
                     end = "";
                     pairSeparator = "&";
                     keyValSeparator = "=";
-                    valEncoder = keyEncoder = System.Uri.EscapeUriString;
+                    valEncoder = keyEncoder = System.Uri.EscapeDataString;
                 }
             }
             return base.mapFromDatabase(text, propMap, prefix);

@@ -122,7 +122,7 @@ namespace StudioPlugin.TranslationProvider.Database.Direct
             GetStructure(false, testConn, schema, table, delegate(string name, string typeSchema, string typeName, string defaultValue) {
                 DirectOptions.ColTypes["w." + name] = typeName.ToString().ToUpper();
                 if (!typeSchema.Equals("public") && !typeSchema.Equals("pg_catalog")) DirectOptions.ColTypes["w." + name] = typeSchema + "." + typeName.ToString().ToUpper();
-                logger.log("sql-struct", "Table " + schema + "." + table + " has column " + name + " as " + DirectOptions.ColTypes[name] + " default " + defaultValue);
+                logger.log("sql-struct", "Table " + schema + "." + table + " has column " + name + " as " + DirectOptions.ColTypes["w." + name] + " default " + defaultValue);
                 if (name.StartsWith("mem_", StringComparison.CurrentCultureIgnoreCase))
                     if (defaultValue != null && defaultValue.Length > 0) logger.log("sql-struct", name + " for " + schema + "." + table + " : default " + (meta[name] = defaultValue));
                         else logger.log("sql-struct", "Table " + schema + "." + table + " : search " + name + " in META");

@@ -82,14 +82,14 @@ namespace StudioPlugin.TranslationProvider.Database.Rest
 				Match m = Regex.Match(value, @"^([\w\+]+)://([\w\.\-]+)(?:\:(\d+))?(/.+)$");
 				if (m.Success) {
 					_uriBuilder.HostName = m.Groups[2].Value;
-					if (m.Groups[3].Success)
-						_uriBuilder.Port = int.Parse(m.Groups[3].Value);
+					_uriBuilder.Port = m.Groups[3].Success ? int.Parse(m.Groups[3].Value) : 0;
 					if (!m.Groups[1].Value.Equals("http", StringComparison.CurrentCultureIgnoreCase))
  						_uriBuilder["proto"] = m.Groups[1].Value;
 					else
 						_uriBuilder["proto"] = null;
 					_uriBuilder["path"] = m.Groups[4].Value;
 				} else {
+					_uriBuilder.HostName = null;
 					_uriBuilder["url"] = value;
 				}
 			}
@@ -101,7 +101,7 @@ namespace StudioPlugin.TranslationProvider.Database.Rest
 					return _uriBuilder.HostName;
 				else {
 					string h = _uriBuilder["url"];
-					h = h.Substring(h.IndexOf(':') + 2);
+					h = h.Substring(h.IndexOf(':') + 3);
 					int p = h.IndexOf(':');
 					int s = h.IndexOf('/');
 					if (p >= 0 && p < s) 
@@ -371,7 +371,7 @@ namespace StudioPlugin.TranslationProvider.Database.Rest
 			wr.Method = "GET";
 			if ((provider as IRestProvider).WebProxy != null)
 				wr.Proxy = (provider as IRestProvider).WebProxy;
-			provider.logger.log("http-action", "GET " + url);
+			provider.logger.log("http-action", "GET " + url.Replace("=" + DatabaseSpecificPassword.Right + "&", "=***&"));
 			try {
 				using (HttpWebResponse resp = wr.GetResponse() as HttpWebResponse)
 					return resp.StatusCode;

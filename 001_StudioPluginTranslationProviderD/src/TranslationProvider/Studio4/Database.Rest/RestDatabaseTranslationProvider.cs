@@ -88,8 +88,10 @@ namespace StudioPlugin.TranslationProvider.Database.Rest
 			url = url.Replace(":cmd", "glosSrc");
 			
 			DateTime queryBegins = DateTime.Now;
-            WebRequest wr = WebRequest.Create(url + "query=" + Uri.EscapeUriString(string.Join(" ", words).Replace("=", "%3d")));
+            WebRequest wr = WebRequest.Create(url + "query=" + Uri.EscapeDataString(string.Join(" ", words)).Replace("=", "%3d"));
             wr.Method = "GET";
+            if (httpProxy != null)
+                wr.Proxy = httpProxy;
             (Options as RestDatabaseTranslationOptions).addAuthentication(wr.Headers);
 			// HTTP Timeout management
             int maxTimeout = config.Limit("maxTime@HTTP", Options.HostName);
@@ -97,12 +99,14 @@ namespace StudioPlugin.TranslationProvider.Database.Rest
                 wr.Timeout = maxTimeout * 1000;
             
 			logger.log("", "GET " + wr.RequestUri);
-            WebResponse resp = wr.GetResponse();
-            string ctype = resp.ContentType.ToLower();
-            Stream stream = resp.GetResponseStream();
-            IResultsFormat results = ResultsFormatFactory.ByName(ctype, stream);
-            logger.log("", "Receiving response as " + results);
-            results.readTerminologyResults(resList, stream, this, logger);
+            using (WebResponse resp = wr.GetResponse())
+            {
+                string ctype = resp.ContentType.ToLower();
+                Stream stream = resp.GetResponseStream();
+                IResultsFormat results = ResultsFormatFactory.ByName(ctype, stream);
+                logger.log("", "Receiving response as " + results);
+                results.readTerminologyResults(resList, stream, this, logger);
+            }
             logger.log("search", "Found " + resList.Count + " results");
             logger.log("query-time", "Time for query was " + (1000.0 * (DateTime.Now.Ticks - queryBegins.Ticks) / TimeSpan.TicksPerSecond) + " ms");
 		}

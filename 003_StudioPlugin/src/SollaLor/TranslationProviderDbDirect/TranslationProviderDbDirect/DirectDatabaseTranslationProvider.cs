@@ -426,7 +426,7 @@ namespace StudioPlugin.TranslationProvider.Database.Direct
 					int val = 100;
 					try
 					{
-						val = (int)(100.0 * float.Parse(match1.Groups[1].Value));
+						val = (int)(100.0 * float.Parse(match1.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture));
 					}
 					catch
 					{ }
@@ -444,7 +444,7 @@ namespace StudioPlugin.TranslationProvider.Database.Direct
 					{
 						try
 						{
-							val = (int)(100.0 * double.Parse(match1.Groups[1].Value));
+							val = (int)(100.0 * double.Parse(match1.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture));
 						}
 						catch
 						{ }

@@ -22,7 +22,7 @@ namespace StudioPlugin.TranslationProvider.Database
 			case 1:
 				if (values [0].ToLower ().Contains ("int")) {
 					TrueRe = new Regex ("[^0]");
-					FalseRe = new Regex ("^0(\\.0+)?([Ee]0+)$");
+					FalseRe = new Regex ("^0(\\.0+)?([Ee]0+)?$");
 					TrueStr = "1";
 					FalseStr = "0";
 				} else if (values [0].ToLower ().Contains ("str")) {

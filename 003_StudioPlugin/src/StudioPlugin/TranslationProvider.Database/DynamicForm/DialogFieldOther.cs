@@ -38,11 +38,10 @@ namespace StudioPlugin.TranslationProvider.Database
 						String restricted = k.Substring (dialogName.Length + fieldName.Length + ".RestrictedValue".Length + 8);
 						String ips = Conf [k];
 						AppConfig.commonLogger.log ("config", "Field " + Name + " has restriction for value " + restricted + " => " + ips);
-						foreach (String ip in ips.Split (new char[] { ',' }))
-							if (!DatabaseProviderConfig.isValidIP (ip, System.Net.Dns.GetHostEntry (System.Net.Dns.GetHostName ()).AddressList, System.Net.Dns.GetHostName ())) {
+						if (!ips.Split (new char[] { ',' }).Any (ip => DatabaseProviderConfig.isValidIP (ip, System.Net.Dns.GetHostEntry (System.Net.Dns.GetHostName ()).AddressList, System.Net.Dns.GetHostName ()))) {
 								AppConfig.commonLogger.log ("config", "Our IP is not in the list : deleting " + restricted);
 								if (Type.StartsWith ("list:"))
-									Type = Regex.Replace (Type, "(\\s|,)" + restricted + "\\1|$", "");
+									Type = Regex.Replace (Type, "(?<=:)" + restricted + "([\\s,]|$)|[\\s,]" + restricted + "(?=[\\s,]|$)", "");
 								if (Type.StartsWith ("map:"))
 									Type = Regex.Replace (Type, restricted + "==(.+?)(\\||$)", "");
 							}
@@ -147,7 +146,7 @@ namespace StudioPlugin.TranslationProvider.Database
 			} else if (Type.StartsWith ("string")) {
 				// We could have values for this
 				TextBox box = new TextBox ();
-				if (Type.Length > "string ".Length) {
+				if (Type.Length > "string =~ ".Length) {
 					String s = Type.Substring ("string =~ ".Length);
 					Match m;
 					if ((m = Regex.Match (s, ":(\\d+)\\s*$")).Success) {

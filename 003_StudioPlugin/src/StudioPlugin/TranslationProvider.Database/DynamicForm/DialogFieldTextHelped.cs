@@ -62,18 +62,22 @@ namespace StudioPlugin.TranslationProvider.Database
 				if (WebRequest.DefaultWebProxy == null || !WebRequest.DefaultWebProxy.IsBypassed (request.RequestUri)) {
 					request.Proxy = localConf.GetLocalHttpProxy (request.RequestUri.Host, AppConfig.commonLogger);
 				}
-				using (Stream stream = request.GetResponse ().GetResponseStream ()) {
-					using (StreamReader sr = new StreamReader (stream)) {
-						String exp = VarInterpolation.Vars_Interpolation (ListServiceExpect, previous, previous, AppConfig.commonLogger, null);
-						AppConfig.commonLogger.log ("dynamicform-check", "Searching for " + exp);
-						String line;
-						while ((line = sr.ReadLine ()) != null) {
-							AppConfig.commonLogger.log ("dynamicform-check-detailed", "RECEIVED: " + line);
-							Match match = Regex.Match (line, exp);
-							if (match.Success)
-								list.Items.Add (Regex.Replace (ListServiceValue, "\\$(\\d+)", m => match.Groups [Int32.Parse (m.Groups [1].Value)].Value));
+				try {
+					using (Stream stream = request.GetResponse ().GetResponseStream ()) {
+						using (StreamReader sr = new StreamReader (stream)) {
+							String exp = VarInterpolation.Vars_Interpolation (ListServiceExpect, previous, previous, AppConfig.commonLogger, null);
+							AppConfig.commonLogger.log ("dynamicform-check", "Searching for " + exp);
+							String line;
+							while ((line = sr.ReadLine ()) != null) {
+								AppConfig.commonLogger.log ("dynamicform-check-detailed", "RECEIVED: " + line);
+								Match match = Regex.Match (line, exp);
+								if (match.Success)
+									list.Items.Add (Regex.Replace (ListServiceValue, "\\$(\\d+)", m => match.Groups [Int32.Parse (m.Groups [1].Value)].Value));
+							}
 						}
 					}
+				} catch (Exception e) { // the list stays empty
+					AppConfig.commonLogger.log ("", "List service " + request.RequestUri + ": " + e.Message);
 				}
 				TableLayoutPanel panelButton = new TableLayoutPanel () {
 					AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, RowCount = 1, ColumnCount = 2

@@ -174,7 +174,7 @@ namespace StudioPlugin.TranslationProvider.Common
                    return new OtherDelimiterFormat( new TradosTagsFormat(true), '[', ']');
            } else if (spec.StartsWith("tmx", StringComparison.CurrentCultureIgnoreCase))
 
-               if (spec.Equals("tmx"))
+               if (spec.Equals("tmx", StringComparison.CurrentCultureIgnoreCase))
                    return EmbeddedTagsFormat.TMX_FORMAT;
                else return new EmbeddedTagsFormat(false, formatForSpec(spec.Substring(4), keepAttr), "bpt", "ept", "it", "x");
             

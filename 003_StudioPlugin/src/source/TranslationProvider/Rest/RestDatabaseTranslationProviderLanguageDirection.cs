@@ -163,6 +163,7 @@ namespace StudioPlugin.TranslationProvider.Database.Rest
 							                                  creationDate==null?new DateTime(0):(DateTime)creationDate,
 							                                  author, changeDate, changer,
 							                                  attributes, context));
+							source = target = author = context = ""; changer = null; creationDate = changeDate = null; score = 100; attributes = new CiTable<string>();
 						}
 						break;
 					case XmlNodeType.Text: //Display the text in each element.
@@ -480,7 +481,7 @@ namespace StudioPlugin.TranslationProvider.Database.Rest
 	            	throw er;
 				}
 				while(responseString.StartsWith(";"))
-					responseString = responseString.Substring(responseString.IndexOf("\n")+1);
+					responseString = responseString.IndexOf("\n") < 0 ? "" : responseString.Substring(responseString.IndexOf("\n")+1);
 				if(responseString.StartsWith("!"))
 				{
 					_logger.log("", "Error on update: "+responseString.Substring(2));

@@ -76,10 +76,12 @@ namespace StudioPlugin.TranslationProvider.Database
 			List<string> Li = new List<string>();
 			R.Add (buildRecognizerExpression (_uriString, Conf, Li));
 			Lists.Add (Li);
-			foreach (string changer in Conf ["Changers.List"].Split(new char[]{','})) {
+			foreach (string changer in (Conf ["Changers.List"] ?? "").Split(new char[]{','})) {
 				string type = Conf [ "Changers.Field." + changer + ".Type" ];
 				if (type == null)
 					type = Conf [ "Common.Field." + changer + ".Type" ];
+				if (type == null)
+					continue;
 				if (type.StartsWith ("changer", StringComparison.CurrentCultureIgnoreCase))
 					type = type.Substring (type.IndexOf(' ') + 1);
 				if (type.Trim ().StartsWith ("restricted", StringComparison.CurrentCultureIgnoreCase))

@@ -88,11 +88,11 @@ namespace StudioPlugin.TranslationProvider.Common
           if (name.StartsWith("EditorView.", StringComparison.CurrentCultureIgnoreCase))
             project = Sdl.Desktop.IntegrationApi.ApplicationHost<
               Sdl.TranslationStudioAutomation.IntegrationApi.Internal.SdlTradosStudioApplication>.Application
-              .GetController<EditorController>().ActiveDocument.Project;
+              .GetController<EditorController>().ActiveDocument?.Project;
           else if (name.StartsWith("CurrentProject.", StringComparison.CurrentCultureIgnoreCase))
           {
             String val = GetStandardVariable("EditorView." + name, logger);
-            if (val != null)
+            if (val != null && val.Length > 0)
               return val;
             else
               return GetStandardVariable("ProjectsView." + name, logger);
@@ -340,6 +340,7 @@ namespace StudioPlugin.TranslationProvider.Common
           else
           { variables.Add(prop);
             val = Vars_Interpolation(fieldsSpec[prop], propMap, fieldsSpec, logger, variables);
+            variables.Remove(prop);
           }
 
         }
@@ -398,7 +399,14 @@ namespace StudioPlugin.TranslationProvider.Common
             }
           }
           else
-            val = val.Substring(start);
+            try
+            {
+              val = val.Substring(start);
+            }
+            catch
+            {
+              val = "##[" + match.Groups[POS_VARNAME].Value + "=" + val + ":" + start + "]##";
+            }
         }
       // FORMAT - LOWER CASE UPPER CASE/ INT FORMAT FLOAT FORMAT
       if (match.Groups[POS_FORMAT_CODE].Length > 0)
@@ -501,7 +509,7 @@ namespace StudioPlugin.TranslationProvider.Common
             return Evaluate(m, propMap, fieldsSpec, logger);
           if (next.EndsWith("'"))
           {
-            next = next.Substring(match.Groups[1].Length+2);
+            next = next.Substring(match.Groups[1].Length > 0 ? match.Groups[1].Length + 2 : 1);
             next = next.Substring(0, next.Length - 1);
             logger.log("var-value-detailed", "Evaluated as a constant: <<" + next + ">>");
             return next;
@@ -527,22 +535,22 @@ namespace StudioPlugin.TranslationProvider.Common
       }
       if (format.EndsWith(":U1", StringComparison.CurrentCultureIgnoreCase))
       {
-        varValue = varValue.Substring(0, 1).ToUpper() + varValue.Substring(1);
+        if (varValue.Length > 0) varValue = varValue.Substring(0, 1).ToUpper() + varValue.Substring(1);
         format = format.Substring(0, format.LastIndexOf(':'));
       }
       if (format.EndsWith(":L1", StringComparison.CurrentCultureIgnoreCase))
       {
-        varValue = varValue.Substring(0, 1).ToLower() + varValue.Substring(1);
+        if (varValue.Length > 0) varValue = varValue.Substring(0, 1).ToLower() + varValue.Substring(1);
         format = format.Substring(0, format.LastIndexOf(':'));
       }
       if (format.EndsWith(":U1L", StringComparison.CurrentCultureIgnoreCase))
       {
-        varValue = varValue.Substring(0, 1).ToUpper() + varValue.Substring(1).ToLower();
+        if (varValue.Length > 0) varValue = varValue.Substring(0, 1).ToUpper() + varValue.Substring(1).ToLower();
         format = format.Substring(0, format.LastIndexOf(':'));
       }
       if (format.EndsWith(":L1U", StringComparison.CurrentCultureIgnoreCase))
       {
-        varValue = varValue.Substring(0, 1).ToLower() + varValue.Substring(1).ToUpper();
+        if (varValue.Length > 0) varValue = varValue.Substring(0, 1).ToLower() + varValue.Substring(1).ToUpper();
         format = format.Substring(0, format.LastIndexOf(':'));
       }
       if (format.ToLower().Contains(":id"))
@@ -614,7 +622,7 @@ namespace StudioPlugin.TranslationProvider.Common
     }
 
     public static HashSet<String> ExcludedFields(IEnumerable<String> keys, CiTable<String> spec)
-    { HashSet<String> excluded = new HashSet<string>();
+    { HashSet<String> excluded = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
       try
       { String []list = spec["_Exclude"].Split(',');
         foreach (String key in list)
@@ -691,7 +699,7 @@ namespace StudioPlugin.TranslationProvider.Common
           if (! excl.Contains(key.ToLower()))
           res.AddLast(key);
         foreach (String key in spec.Keys)
-          if (!excl.Contains(key.ToLower()))
+          if (!excl.Contains(key.ToLower()) && !key.StartsWith("_") && !res.Contains(key))
             res.AddLast(key);
       }
       return res;
