@@ -59,6 +59,44 @@ namespace Plugin.Tests
         }
 
         [Fact]
+        public void InterpolationMarksWhatItCannotComputeAndEvaluatesAFieldTwice()
+        {
+            var spec = new CiTable<string>();
+            spec["Part"] = "x";
+            spec["_Exclude"] = "Sec*";
+            spec["Both"] = "${Part}-${Part}";
+            var interpolation = new TradosVarInterpolation(new NullLogger(), spec);
+            var props = new CiTable<string>();
+            props["Name"] = "al";
+            props["Empty"] = "";
+
+            Assert.Equal("x-x", interpolation.Vars_Interpolation("${Both}", props));
+            Assert.Equal("x-x", VarInterpolation.Vars_Interpolation("${Both}", props, spec, new NullLogger()));
+            Assert.Equal("", interpolation.Vars_Interpolation("${Empty!s:U1}", props));
+            Assert.StartsWith("##[", interpolation.Vars_Interpolation("${Name:5}", props));
+            Environment.SetEnvironmentVariable("UserTestVariable", "from process");
+            Assert.Equal("from process", interpolation.Vars_Interpolation("${Environment.Var.UserTestVariable}", props));
+            Assert.StartsWith("##[", VarInterpolation.Vars_Interpolation("${Name:5}", props, spec, new NullLogger()));
+            Assert.Equal("const", VarInterpolation.Vars_Interpolation("${Missing;'const'}", props, spec, new NullLogger()));
+            Assert.Equal("", VarInterpolation.FormatString("", ":U1"));
+
+            var row = new CiTable<string>();
+            row["SecretKey"] = "s";
+            row["Client"] = "Acme";
+            Assert.Equal(new[] { "Client", "Part", "Both" }, interpolation.PROPERTIES_TO_DATABASE(row).Select(p => p.Key));
+        }
+
+        [Fact]
+        public void RestrictionsAdmitOnlyTheUserOrHostTheyName()
+        {
+            string user = Environment.UserDomainName + "\\" + Environment.UserName;
+            Assert.True(DatabaseProviderConfig.IsAllowedForCurrent(user));
+            Assert.False(DatabaseProviderConfig.IsAllowedForCurrent(user.Substring(0, user.Length - 1)));
+            Assert.False(DatabaseProviderConfig.IsAllowedForCurrent("X" + user));
+            Assert.True(DatabaseProviderConfig.IsAllowedForCurrent("198.51.100.1," + Dns.GetHostName()));
+        }
+
+        [Fact]
         public void LimitIsReadFromTheSectionOfTheClientAddress()
         {
             var own = Dns.GetHostEntry(Dns.GetHostName()).AddressList.First(a => a.AddressFamily == AddressFamily.InterNetwork);
@@ -72,6 +110,10 @@ namespace Plugin.Tests
             Assert.Equal(int.MaxValue, config.Limit("maxUnknown"));
             Assert.Equal(int.MinValue, config.Limit("unknown"));
             Assert.Equal(7, config.Limit("unknown", null, 7));
+            Assert.False(config.IsTooLate(DateTime.Now, null, 2));
+            var settings = new Sdl.LanguagePlatform.TranslationMemory.SearchSettings { MaxResults = 7 };
+            config.FillSearchSettings(settings);
+            Assert.Equal(7, settings.MaxResults);
         }
 
         [Fact]

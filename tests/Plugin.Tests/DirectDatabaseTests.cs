@@ -43,6 +43,10 @@ namespace Plugin.Tests
 
             var target = Search(uri, SearchMode.TargetConcordanceSearch, "voiture");
             Assert.Equal("the red car", target.Single().MemoryTranslationUnit.SourceSegment.ToPlain());
+
+            var unmasked = Host.Program.Direction(uri, "en-US", "fr-FR").SearchSegmentsMasked(new SearchSettings { Mode = SearchMode.FullSearch },
+                new[] { new Segment(System.Globalization.CultureInfo.GetCultureInfo("en-US")) { Elements = { new Text("the red house") } } }, null);
+            Assert.Equal("la maison rouge", unmasked[0][0].MemoryTranslationUnit.TargetSegment.ToPlain());
         }
 
         [Fact]
@@ -77,6 +81,36 @@ namespace Plugin.Tests
             Assert.Equal("Ouvre la fenêtre.", Search(uri, SearchMode.ExactSearch, "Open the window.").Single().MemoryTranslationUnit.TargetSegment.ToPlain());
             Assert.Equal(1L, Database.Scalar("select count(*) from " + table));
             Assert.Equal(Environment.UserName, Database.Scalar("select author from " + table));
+        }
+
+        [Fact]
+        public void ASaveThatTheDatabaseRefusesIsReported()
+        {
+            string table = Database.NewTable();
+            Database.Sql("alter table " + table + " add check (tra <> 'refused')");
+            string uri = Database.Uri(table);
+
+            Add(uri, "Open the window.", "Ouvrez la fenêtre.");
+            Assert.ThrowsAny<Exception>(() => Add(uri, "Open the window.", "refused"));
+            Assert.ThrowsAny<Exception>(() => Add(uri, "Close the window.", "refused"));
+            Assert.Equal("Ouvrez la fenêtre.", Database.Scalar("select string_agg(tra, ',') from " + table));
+        }
+
+        [Fact]
+        public void PropertiesKeepTheirSeparatorsAndQuotesInTextAndJsonColumns()
+        {
+            foreach (string type in new[] { "text", "json" })
+            {
+                string table = Database.NewTable();
+                Database.Sql("alter table " + table + " alter column props type " + type + " using props::" + type);
+                string uri = Database.Uri(table);
+                var settings = new ImportSettings { OverwriteExistingTUs = true };
+                settings.ProjectSettings.Add(new SingleStringFieldValue("client", "R&D=1, \"Acme\""));
+                Host.Program.Direction(uri, "en-US", "fr-FR").AddTranslationUnit(Host.Program.Unit("en-US", "fr-FR", "Open the door.", "Ouvrez la porte."), settings);
+
+                var found = Search(uri, SearchMode.ExactSearch, "Open the door.").Single();
+                Assert.Equal("R&D=1, \"Acme\"", found.MemoryTranslationUnit.FieldValues.Single(f => f.Name == "client").ToString());
+            }
         }
 
         static Segment Tagged(string culture, string before, string inside, string after)

@@ -3,8 +3,11 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Text.RegularExpressions;
 using Sdl.LanguagePlatform.TranslationMemory;
+using StudioPlugin.TranslationProvider.Common;
+using StudioPlugin.TranslationProvider.Database.Rest;
 using Xunit;
 
 namespace Plugin.Tests
@@ -85,6 +88,46 @@ namespace Plugin.Tests
                 Assert.Equal(Environment.UserName, found[0].MemoryTranslationUnit.SystemFields.CreationUser);
                 Assert.Equal(2, Search(uri, SearchMode.ConcordanceSearch, "file").Count);
             }
+        }
+
+        static SearchResults Read(IResultsFormat format, RestDatabaseTranslationProviderLanguageDirection direction, string reply)
+        {
+            var results = new SearchResults();
+            format.readResults(results, "", new MemoryStream(Encoding.UTF8.GetBytes(reply)), Host.Program.Unit("en-US", "fr-FR", "x", "x").SourceSegment,
+                DateTime.Now, direction, new NullLogger());
+            return results;
+        }
+
+        [Fact]
+        public void ReadersKeepEachUnitToItself()
+        {
+            var direction = (RestDatabaseTranslationProviderLanguageDirection)Host.Program.Direction(rest.NewMemory(), "en-US", "fr-FR");
+
+            var json = Read(new JsonFormat(), direction, "{\"results\":[{\"src\":\"a\",\"tra\":\"b\",\"author\":\"ann\",\"changer\":\"carl\",\"score\":\"0.9\"},"
+                + "{\"src\":\"c\",\"tra\":\"d\",\"author\":\"bob\",\"score\":\"0.8\"}]}");
+            Assert.Equal(new[] { "carl", "bob" }, json.Select(r => r.MemoryTranslationUnit.SystemFields.ChangeUser));
+
+            var tmx = Read(new TmxFormat(), direction, "<tmx version=\"1.4\"><body>"
+                + "<tu creationid=\"ann\"><tuv xml:lang=\"en\"><seg>a</seg></tuv><tuv xml:lang=\"fr\"><seg>b</seg></tuv></tu>"
+                + "<tu creationid=\"bob\"><tuv xml:lang=\"en\"><seg>c</seg></tuv><tuv xml:lang=\"fr\"><seg>d</seg></tuv></tu></body></tmx>");
+            Assert.Equal(new[] { "ann:100", "bob:100" }, tmx.Select(r => r.MemoryTranslationUnit.SystemFields.CreationUser + ":" + r.ScoringResult.BaseScore));
+
+            var meta = new CiTable<object>();
+            new EnvelopeXmlFormat().readStructure(new MemoryStream(Encoding.UTF8.GetBytes("<response><option name=\"srcLang\">en</option><option name=\"empty\"/></response>")), meta, new NullLogger());
+            Assert.Equal("en", meta["srcLang"]);
+            Assert.IsType<CiTable<string>>(meta["empty"]);
+        }
+
+        [Fact]
+        public void TheUrlSetsItsOwnHostAndPort()
+        {
+            var options = new RestDatabaseTranslationOptions();
+            options.URL = "http://tm.example:8091/tm/a/info";
+            options.URL = "http://tm.example/tm/a/info";
+            Assert.Equal("http://tm.example/tm/a/info", options.URL);
+            options.URL = "http://other.example/";
+            Assert.Equal("other.example", options.HostName);
+            Assert.Equal("http://other.example/", options.URL);
         }
 
         [Fact]

@@ -67,6 +67,19 @@ namespace Plugin.Tests
         }
 
         [Fact]
+        public void LooksUpTermsInATableWithoutNoteOrProperties()
+        {
+            string table = "g" + Guid.NewGuid().ToString("N").Substring(0, 12);
+            Database.Sql("create table " + table + " (src text, tra text)");
+            Database.Sql("insert into meta_info (table_name, src_lang, tra_lang) values ('" + table + "', 'en-US', 'fr-FR')");
+            Database.Sql("insert into " + table + " values ('window', 'fenêtre')");
+            Host.Program.Answer(); // a message box of an error is closed
+
+            var entry = Host.Program.Terms(Host.Program.OpenTermbase(Database.Uri(table)), "Open the window").Single();
+            Assert.Equal("fenêtre", entry.Languages[1].Terms[0].Value);
+        }
+
+        [Fact]
         public void LanguagesComeFromATextOrACultureSetting()
         {
             string config = Path.GetTempFileName();

@@ -31,6 +31,19 @@ namespace Plugin.Tests
         }
 
         [Fact]
+        public void FindsTheFieldOfANeutralCultureAndSaysWhenATranslationIsMissing()
+        {
+            var neutral = Host.Program.Direction("tmindex://" + new Uri(Index).AbsolutePath, "en", "fr").SearchText(new SearchSettings { Mode = SearchMode.NormalSearch }, "Close the door of the blue house");
+            Assert.Equal("Fermez la porte de la maison rouge.", neutral.First().MemoryTranslationUnit.TargetSegment.ToPlain());
+
+            string tmx = Path.GetTempFileName(), index = Index + "-unknown";
+            File.WriteAllText(tmx, "<tmx version=\"1.4\"><header/><body><tu><tuv xml:lang=\"x-src\"><seg>Open the window</seg></tuv></tu></body></tmx>");
+            TmIndexer.Indexer.Index(tmx, index);
+            var found = Host.Program.Direction("tmindex://" + new Uri(index).AbsolutePath, "en-US", "de-DE").SearchText(new SearchSettings { Mode = SearchMode.NormalSearch }, "Open the window");
+            Assert.Equal("No translation for x-tra.t", found.Single().MemoryTranslationUnit.TargetSegment.ToPlain());
+        }
+
+        [Fact]
         public void ShowsTheDisplayInfoWithoutOpeningTheIndex()
         {
             string missing = Path.Combine(Path.GetTempPath(), "tmindex-none-" + Guid.NewGuid().ToString("N"));

@@ -315,9 +315,7 @@ namespace StudioPlugin.TranslationProvider.Database.Direct
                     for(int i=0; i<segments.Length; i++)
                     {
                         this.prev_tu_src = (i==0 ? null : segments[i-1]);
-						if (mask == null)
-                        results[i] = null;
-						else if (!mask[i])
+						if (mask != null && !mask[i])
                             results[i] = null;
                         else
                         {

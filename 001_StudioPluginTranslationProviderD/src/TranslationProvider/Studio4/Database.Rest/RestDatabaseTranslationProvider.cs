@@ -88,7 +88,7 @@ namespace StudioPlugin.TranslationProvider.Database.Rest
 			url = url.Replace(":cmd", "glosSrc");
 			
 			DateTime queryBegins = DateTime.Now;
-            WebRequest wr = WebRequest.Create(url + "query=" + Uri.EscapeDataString(string.Join(" ", words)).Replace("=", "%3d"));
+            WebRequest wr = WebRequest.Create(url + "query=" + Uri.EscapeUriString(string.Join(" ", words).Replace("=", "%3d")));
             wr.Method = "GET";
             if (httpProxy != null)
                 wr.Proxy = httpProxy;
