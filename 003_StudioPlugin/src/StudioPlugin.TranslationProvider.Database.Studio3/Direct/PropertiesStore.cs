@@ -58,14 +58,15 @@ namespace StudioPlugin.TranslationProvider.Database.Direct
         public virtual CiTable<String> mapFromDatabase(String text, CiTable<String> propMap, String prefix) {
             if (text == null || text.Length == 0) return propMap;
             // quoted pairs (JSON, HSTORE) may hold the separator in their values
-            String[] tokens = RE.ToString().StartsWith("\"") ? RE.Matches(text).Cast<Match>().Select(q => q.Value).ToArray() : text.Split(separator);
+            bool quoted = RE.ToString().StartsWith("\"");
+            String[] tokens = quoted ? RE.Matches(text).Cast<Match>().Select(q => q.Value).ToArray() : text.Split(separator);
             foreach (String token in tokens) {
                 Match m = RE.Match(token);
                 if (m.Success) {
                     String key = m.Groups[1].Value, val = m.Groups[2].Value;
                     if (keyEncoder == Uri.EscapeDataString) key = Uri.UnescapeDataString(key);
                     if (valEncoder == Uri.EscapeDataString) val = Uri.UnescapeDataString(val);
-                    if (RE.ToString().StartsWith("\"")) { key = Regex.Unescape(key); val = Regex.Unescape(val); }
+                    if (quoted) { key = Regex.Unescape(key); val = Regex.Unescape(val); }
                     propMap[prefix + key] = val;
                     logger.log("propsFromDb", "properties from db : " + prefix + m.Groups[1].Value + " => " + m.Groups[2].Value);
                 }

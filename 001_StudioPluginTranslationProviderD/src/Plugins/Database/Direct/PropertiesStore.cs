@@ -103,7 +103,8 @@ namespace StudioPlugin.TranslationProvider.Database.Direct
             if (text == null || text.Length == 0)
                 return propMap;
             // quoted pairs (JSON, HSTORE) may hold the separator in their values
-            String[] pairs = RE.ToString().StartsWith("\"") ? RE.Matches(text).Cast<Match>().Select(q => q.Value).ToArray() : text.Split(separator);
+            bool quoted = RE.ToString().StartsWith("\"");
+            String[] pairs = quoted ? RE.Matches(text).Cast<Match>().Select(q => q.Value).ToArray() : text.Split(separator);
 
             foreach (string pair in pairs)
             {
@@ -114,7 +115,7 @@ namespace StudioPlugin.TranslationProvider.Database.Direct
                     string val = m.Groups[2].Value;
                     if (keyEncoder == (Func<string, string>)Uri.EscapeDataString) key = Uri.UnescapeDataString(key);
                     if (valEncoder == (Func<string, string>)Uri.EscapeDataString) val = Uri.UnescapeDataString(val);
-                    if (RE.ToString().StartsWith("\"")) { key = Regex.Unescape(key); val = Regex.Unescape(val); }
+                    if (quoted) { key = Regex.Unescape(key); val = Regex.Unescape(val); }
                     propMap[prefix + key] = val;
 
                     logger.log("propsFromDb", "properties from db : " + prefix + m.Groups[1].Value + " => " + m.Groups[2].Value);
