@@ -15,6 +15,9 @@ namespace StudioPlugin.TranslationProvider.Database.Direct
         protected Func<String, String> keyEncoder = null, valEncoder = null;
         protected ILogger logger; protected String name;
 
+        // JSON and HSTORE keys and values: quoted, with their backslashes and quotes escaped
+        private static String quote(String value) { return "\"" + value.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\""; }
+
         public static PropertiesStore ForType(string type, ILogger logger)
         {
             PropertiesStore store = new PropertiesStore();
@@ -35,8 +38,8 @@ namespace StudioPlugin.TranslationProvider.Database.Direct
                 store.RE = new Regex("\"((?:[^\"\\\\]|\\\\.)+)\"\\s*:\\s*\"((?:[^\"\\\\]|\\\\.)+)\"");
                 store.separator = ',';
                 store.start = "{ "; store.end = " }"; store.pairSeparator = ","; store.keyValSeparator = ":";
-                store.keyEncoder = delegate(String value) { return "\"" + value.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\""; };
-                store.valEncoder = delegate(String value) { return "\"" + value.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\""; };
+                store.keyEncoder = quote;
+                store.valEncoder = quote;
                 return store;
             }
             if (type.Equals("HSTORE")) {
@@ -46,8 +49,8 @@ namespace StudioPlugin.TranslationProvider.Database.Direct
                 store.RE = new Regex("\"((?:[^\"\\\\]|\\\\.)+)\"\\s*=>\\s*\"((?:[^\"\\\\]|\\\\.)+)\"");
                 store.separator = ',';
                 store.start = store.end = ""; store.pairSeparator = ","; store.keyValSeparator = " => ";
-                store.keyEncoder = delegate(String value) { return "\"" + value.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\""; };
-                store.valEncoder = delegate(String value) { return "\"" + value.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\""; };
+                store.keyEncoder = quote;
+                store.valEncoder = quote;
                 return store;
             }
             if (type.Contains("(")) return new CompositeStore(logger, type);
@@ -58,7 +61,7 @@ namespace StudioPlugin.TranslationProvider.Database.Direct
         public virtual CiTable<String> mapFromDatabase(String text, CiTable<String> propMap, String prefix) {
             if (text == null || text.Length == 0) return propMap;
             // quoted pairs (JSON, HSTORE) may hold the separator in their values
-            bool quoted = RE.ToString().StartsWith("\"");
+            bool quoted = keyEncoder == quote;
             String[] tokens = quoted ? RE.Matches(text).Cast<Match>().Select(q => q.Value).ToArray() : text.Split(separator);
             foreach (String token in tokens) {
                 Match m = RE.Match(token);

@@ -61,7 +61,7 @@ namespace StudioPlugin.TranslationProvider.Database.Direct
                     ret.end = " }";
                     ret.pairSeparator = ",";
                     ret.keyValSeparator = ":";
-                    ret.keyEncoder = ret.valEncoder = (value) => "\"" + value.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
+                    ret.keyEncoder = ret.valEncoder = quote;
                 }
                 else if (type.Equals("HSTORE"))
                 {
@@ -73,7 +73,7 @@ namespace StudioPlugin.TranslationProvider.Database.Direct
                     ret.start = ret.end = "";
                     ret.pairSeparator = ",";
                     ret.keyValSeparator = " => ";
-                    ret.keyEncoder = ret.valEncoder = (value) => "\"" + value.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
+                    ret.keyEncoder = ret.valEncoder = quote;
                 }
                 else if (type.Contains("("))
                     ret = new CompositeStore(logger, type);
@@ -98,12 +98,18 @@ namespace StudioPlugin.TranslationProvider.Database.Direct
         protected Func<string, string> keyEncoder = null;
         protected Func<string, string> valEncoder = null;
 
+        // JSON and HSTORE keys and values: quoted, with their backslashes and quotes escaped
+        private static string quote(string value)
+        {
+            return "\"" + value.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
+        }
+
         public virtual CiTable<String> mapFromDatabase(String text, CiTable<String> propMap, string prefix)
         {
             if (text == null || text.Length == 0)
                 return propMap;
             // quoted pairs (JSON, HSTORE) may hold the separator in their values
-            bool quoted = RE.ToString().StartsWith("\"");
+            bool quoted = keyEncoder == (Func<string, string>)quote;
             String[] pairs = quoted ? RE.Matches(text).Cast<Match>().Select(q => q.Value).ToArray() : text.Split(separator);
 
             foreach (string pair in pairs)
