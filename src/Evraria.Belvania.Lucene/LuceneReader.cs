@@ -46,8 +46,7 @@ namespace Evraria.Belvania.Lucene
       stream.Dispose();
       foreach (var t in tokens)
       {
-        var localQuery = new Term(fieldName, t);
-        query.Add(new TermQuery(localQuery), Occur.SHOULD);
+        query.Add(new TermQuery(new Term(fieldName, t)), Occur.SHOULD);
       }
       var minimum = tokens.Count * 15 / 100;
       if (minimum > 1)
@@ -56,8 +55,7 @@ namespace Evraria.Belvania.Lucene
 
       searcher.Search(query, topScoreCollector);
 
-      var docs = topScoreCollector.GetTopDocs();
-      return docs.ScoreDocs;
+      return topScoreCollector.GetTopDocs().ScoreDocs;
     }
 
     public String findFieldName(CultureInfo info)

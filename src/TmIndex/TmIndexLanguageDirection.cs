@@ -117,7 +117,6 @@ namespace StudioPlugin.TranslationProvider.TmIndex
             InMemoryTranslationMemory mem = CurrentMemory;
             if (mem != null)
             {
-                ImportResult res;
                 var fields = mem.FieldDefinitions;
                 foreach (SearchResult result in results.Results)
                 {
@@ -128,7 +127,7 @@ namespace StudioPlugin.TranslationProvider.TmIndex
                             fields.Add(fd = new FieldDefinition(fv.Name, fv.ValueType));
                     if (fd != null) mem.Save();
 
-                    res = mem.LanguageDirection.AddTranslationUnit(result.MemoryTranslationUnit, new ImportSettings());
+                    mem.LanguageDirection.AddTranslationUnit(result.MemoryTranslationUnit, new ImportSettings());
                 }
                 results.Results.Clear();
                 settings.MinScore = 1;
@@ -178,9 +177,9 @@ namespace StudioPlugin.TranslationProvider.TmIndex
             }
 
             Match m;
-            foreach (IIndexableField fill in doc.Fields)
-                if ((m = Regex.Match(fill.Name, @"^([a-zA-Z\-])*?\.p\.(.+)$")).Success)
-                    tu.FieldValues.Add(new SingleStringFieldValue(m.Groups[2].Value, fill.GetStringValue()));
+            foreach (IIndexableField docField in doc.Fields)
+                if ((m = Regex.Match(docField.Name, @"^([a-zA-Z\-])*?\.p\.(.+)$")).Success)
+                    tu.FieldValues.Add(new SingleStringFieldValue(m.Groups[2].Value, docField.GetStringValue()));
 
             // in general the translation unit data
             tu.Origin = TranslationUnitOrigin.TM;
@@ -282,7 +281,7 @@ namespace StudioPlugin.TranslationProvider.TmIndex
                 ++i;
             }
 
-            return results.ToArray();
+            return results;
         }
 
         public ImportResult[] AddOrUpdateTranslationUnits(

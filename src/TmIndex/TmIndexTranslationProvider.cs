@@ -12,7 +12,7 @@ namespace StudioPlugin.TranslationProvider.TmIndex
     /// </summary>
     public class TmIndexTranslationProvider : ITranslationProvider
     {
-        public const string TmxTranslationProviderScheme = "tmindex";
+        public const string TmIndexTranslationProviderScheme = "tmindex";
 
         private string _path;
 
@@ -52,7 +52,7 @@ namespace StudioPlugin.TranslationProvider.TmIndex
 
         public Uri Uri
         {
-            get { return new Uri(TmxTranslationProviderScheme + new Uri(Path).AbsoluteUri.Substring("file".Length)); }
+            get { return new Uri(TmIndexTranslationProviderScheme + new Uri(Path).AbsoluteUri.Substring("file".Length)); }
         }
 
         public string Name

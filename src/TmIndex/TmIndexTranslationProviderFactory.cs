@@ -32,10 +32,7 @@ namespace StudioPlugin.TranslationProvider.TmIndex
                 throw new Exception("Cannot handle URI.");
             }
 
-            TmIndexTranslationProvider provider =
-                new TmIndexTranslationProvider(translationProviderUri);
-
-            return provider;
+            return new TmIndexTranslationProvider(translationProviderUri);
         }
 
         /// <summary>
@@ -61,7 +58,7 @@ namespace StudioPlugin.TranslationProvider.TmIndex
 
             return string.Equals(
                 translationProviderUri.Scheme,
-                TmIndexTranslationProvider.TmxTranslationProviderScheme,
+                TmIndexTranslationProvider.TmIndexTranslationProviderScheme,
                 StringComparison.OrdinalIgnoreCase);
         }
     }

@@ -33,9 +33,7 @@ namespace StudioPlugin.TranslationProvider.TmIndex
             FolderBrowserDialog dialog = new FolderBrowserDialog();
             if (dialog.ShowDialog(owner) == DialogResult.OK)
             {
-                TmIndexTranslationProvider result = new TmIndexTranslationProvider(dialog.SelectedPath);
-
-                return new ITranslationProvider[] { result };
+                return new ITranslationProvider[] { new TmIndexTranslationProvider(dialog.SelectedPath) };
             }
 
             return null;
@@ -116,7 +114,7 @@ namespace StudioPlugin.TranslationProvider.TmIndex
 
             return string.Equals(
                 translationProviderUri.Scheme,
-                TmIndexTranslationProvider.TmxTranslationProviderScheme,
+                TmIndexTranslationProvider.TmIndexTranslationProviderScheme,
                 StringComparison.CurrentCultureIgnoreCase);
         }
 
