@@ -19,16 +19,14 @@ namespace StudioPlugin.TranslationProvider.Common
                 string codeBase = Assembly.GetAssembly(typeof(AppConfig)).CodeBase;
                 System.UriBuilder uri = new System.UriBuilder(codeBase);
                 string path = Uri.UnescapeDataString(uri.Path);
-                path = Path.GetDirectoryName(path);
-                return path;
+                return Path.GetDirectoryName(path);
             }
         }
         public static string VersionLabel
         {
             get
             {
-                string vlabel;
-                vlabel = COMMON_INI_FILE["Display"]["Version.Label"];
+                string vlabel = COMMON_INI_FILE["Display"]["Version.Label"];
 
                 if (vlabel == null) return null;
                 if (vlabel.Trim().Length == 0) return null;

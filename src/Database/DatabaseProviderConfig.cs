@@ -122,7 +122,7 @@ namespace StudioPlugin.TranslationProvider.Database
           if (type == null) type = alts["Common.Field." + name + ".Type"];
           DialogFieldChanger aChanger = new DialogFieldChanger("Changers", name, alts, dynamicDialogs.ToArray(), type);
           result.Add(new DialogConfigChanger(aChanger));
-          foreach (DialogConfigDynamicInstance arch in dynamicDialogs) arch.Reconfigure(alts, aChanger.Name, aChanger.DefaultVal);
+          foreach (DialogConfigDynamicInstance dynamicDialog in dynamicDialogs) dynamicDialog.Reconfigure(alts, aChanger.Name, aChanger.DefaultVal);
         }
       }
 
@@ -205,7 +205,7 @@ namespace StudioPlugin.TranslationProvider.Database
       get
       {
         if (COMMON_INI_FILE["Display"]["PluginLongName"] == null) COMMON_INI_FILE["Display"]["PluginLongName"] = global::StudioPlugin.TranslationProvider.Database.PluginResources.Plugin_NiceName;
-        return COMMON_INI_FILE["Display"]["PluginLongName"].ToString();
+        return COMMON_INI_FILE["Display"]["PluginLongName"];
       }
     }
     public static string PLUGIN_SHORT_NAME
@@ -213,7 +213,7 @@ namespace StudioPlugin.TranslationProvider.Database
       get
       {
         if (COMMON_INI_FILE["Display"]["PluginShortName"] == null) COMMON_INI_FILE["Display"]["PluginShortName"] = global::StudioPlugin.TranslationProvider.Database.PluginResources.Plugin_NiceName;
-        return COMMON_INI_FILE["Display"]["PluginShortName"].ToString();
+        return COMMON_INI_FILE["Display"]["PluginShortName"];
       }
     }
     public static string RenamedResource(string resource)
@@ -274,23 +274,23 @@ namespace StudioPlugin.TranslationProvider.Database
         string[] parts = pattern.Split('/');
         byte bits = Byte.Parse(parts[1]);
         IPAddress mask = SubnetMask.CreateByNetBitLength(bits);
-        IPAddress nwa = IPAddress.Parse(parts[0]);
+        IPAddress network = IPAddress.Parse(parts[0]);
         foreach (IPAddress ip in list)
         {
-          bool b = ip.IsInSameSubnet(nwa, mask);
+          bool b = ip.IsInSameSubnet(network, mask);
           if (commonLogger != null)
-            commonLogger.log("config-detail", "Checking for host " + hostName + " IP " + ip + " against " + nwa + " for mask " + mask + " size " + bits + " = " + b);
+            commonLogger.log("config-detail", "Checking for host " + hostName + " IP " + ip + " against " + network + " for mask " + mask + " size " + bits + " = " + b);
           if (b) return true;
         }
       }
       else if (Regex.IsMatch(pattern, @"(\d{1,3}\.){3}\d{1,3}"))
       {
-        IPAddress wire = IPAddress.Parse(pattern);
+        IPAddress address = IPAddress.Parse(pattern);
         foreach (IPAddress ip in list)
         {
-          bool b = wire.Equals(ip);
+          bool b = address.Equals(ip);
           if (commonLogger != null)
-            commonLogger.log("config-detail", "Checking for host " + hostName + " IP " + ip + " equals " + wire + " = " + b);
+            commonLogger.log("config-detail", "Checking for host " + hostName + " IP " + ip + " equals " + address + " = " + b);
           if (b) return true;
         }
       }

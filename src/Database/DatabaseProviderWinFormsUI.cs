@@ -26,31 +26,31 @@ namespace StudioPlugin.TranslationProvider.Database
 				Text = "Choose access mode";
 				AutoSize=true;
 				AutoSizeMode=AutoSizeMode.GrowAndShrink;
-				var Controls2= new TableLayoutPanel() {
+				var listPanel= new TableLayoutPanel() {
 						AutoSize = true,
 						AutoSizeMode = AutoSizeMode.GrowAndShrink,
 						ColumnCount = 1
 					};
-				Controls.Add(Controls2);
+				Controls.Add(listPanel);
 				int i=0;
 				foreach (var config in DatabaseProviderConfig.AllDialogsList())
-					Controls2.Controls.Add(config.DisplayInList(this), 0, i++);
-				Controls2.Controls.Add(new Label() { }, 0, i++);
-				Controls2.Controls.Add(new Button() {
+					listPanel.Controls.Add(config.DisplayInList(this), 0, i++);
+				listPanel.Controls.Add(new Label() { }, 0, i++);
+				listPanel.Controls.Add(new Button() {
 						Text = "Cancel",
 						Width = 250,
 						DialogResult=DialogResult.Cancel
 					}, 0, i++);
 				string VLabel = AppConfig.VersionLabel;
 				if (VLabel != null) 
-					Controls2.Controls.Add(
+					listPanel.Controls.Add(
 						new Label() {
 							AutoSize = true,
 							Anchor = AnchorStyles.Right,
 							Text = VLabel, TextAlign = System.Drawing.ContentAlignment.BottomRight
 						}, 0, i++);
 				StartPosition=FormStartPosition.CenterParent;
-				Controls2.RowCount = i;
+				listPanel.RowCount = i;
 			}
 		}
 		

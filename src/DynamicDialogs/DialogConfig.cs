@@ -42,7 +42,7 @@ namespace StudioPlugin.TranslationProvider.DynamicDialogs
         OptionsDialog dialog = listForm.SelectedDialog = CreateDialog();
         if (dialog == null) throw new Exception("Configuration error: cannot build uri for "+Title);
         dialog.DatabaseType = listForm.DatabaseType;
-        listForm.DialogResult = dialog.ShowDialog((IWin32Window) listForm);
+        listForm.DialogResult = dialog.ShowDialog(listForm);
         listForm.Close();
       };
       return button;
@@ -237,7 +237,6 @@ namespace StudioPlugin.TranslationProvider.DynamicDialogs
       LongInstanceName = Conf[name+".LongInstanceName"];
       if (ShortInstanceName == null) ShortInstanceName = Conf[name+".InstanceName"];
       if (LongInstanceName == null) LongInstanceName = Conf[name+".InstanceName"];
-      IPAddress[] myAddr = Dns.GetHostEntry(Dns.GetHostName()).AddressList;
       if (CheckCreationAllowed(Conf, name, null)) {
         AppConfig.commonLogger.log("config", "No restriction, creating creation service URL");
         CreationServiceUrl = Conf[name+".CreationService.Url"];

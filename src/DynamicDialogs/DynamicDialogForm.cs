@@ -182,9 +182,9 @@ namespace StudioPlugin.TranslationProvider.DynamicDialogs
                     dfo = Configuration.fieldByName(key) as DialogFieldOther;
                     if (dfo.Type.StartsWith("string @@ 0"))
                     {
-                        string mustw = dfo.Type.Substring(10);
+                        string zeros = dfo.Type.Substring(10);
                         boxes[key].Text = boxes[key].Text.Trim();
-                        while (boxes[key].Text.Length < mustw.Length)
+                        while (boxes[key].Text.Length < zeros.Length)
                             boxes[key].Text = "0" + boxes[key].Text;
                     }
                     return boxes[key].Text;
@@ -204,8 +204,8 @@ namespace StudioPlugin.TranslationProvider.DynamicDialogs
         public DynamicOptionsForm(DialogConfigDynamicInstance config, CiTable<string> values = null) : base(config, values)
         {
             conf = config;
-            string tmp = string.Join(";",conf.Changers.Select(item=>item+": "+conf.ChangerValueLabel(item)));
-            if (tmp != null && tmp.Length > 0) Text += " (" + tmp + ")";
+            string changerLabels = string.Join(";",conf.Changers.Select(item=>item+": "+conf.ChangerValueLabel(item)));
+            if (changerLabels != null && changerLabels.Length > 0) Text += " (" + changerLabels + ")";
         }
         protected override void AddAdvancedButton(TableLayoutPanel buttonsPanel)
         {
@@ -214,8 +214,7 @@ namespace StudioPlugin.TranslationProvider.DynamicDialogs
             buttonsPanel.ColumnCount++;
             btnAdvanced.Click += (ev, obj) =>
             {
-                DatabaseTranslationOptions opt = Options;
-                OptionsDialog optDialog = opt.CreateDialog();
+                OptionsDialog optDialog = Options.CreateDialog();
                 if (optDialog.ShowDialog(this) == DialogResult.OK)
                 {
                     _opt = optDialog.Options;
@@ -240,16 +239,14 @@ namespace StudioPlugin.TranslationProvider.DynamicDialogs
         {
             get
             {
-                CiTable<string> values = ActualValues;
-                return AppConfig.commonInterpolation.Vars_Interpolation(conf.CreationServiceUrl, values);
+                return AppConfig.commonInterpolation.Vars_Interpolation(conf.CreationServiceUrl, ActualValues);
             }
         }
         public override string CreationServiceExpect
         {
             get
             {
-                CiTable<string> values = ActualValues;
-                return AppConfig.commonInterpolation.Vars_Interpolation(conf.CreationServiceExpect, values);
+                return AppConfig.commonInterpolation.Vars_Interpolation(conf.CreationServiceExpect, ActualValues);
             }
         }
         public override string CreationServiceAuth
@@ -259,8 +256,7 @@ namespace StudioPlugin.TranslationProvider.DynamicDialogs
                 string auth = conf.CreationServiceAuth;
                 if (auth == null) return null;
                 if (auth.Length == 0) return null;
-                CiTable<string> values = ActualValues;
-                return AppConfig.commonInterpolation.Vars_Interpolation(conf.CreationServiceAuth, values);
+                return AppConfig.commonInterpolation.Vars_Interpolation(conf.CreationServiceAuth, ActualValues);
             }
         }
         public DialogResult CallExtra()
@@ -278,10 +274,9 @@ namespace StudioPlugin.TranslationProvider.DynamicDialogs
                     CiTable<string> changed = extraDialog.CheckCompareValues(ActualValues);
                     if (changed == null) return dr;
                     if (changed.Count == 0) return dr;
-                    string changedField = changed.Keys.First();
-                    changedField = "Value of " + changedField + " differs from the one typed in previous window, are you sure?\n"
+                    string question = "Value of " + changed.Keys.First() + " differs from the one typed in previous window, are you sure?\n"
                         + "Type 'YES' to confirm, 'NO' to retry, 'Cancel' to abort all";
-                    switch (MessageBox.Show(changedField, "Warn", MessageBoxButtons.YesNoCancel))
+                    switch (MessageBox.Show(question, "Warn", MessageBoxButtons.YesNoCancel))
                     {
                         case DialogResult.Cancel:
                             return DialogResult.Cancel;
@@ -344,10 +339,10 @@ namespace StudioPlugin.TranslationProvider.DynamicDialogs
                             AppConfig.commonLogger.log("", "Trying with " + m2.Groups[0]);
                             if (Regex.IsMatch(missing, m2.Groups[1].Value))
                             {
-                                string rm = Regex.Replace(m2.Groups[1].Value, @"\(.+?\)", "");
-                                AppConfig.commonLogger.log("", "Could work with " + rm + " = " + vars[rm]);
-                                if (vars[rm] != null)
-                                    return vars[rm];
+                                string variable = Regex.Replace(m2.Groups[1].Value, @"\(.+?\)", "");
+                                AppConfig.commonLogger.log("", "Could work with " + variable + " = " + vars[variable]);
+                                if (vars[variable] != null)
+                                    return vars[variable];
                             }
                         }
                         return "";

@@ -420,18 +420,18 @@ namespace StudioPlugin.TranslationProvider.DynamicDialogs
 
       if (!restrictedChangeSave)
       {
-        TableLayoutPanel but = new TableLayoutPanel
+        TableLayoutPanel buttonsPanel = new TableLayoutPanel
         {
           AutoSize = true,
           AutoSizeMode = AutoSizeMode.GrowAndShrink,
           RowCount = 1,
           ColumnCount = 3
         };
-        listForm.Controls.Add(but);
-        but.Dock = DockStyle.Bottom;
-        but.Controls.Add(new Button { Text = "OK for now", DialogResult = DialogResult.OK });
+        listForm.Controls.Add(buttonsPanel);
+        buttonsPanel.Dock = DockStyle.Bottom;
+        buttonsPanel.Controls.Add(new Button { Text = "OK for now", DialogResult = DialogResult.OK });
         Button dflt = new Button { Text = "Set default" };
-        but.Controls.Add(dflt);
+        buttonsPanel.Controls.Add(dflt);
         dflt.Click += delegate (Object ev, EventArgs obj) {
           try
           {
@@ -446,29 +446,28 @@ namespace StudioPlugin.TranslationProvider.DynamicDialogs
           }
           listForm.DialogResult = DialogResult.OK;
         };
-        but.Controls.Add(new Button { Text = "Cancel", DialogResult = DialogResult.Cancel });
+        buttonsPanel.Controls.Add(new Button { Text = "Cancel", DialogResult = DialogResult.Cancel });
       }
       else
       {
-        TableLayoutPanel but = new TableLayoutPanel
+        TableLayoutPanel buttonsPanel = new TableLayoutPanel
         {
           AutoSize = true,
           AutoSizeMode = AutoSizeMode.GrowAndShrink,
           RowCount = 1,
           ColumnCount = 2
         };
-        listForm.Controls.Add(but);
-        but.Dock = DockStyle.Bottom;
-        but.Controls.Add(new Button { Text = "OK", DialogResult = DialogResult.OK });
-        but.Controls.Add(new Button { Text = "Cancel", DialogResult = DialogResult.Cancel });
+        listForm.Controls.Add(buttonsPanel);
+        buttonsPanel.Dock = DockStyle.Bottom;
+        buttonsPanel.Controls.Add(new Button { Text = "OK", DialogResult = DialogResult.OK });
+        buttonsPanel.Controls.Add(new Button { Text = "Cancel", DialogResult = DialogResult.Cancel });
       }
 
       if (listForm.ShowDialog(dialog) == DialogResult.OK)
       {
         try
         {
-          ComboBox cb = ctrl as ComboBox;
-          return cb.SelectedItem;
+          return (ctrl as ComboBox).SelectedItem;
         }
         catch { }
       }
@@ -526,13 +525,13 @@ namespace StudioPlugin.TranslationProvider.DynamicDialogs
         {
           string expect = AppConfig.commonInterpolation.Vars_Interpolation(ListServiceExpect, vars, null);
           AppConfig.commonLogger.log("dynamicform-check", "Searching for " + expect);
-          string t;
-          while ((t = reader.ReadLine()) != null)
+          string line;
+          while ((line = reader.ReadLine()) != null)
           {
-            AppConfig.commonLogger.log("dynamicform-check-detailed", "RECEIVED: " + t);
+            AppConfig.commonLogger.log("dynamicform-check-detailed", "RECEIVED: " + line);
             if (!isIn)
             {
-              if (t.Contains(ListServiceStart))
+              if (line.Contains(ListServiceStart))
               {
                 isIn = true;
                 AppConfig.commonLogger.log("dynamicform-check-detailed", "Start point found");
@@ -540,10 +539,10 @@ namespace StudioPlugin.TranslationProvider.DynamicDialogs
             }
             if (isIn)
             {
-              foreach (Match m1 in Regex.Matches(t, expect))
+              foreach (Match m1 in Regex.Matches(line, expect))
                 if (m1.Success)
                   yield return Regex.Replace(ListServiceValue, @"\$(\d+)", m2 => m1.Groups[int.Parse(m2.Groups[1].Value)].Value);
-              if (ListServiceEnd != null) if (ListServiceEnd.Trim().Length > 0) if (t.Contains(ListServiceEnd)) break;
+              if (ListServiceEnd != null) if (ListServiceEnd.Trim().Length > 0) if (line.Contains(ListServiceEnd)) break;
             }
           }
         }
@@ -582,17 +581,17 @@ namespace StudioPlugin.TranslationProvider.DynamicDialogs
         {
           AppConfig.commonLogger.log("", "List service " + ListServiceUrl + ": " + e.Message);
         }
-        TableLayoutPanel but = new TableLayoutPanel
+        TableLayoutPanel buttonsPanel = new TableLayoutPanel
         {
           AutoSize = true,
           AutoSizeMode = AutoSizeMode.GrowAndShrink,
           RowCount = 1,
           ColumnCount = 2
         };
-        listForm.Controls.Add(but);
-        but.Dock = DockStyle.Bottom;
-        but.Controls.Add(new Button { Text = "OK", DialogResult = DialogResult.OK });
-        but.Controls.Add(new Button { Text = "Cancel", DialogResult = DialogResult.Cancel });
+        listForm.Controls.Add(buttonsPanel);
+        buttonsPanel.Dock = DockStyle.Bottom;
+        buttonsPanel.Controls.Add(new Button { Text = "OK", DialogResult = DialogResult.OK });
+        buttonsPanel.Controls.Add(new Button { Text = "Cancel", DialogResult = DialogResult.Cancel });
 
         if (listForm.ShowDialog(dialog) == DialogResult.OK && values.SelectedItem != null)
           box.Text = values.SelectedItem.ToString();

@@ -39,7 +39,7 @@ namespace StudioPlugin.TranslationProvider.DynamicDialogs
                 String[] patterns = DialogFieldOther.ToRegex(type, ch, true, true, VarInterpolation.Regex_Variables.Match("${Field." + ch + "}")).Split('|');
                 patterns[0] = patterns[0].Substring(1);
                 patterns[patterns.Length - 1] = patterns[patterns.Length - 1].Substring(0, patterns[patterns.Length - 1].Length - 1);
-                String[] values = type.Substring(type.IndexOf(':') + 1).Split('|').ToArray();
+                String[] values = type.Substring(type.IndexOf(':') + 1).Split('|');
                 for (int i = 0; i < patterns.Length; i++)
                 {
                     String newUri = Conf[obj.Name + ".URI[" + patterns[i] + "]"];
@@ -386,13 +386,13 @@ namespace StudioPlugin.TranslationProvider.DynamicDialogs
                     else if (variable.Contains("("))
                     {
 
-                        HashSet<String> tr = new HashSet<String>();
+                        HashSet<String> matchingValues = new HashSet<String>();
                         foreach (KeyValuePair<String, String> pair in consts)
                         {
                             if (Regex.IsMatch(pair.Key, "Const." + variable.Replace("[", "\\[").Replace("]", "\\]"), RegexOptions.IgnoreCase))
-                                tr.Add(pair.Value);
+                                matchingValues.Add(pair.Value);
                         }
-                        ret = "(?:" + String.Join("|", tr.ToArray()) + ")";
+                        ret = "(?:" + String.Join("|", matchingValues.ToArray()) + ")";
                     }
                     else ret = consts["Const." + variable];
                     return ret;
