@@ -183,7 +183,7 @@ namespace StudioPlugin.TranslationProvider.DynamicDialogs
         VarInterpolation vi = new VarInterpolation(AppConfig.commonLogger, new CiTable<string>());
         result = VarInterpolation.Regex_Variables.Replace(result, (Match match) =>
                        {
-                           if (match.Groups[2].Value.Equals("Field."+fieldName, StringComparison.CurrentCultureIgnoreCase)) {
+                           if (match.Groups[VarInterpolation.POS_VARNAME].Value.Equals("Field."+fieldName, StringComparison.CurrentCultureIgnoreCase)) {
                              vi.Fields["Field."+fieldName] = newValue;
                              return vi.Evaluate(match, vi.Fields);
                            }
@@ -291,8 +291,8 @@ namespace StudioPlugin.TranslationProvider.DynamicDialogs
 
     internal string ExpandFieldTypes(Match m, List<string> varList, CiTable<string> Conf)
     {
-      AppConfig.commonLogger.log("dialog-fields-expand", "Expanding "+m.Groups[0].Value+" ("+m.Groups[2].Value+")");
-      string fieldName = m.Groups[2].Value;
+      AppConfig.commonLogger.log("dialog-fields-expand", "Expanding "+m.Groups[0].Value+" ("+m.Groups[VarInterpolation.POS_VARNAME].Value+")");
+      string fieldName = m.Groups[VarInterpolation.POS_VARNAME].Value;
       if (fieldName.Contains(',')) fieldName = fieldName.Substring(0, fieldName.IndexOf(','));
       if (fieldName.Equals("Auto.DatabaseType", StringComparison.CurrentCultureIgnoreCase)) {
         if (varList != null) varList.Add(fieldName);

@@ -331,7 +331,7 @@ namespace StudioPlugin.TranslationProvider.DynamicDialogs
                 {
                     uri = AppConfig.commonInterpolation.Vars_Interpolation(uri, vars);
                     uri = VarInterpolation.Regex_Error.Replace(uri, (m1) => {
-                        string missing = m1.Groups[2].Value;
+                        string missing = m1.Groups[VarInterpolation.POS_VARNAME].Value;
                         string regex = VarInterpolation.Regex_Variables.Replace(conf.UriString, @"([\w\.]+)");
                         AppConfig.commonLogger.log("", "Recursive var absent: " + missing + "\n\tTrying " + regex);
                         for (Match m2 = Regex.Match(regex, @"\$\{(.+?)\}"); m2.Success; m2 = m2.NextMatch())

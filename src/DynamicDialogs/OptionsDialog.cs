@@ -63,7 +63,7 @@ namespace StudioPlugin.TranslationProvider.DynamicDialogs
 
                 altPattern = Regex.Replace(altPattern, @"\\(.)", "$1");
                 Match altPatternM = VarInterpolation.Regex_Variables.Match(altPattern);
-                String alt_var_to_set = altPatternM.Success ? altPatternM.Groups[2].Value : "";
+                String alt_var_to_set = altPatternM.Success ? altPatternM.Groups[VarInterpolation.POS_VARNAME].Value : "";
 
                 List<RecognizerExpression> new_exprs0 = new List<RecognizerExpression>();
 
