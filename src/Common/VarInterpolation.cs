@@ -163,7 +163,7 @@ namespace StudioPlugin.TranslationProvider.Common {
 			string varValue = null;
             logger.log("var-expression-detailed","Evaluating "+match.Groups[0].Value);
             for(int i=0;i<=POS_NEXT_VAR;i++) logger.log("var-matches","Match "+i+" = "+match.Groups[i].Value);
-			foreach(string prop in match.Groups[2].Value.Split(',')) {
+			foreach(string prop in match.Groups[POS_VARNAME].Value.Split(',')) {
 				if (prop.Equals("")) {varValue="";break;}
 				varValue = propMap[prop];
 				if (varValue==null) varValue = GetStandardVariable(prop);
@@ -181,33 +181,33 @@ namespace StudioPlugin.TranslationProvider.Common {
                     break;                        
                 } 
                 if (varValue==null) varValue="##["+prop+"]##"; 
-                if ((match.Groups[POS_NEXT_VAR].Value.Length<1) && (match.Groups[2].Value.EndsWith(prop)))
-                    logger.log("var-errors-detailed","In expression "+match.Groups[2].Value+" none of the variables was found");
+                if ((match.Groups[POS_NEXT_VAR].Value.Length<1) && (match.Groups[POS_VARNAME].Value.EndsWith(prop)))
+                    logger.log("var-errors-detailed","In expression "+match.Groups[POS_VARNAME].Value+" none of the variables was found");
             }
 			
 			if (!varValue.StartsWith("##[")) {
                 // Filters
-                if (match.Groups[3].Length>0) {
-                    string[] tokens = varValue.Split(match.Groups[3].Value.ToCharArray());
-                    int index = int.Parse(match.Groups[4].Value);
+                if (match.Groups[POS_SPLIT_SEPARATORS].Length>0) {
+                    string[] tokens = varValue.Split(match.Groups[POS_SPLIT_SEPARATORS].Value.ToCharArray());
+                    int index = int.Parse(match.Groups[POS_SPLIT_ID].Value);
                     if (index < 0) index += tokens.Length;
                     try { varValue = tokens[index]; }
-                    catch { varValue = "##["+match.Groups[2].Value+"|"+match.Groups[3].Value+"|"+match.Groups[4].Value+"]##"; }
-                    if (tokens.Length==1) varValue = "##["+match.Groups[2].Value+"|"+match.Groups[3].Value+"|"+match.Groups[4].Value+"]##";
+                    catch { varValue = "##["+match.Groups[POS_VARNAME].Value+"|"+match.Groups[POS_SPLIT_SEPARATORS].Value+"|"+match.Groups[POS_SPLIT_ID].Value+"]##"; }
+                    if (tokens.Length==1) varValue = "##["+match.Groups[POS_VARNAME].Value+"|"+match.Groups[POS_SPLIT_SEPARATORS].Value+"|"+match.Groups[POS_SPLIT_ID].Value+"]##";
 				}
                 
                 // Substring
-                if (match.Groups[5].Length > 0 ) {
-                    int start = int.Parse(match.Groups[5].Value);
+                if (match.Groups[POS_SUBSTR_START].Length > 0 ) {
+                    int start = int.Parse(match.Groups[POS_SUBSTR_START].Value);
                     if (start < 0) start += varValue.Length;
-                    if (match.Groups[7].Length > 0) {
-                        int end = int.Parse(match.Groups[7].Value);
-                        if (match.Groups[6].Value.Equals("..")) end -= start;
+                    if (match.Groups[POS_SUBSTR_END].Length > 0) {
+                        int end = int.Parse(match.Groups[POS_SUBSTR_END].Value);
+                        if (match.Groups[POS_SUBSTR_SYMBOL].Value.Equals("..")) end -= start;
                         if (end < 0) end += varValue.Length;
                         try { varValue = varValue.Substring(start,end); }
-                        catch { varValue = "##["+match.Groups[2].Value+"="+varValue+":"+start+","+end+"]##"; }
+                        catch { varValue = "##["+match.Groups[POS_VARNAME].Value+"="+varValue+":"+start+","+end+"]##"; }
                     } else try { varValue = varValue.Substring(start); }
-                        catch { varValue = "##["+match.Groups[2].Value+"="+varValue+":"+start+"]##"; }
+                        catch { varValue = "##["+match.Groups[POS_VARNAME].Value+"="+varValue+":"+start+"]##"; }
                 }
 				
                 if (match.Groups[POS_FORMAT_CODE].Length > 0) {
@@ -267,8 +267,8 @@ namespace StudioPlugin.TranslationProvider.Common {
 			}
             
             // Type check: authorized list or regexp
-            if (match.Groups[1].Length>0) {
-                string spec = match.Groups[1].Value;
+            if (match.Groups[POS_VARTYPE].Length>0) {
+                string spec = match.Groups[POS_VARTYPE].Value;
                 string backupValue = match.Groups[0].Value;
                 backupValue = backupValue.Substring(spec.Length+3); 
                 if (backupValue.Contains(";")) backupValue=backupValue.Substring(0,backupValue.IndexOf(';'));
@@ -277,11 +277,11 @@ namespace StudioPlugin.TranslationProvider.Common {
                     spec = fieldsSpec["_Valid_"+spec.Substring(1)];
                     if (spec!=null && spec.Length>0) {
                         if (spec.Contains("$")) spec = Vars_Interpolation(spec,propMap);
-                        if (!validate(backupValue, varValue, spec)) varValue = "##["+match.Groups[1].Value+"#"+backupValue+">>"+varValue+"]##";
+                        if (!validate(backupValue, varValue, spec)) varValue = "##["+match.Groups[POS_VARTYPE].Value+"#"+backupValue+">>"+varValue+"]##";
                     }
                 } else if (spec.StartsWith("/")) {
                     spec = spec.Replace("/","");
-                    if (!new Regex(spec).IsMatch(varValue)) varValue = "##["+match.Groups[1].Value+"#"+backupValue+">>"+varValue+"]##";
+                    if (!new Regex(spec).IsMatch(varValue)) varValue = "##["+match.Groups[POS_VARTYPE].Value+"#"+backupValue+">>"+varValue+"]##";
                 }
             }
 
@@ -290,8 +290,8 @@ namespace StudioPlugin.TranslationProvider.Common {
                     string match0 = match.Groups[0].Value.Substring(2);
                     string or = match.Groups[POS_NEXT_VAR].Value.Substring(1);
                     match0 = match0.Substring(0,match0.IndexOf(';'));
-                    if (match.Groups[1].Length>0)
-                        or = match.Groups[1].Value+"#"+or;
+                    if (match.Groups[POS_VARTYPE].Length>0)
+                        or = match.Groups[POS_VARTYPE].Value+"#"+or;
                     logger.log("var-expression-detailed","Could not evaluate "+match0+", trying "+or);
                     Match m = Regex_Variables.Match("${"+or+"}");
                     if (m.Success) return Evaluate(m, propMap, null);
@@ -320,9 +320,9 @@ namespace StudioPlugin.TranslationProvider.Common {
 			} else if (type.StartsWith("int",StringComparison.CurrentCultureIgnoreCase)) {
                 try {int.Parse(val);matches=true;} catch {}
 			} else if (type.StartsWith("string =~ ",StringComparison.CurrentCultureIgnoreCase)) {
-                matches = (new Regex(type.Substring(POS_NEXT_VAR).Trim()).IsMatch(val));
+                matches = (new Regex(type.Substring("string =~ ".Length).Trim()).IsMatch(val));
 			} else if (type.StartsWith("string @@ ",StringComparison.CurrentCultureIgnoreCase)) {
-                matches = (new Regex(FieldTypeToRegex(type.Substring(POS_NEXT_VAR))).IsMatch(val));
+                matches = (new Regex(FieldTypeToRegex(type.Substring("string @@ ".Length))).IsMatch(val));
 			} else if (type.StartsWith("bool",StringComparison.CurrentCultureIgnoreCase)) {
                 matches = ("true".Equals(val,StringComparison.CurrentCultureIgnoreCase) || ("false".Equals(val,StringComparison.CurrentCultureIgnoreCase)));
             }
@@ -334,9 +334,9 @@ namespace StudioPlugin.TranslationProvider.Common {
 			if (type.StartsWith("int",StringComparison.CurrentCultureIgnoreCase)) {
                 return "(\\d+)";
 			} else if (type.StartsWith("string =~ ",StringComparison.CurrentCultureIgnoreCase)) {
-                return "("+type.Substring(POS_NEXT_VAR)+")";
+                return "("+type.Substring("string =~ ".Length)+")";
 			} else if (type.StartsWith("string @@ ",StringComparison.CurrentCultureIgnoreCase)) {
-				string nf = type.Substring(POS_NEXT_VAR);
+				string nf = type.Substring("string @@ ".Length);
 				nf = nf.Replace("0","\\d").Replace("9","\\d?")
 				   .Replace(".","\\.").Replace("+","[\\+\\-]").Replace("-","[\\+\\-]?");
 				nf = nf.Replace("S","\\s").Replace("A","\\p{Letter}").Replace("W","\\w").Replace("L","\\p{Lower}").Replace("U","\\p{Upper}");
@@ -470,15 +470,15 @@ namespace StudioPlugin.TranslationProvider.Common {
                     return;
                 } else {
                     while (m.Success) {
-                        string error = fieldsSpec["_Missing_"+m.Groups[2].Value];
+                        string error = fieldsSpec["_Missing_"+m.Groups[POS_VARNAME].Value];
                         if (error==null) error = fieldsSpec["_Missing"];
                         if (error==null) error = "'${err}'?";
                         if (error.StartsWith("#Empty",StringComparison.InvariantCultureIgnoreCase)) 
                             val = val.Substring(0,m.Index)+val.Substring(m.Index+m.Length);
                         else {
                             if (error.StartsWith("#Cancel",StringComparison.InvariantCultureIgnoreCase)) return;
-                            if (m.Groups[3].Value.Length>0) error=error.Replace("${err}",m.Groups[2].Value+"|"+m.Groups[3].Value+"|"+m.Groups[4].Value);
-                            else error=error.Replace("${err}",m.Groups[2].Value);
+                            if (m.Groups[POS_SPLIT_SEPARATORS].Value.Length>0) error=error.Replace("${err}",m.Groups[POS_VARNAME].Value+"|"+m.Groups[POS_SPLIT_SEPARATORS].Value+"|"+m.Groups[POS_SPLIT_ID].Value);
+                            else error=error.Replace("${err}",m.Groups[POS_VARNAME].Value);
                             val = val.Substring(0,m.Index)+error+val.Substring(m.Index+m.Length);
                         }
                         m=Regex_Error.Match(val);
