@@ -483,14 +483,14 @@ namespace StudioPlugin.TranslationProvider.Common
             if (type.Contains("$"))
               type = Vars_Interpolation(type, propMap, fieldsSpec, logger);
             if (!validate(toEval, val, type, logger))
-              val = "##[" + match.Groups[1].Value + "#" + toEval + ">>" + val + "]##";
+              val = "##[" + match.Groups[POS_VARTYPE].Value + "#" + toEval + ">>" + val + "]##";
           }
         }
         else if (type.StartsWith("/"))
         {
           type = type.Replace("/", "");
           if (!new System.Text.RegularExpressions.Regex(type).IsMatch(val))
-            val = "##[" + match.Groups[1].Value + "#" + toEval + ">>" + val + "]##";
+            val = "##[" + match.Groups[POS_VARTYPE].Value + "#" + toEval + ">>" + val + "]##";
         }
       }
       // NEXT TRY
@@ -500,8 +500,8 @@ namespace StudioPlugin.TranslationProvider.Common
           String prop = match.Groups[0].Value.Substring(2);
           String next = match.Groups[POS_NEXT_VAR].Value.Substring(1);
           prop = prop.Substring(0, prop.IndexOf(';'));
-          if (match.Groups[1].Length > 0)
-            next = match.Groups[1].Value + "#" + next;
+          if (match.Groups[POS_VARTYPE].Length > 0)
+            next = match.Groups[POS_VARTYPE].Value + "#" + next;
           logger.log("var-expression-detailed", "Could not evaluate {" + prop + "}, trying {" + next + "}");
           // VARIABLE NAME
           Match m = Regex_Variables.Match("${" + next + "}");
@@ -509,7 +509,7 @@ namespace StudioPlugin.TranslationProvider.Common
             return Evaluate(m, propMap, fieldsSpec, logger);
           if (next.EndsWith("'"))
           {
-            next = next.Substring(match.Groups[1].Length > 0 ? match.Groups[1].Length + 2 : 1);
+            next = next.Substring(match.Groups[POS_VARTYPE].Length > 0 ? match.Groups[POS_VARTYPE].Length + 2 : 1);
             next = next.Substring(0, next.Length - 1);
             logger.log("var-value-detailed", "Evaluated as a constant: <<" + next + ">>");
             return next;
@@ -846,7 +846,7 @@ namespace StudioPlugin.TranslationProvider.Common
           return false;
         while (m.Success)
         {
-          String repl = fieldsSpec["_Missing_" + m.Groups[2].Value];
+          String repl = fieldsSpec["_Missing_" + m.Groups[POS_VARNAME].Value];
           if (repl == null)
             repl = fieldsSpec["_Missing"];
           if (repl == null)
@@ -857,10 +857,10 @@ namespace StudioPlugin.TranslationProvider.Common
           {
             if (repl.StartsWith("#Cancel", StringComparison.InvariantCultureIgnoreCase))
               return false;
-            else if (m.Groups[3].Value.Length>0)
-              repl = repl.Replace("${err}", m.Groups[2].Value+"|"+m.Groups[3].Value+"|"+m.Groups[4].Value);
+            else if (m.Groups[POS_SPLIT_SEPARATORS].Value.Length>0)
+              repl = repl.Replace("${err}", m.Groups[POS_VARNAME].Value+"|"+m.Groups[POS_SPLIT_SEPARATORS].Value+"|"+m.Groups[POS_SPLIT_ID].Value);
             else
-              repl = repl.Replace("${err}", m.Groups[2].Value);
+              repl = repl.Replace("${err}", m.Groups[POS_VARNAME].Value);
             value = value.Substring(0, m.Index) + repl + value.Substring(m.Index + m.Length);
           }
           m = Regex_Error.Match(value);
