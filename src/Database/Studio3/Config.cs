@@ -147,7 +147,7 @@ namespace StudioPlugin.TranslationProvider.Database
 			if (value == null) value = Conf[Name+"."+var];
 			if (value == null) { return value; }
 			value = VarInterpolation.Regex_Variables.Replace(value, (match) => {
-			                                                 	if (match.Groups[2].Value.Equals("Field."+fieldName, StringComparison.CurrentCultureIgnoreCase)) {
+			                                                 	if (match.Groups[VarInterpolation.POS_VARNAME].Value.Equals("Field."+fieldName, StringComparison.CurrentCultureIgnoreCase)) {
 			                                                 		CiTable<string> Tmp = new CiTable<string>();
 			                                                 		Tmp["Field."+fieldName] = newValue;
 			                                                 		return VarInterpolation.Evaluate(match, Tmp, Tmp, AppConfig.commonLogger, null);

@@ -185,7 +185,7 @@ namespace StudioPlugin.TranslationProvider.Database
 
         String fieldName = null;
         Match m = VarInterpolation.Regex_Variables.Match(searchExpr);
-        if (m.Success) fieldName = m.Groups[2].Value;
+        if (m.Success) fieldName = m.Groups[VarInterpolation.POS_VARNAME].Value;
         fieldName = fieldName.Substring(6);
         varList.Add(fieldName);
 
@@ -339,8 +339,8 @@ namespace StudioPlugin.TranslationProvider.Database
 
     private String ExpandFieldTypes(Match m, List<String> varList, CiTable<String> Conf)
     {
-        AppConfig.commonLogger.log("dialog-fields-expand", "Expanding " + m.Groups[0].Value + " (" + m.Groups[2].Value + ")");
-        String fieldName = m.Groups[2].Value;
+        AppConfig.commonLogger.log("dialog-fields-expand", "Expanding " + m.Groups[0].Value + " (" + m.Groups[VarInterpolation.POS_VARNAME].Value + ")");
+        String fieldName = m.Groups[VarInterpolation.POS_VARNAME].Value;
         if (fieldName.Contains(',')) fieldName = fieldName.Substring(0, fieldName.IndexOf(','));
         fieldName = fieldName.Substring(6);
         DialogField field = fieldByName(fieldName);

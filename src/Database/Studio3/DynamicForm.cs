@@ -179,9 +179,9 @@ namespace StudioPlugin.TranslationProvider.Database
 					var df = Configuration.fieldByName(key) as DialogFieldOther;
 					if (df.Type.StartsWith("string @@ 0"))
 					{
-						var nof0 = df.Type.Substring(10);
+						var zeros = df.Type.Substring(10);
 						boxes[key].Text = boxes[key].Text.Trim();
-						while (boxes[key].Text.Length < nof0.Length)
+						while (boxes[key].Text.Length < zeros.Length)
 							boxes[key].Text = "0" + boxes[key].Text;
 					}
 					return boxes[key].Text;

@@ -125,20 +125,20 @@ namespace StudioPlugin.TranslationProvider.Database
 				if (_opt != null) return _opt;
 				var vars = ActualValues;
 				var uss = conf.UriString;
-				byte recloop = 100;
-				while (uss.Contains("${") && (--recloop) > 0)
+				byte count = 100;
+				while (uss.Contains("${") && (--count) > 0)
 				{
 					uss = VarInterpolation.Vars_Interpolation(uss, vars, vars, AppConfig.commonLogger, null);
 					uss = VarInterpolation.Regex_Error.Replace(uss,
 						(m1) =>
 						{
-							var misv = m1.Groups[2].Value;
-							var unre = VarInterpolation.Regex_Variables.Replace(conf.UriString, "([\\w\\.]+)");
-							AppConfig.commonLogger.log("", "Recursive var absent: " + misv + "\n\tTrying " + unre);
-							for (var m2 = System.Text.RegularExpressions.Regex.Match(unre, "\\$\\{(.+?)\\}"); m2.Success; m2 = m2.NextMatch())
+							var missing = m1.Groups[VarInterpolation.POS_VARNAME].Value;
+							var regex = VarInterpolation.Regex_Variables.Replace(conf.UriString, "([\\w\\.]+)");
+							AppConfig.commonLogger.log("", "Recursive var absent: " + missing + "\n\tTrying " + regex);
+							for (var m2 = System.Text.RegularExpressions.Regex.Match(regex, "\\$\\{(.+?)\\}"); m2.Success; m2 = m2.NextMatch())
 							{
 								AppConfig.commonLogger.log("", "Trying with " + m2.Groups[0]);
-								if (System.Text.RegularExpressions.Regex.IsMatch(misv, m2.Groups[1].Value))
+								if (System.Text.RegularExpressions.Regex.IsMatch(missing, m2.Groups[1].Value))
 								{
 									var varname = System.Text.RegularExpressions.Regex.Replace(m2.Groups[1].Value, "\\(.+?\\)", "");
 									AppConfig.commonLogger.log("", "Could work with " + varname + " = " + vars[varname]);
