@@ -28,8 +28,7 @@ namespace StudioPlugin.TranslationProvider.Database {
             tmProxy = config.CreateTmProxy(this, _options, false);
             String projectPath = AppConfig.commonInterpolation.GetStandardVariable("ProjectsView.CurrentProject.Path");
             if (projectPath != null && projectPath.Length > 0) {
-                ILogger ultLogger = config.getLogger(_options);
-                _provider.logger = ultLogger;
+                _provider.logger = config.getLogger(_options);
                 _logger = config.getLogger(_options, ++idCount);
             } else {
                 _logger = config.getLogger(_options, "MERGE");
@@ -169,21 +168,21 @@ namespace StudioPlugin.TranslationProvider.Database {
             tmCache = null;
             if (settings.Mode == SearchMode.NormalSearch) {
                 if (normalSearch == null) normalSearch = config.IsQueryDef("SearchMode.NormalSearch", "Exact");
-                SearchSettings t = new SearchSettings();
-                t.AutoLocalizationSettings = settings.AutoLocalizationSettings;
-                t.CheckMatchingSublanguages = settings.CheckMatchingSublanguages;
-                t.ComputeTranslationProposal = settings.ComputeTranslationProposal;
-                t.CurrentStructureContext = settings.CurrentStructureContext;
+                SearchSettings subSettings = new SearchSettings();
+                subSettings.AutoLocalizationSettings = settings.AutoLocalizationSettings;
+                subSettings.CheckMatchingSublanguages = settings.CheckMatchingSublanguages;
+                subSettings.ComputeTranslationProposal = settings.ComputeTranslationProposal;
+                subSettings.CurrentStructureContext = settings.CurrentStructureContext;
                 if (normalSearch == true) {
-                    t.Mode = SearchMode.ExactSearch;
-                    SearchResults results = SearchSegment(t, segment);
+                    subSettings.Mode = SearchMode.ExactSearch;
+                    SearchResults results = SearchSegment(subSettings, segment);
                     if (config.IsTooLate(start,_options.HostName,1) || results.Count > 0) return results;
                 }
-                t.Mode = SearchMode.FullSearch;
-                SearchResults searcheTerms= SearchSegment(t, segment);
+                subSettings.Mode = SearchMode.FullSearch;
+                SearchResults fullResults= SearchSegment(subSettings, segment);
                 _logger.log("search-time", "Time for " + settings.Mode + " search was " +
-                    1000.0 * (DateTime.Now.Ticks - start.Ticks) / 10000000.0 + " ms");
-                return searcheTerms;
+                    1000.0 * (DateTime.Now.Ticks - start.Ticks) / TimeSpan.TicksPerSecond + " ms");
+                return fullResults;
             } else {
                 SearchResults results = new SearchResults(settings.SortSpecification);
                 results.SourceSegment = segment.Duplicate();
@@ -214,7 +213,7 @@ namespace StudioPlugin.TranslationProvider.Database {
                         tmProxy.LanguageDirection.DeleteAllTranslationUnits();
                 }
                 _logger.log("search-time", "Time for " + settings.Mode + " search was " +
-                    1000.0 * (DateTime.Now.Ticks - start.Ticks) / 10000000.0 + " ms");
+                    1000.0 * (DateTime.Now.Ticks - start.Ticks) / TimeSpan.TicksPerSecond + " ms");
                 return results;
             }
         }
@@ -266,29 +265,29 @@ namespace StudioPlugin.TranslationProvider.Database {
             DateTime start = DateTime.Now;
             if (settings.Mode == SearchMode.NormalSearch) {
                 if (normalSearch == null) normalSearch = config.IsQueryDef("SearchMode.NormalSearch", "Exact");
-                SearchSettings t = new SearchSettings();
-                t.AutoLocalizationSettings = settings.AutoLocalizationSettings;
-                t.CheckMatchingSublanguages = settings.CheckMatchingSublanguages;
-                t.ComputeTranslationProposal = settings.ComputeTranslationProposal;
-                t.CurrentStructureContext = settings.CurrentStructureContext;
+                SearchSettings subSettings = new SearchSettings();
+                subSettings.AutoLocalizationSettings = settings.AutoLocalizationSettings;
+                subSettings.CheckMatchingSublanguages = settings.CheckMatchingSublanguages;
+                subSettings.ComputeTranslationProposal = settings.ComputeTranslationProposal;
+                subSettings.CurrentStructureContext = settings.CurrentStructureContext;
                 SearchResults[] results;
                 if (normalSearch == true) {
-                    t.Mode = SearchMode.ExactSearch;
-                    results = SearchSegmentsMasked(t, segments, mask);
+                    subSettings.Mode = SearchMode.ExactSearch;
+                    results = SearchSegmentsMasked(subSettings, segments, mask);
                     if (config.IsTooLate(start,_options.HostName,segments.Length)) return results;
                 } else results = new SearchResults[segments.Length];
-                t.Mode = SearchMode.FullSearch;
+                subSettings.Mode = SearchMode.FullSearch;
                 Boolean[] newMask = new Boolean[segments.Length];
                 for (int i = 0; i < newMask.Length; i++) {
                     newMask[i] = mask == null || mask[i];
                     if (results[i]!=null) if(results[i].Results.Count > 0) newMask[i] = false;
                 }
-                SearchResults[] searchedTermsArray = SearchSegmentsMasked(t, segments, newMask);
+                SearchResults[] fullResults = SearchSegmentsMasked(subSettings, segments, newMask);
                 for (int i = 0; i < results.Length; i++) {
-                    if (newMask[i]) results[i] = searchedTermsArray[i];
+                    if (newMask[i]) results[i] = fullResults[i];
                 }
                 _logger.log("search-time", "Time for " + settings.Mode + " search for " + segments.Length + " segments was " +
-                    1000.0 * (DateTime.Now.Ticks - start.Ticks) / 10000000.0 + " ms");
+                    1000.0 * (DateTime.Now.Ticks - start.Ticks) / TimeSpan.TicksPerSecond + " ms");
                 return results;
             } else {
                 _logger.log("search", "Searching mode " + settings.Mode + " (" + segments.Length + " segments)");
@@ -326,7 +325,7 @@ namespace StudioPlugin.TranslationProvider.Database {
                 }
 
                 _logger.log("search-time", "Time for " + settings.Mode + " search for " + segments.Length + " segments was " +
-                    1000.0 * (DateTime.Now.Ticks - start.Ticks) / 10000000.0 + " ms");
+                    1000.0 * (DateTime.Now.Ticks - start.Ticks) / TimeSpan.TicksPerSecond + " ms");
                 return results;
             }
 
@@ -437,9 +436,9 @@ namespace StudioPlugin.TranslationProvider.Database {
         public override ImportResult AddOrUpdateTranslationUnit(TranslationUnit translationUnit, ImportSettings settings) {
             if (tmProxy != null && textBuilder is PlaceholderElementVisitor && translationUnit.SourceSegment.Tokens==null) {
                 tmProxy.LanguageDirection.AddTranslationUnit(translationUnit, settings);
-                SearchSettings seS = new SearchSettings();
-                seS.Mode = SearchMode.ExactSearch;
-                SearchResults res = tmProxy.LanguageDirection.SearchTranslationUnit(seS, translationUnit);
+                SearchSettings exactSettings = new SearchSettings();
+                exactSettings.Mode = SearchMode.ExactSearch;
+                SearchResults res = tmProxy.LanguageDirection.SearchTranslationUnit(exactSettings, translationUnit);
                 try {
                     translationUnit = res.First().MemoryTranslationUnit;
                 } catch { }
@@ -454,12 +453,12 @@ namespace StudioPlugin.TranslationProvider.Database {
             }
             if (clientSideUpdate == null) clientSideUpdate = config.IsQueryDef("AddOrUpdate", "Client");
             if (clientSideUpdate == true && settings.OverwriteExistingTUs) {
-                SearchSettings t = new SearchSettings();
-                t.Mode = SearchMode.ExactSearch;
-                SearchResults st = SearchSegment(t, translationUnit.SourceSegment);
-                if (st.Count > 0) {
+                SearchSettings exactSettings = new SearchSettings();
+                exactSettings.Mode = SearchMode.ExactSearch;
+                SearchResults exactResults = SearchSegment(exactSettings, translationUnit.SourceSegment);
+                if (exactResults.Count > 0) {
                     if (translationUnit.TargetSegment != null &&
-                            textBuilder.buildString(st[0].MemoryTranslationUnit.TargetSegment) == textBuilder.buildString(translationUnit.TargetSegment))
+                            textBuilder.buildString(exactResults[0].MemoryTranslationUnit.TargetSegment) == textBuilder.buildString(translationUnit.TargetSegment))
                         return new ImportResult(Sdl.LanguagePlatform.TranslationMemory.Action.Discard);
                     return UpdateTranslationUnit(translationUnit, settings);
                 }

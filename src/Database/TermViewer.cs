@@ -82,9 +82,9 @@ namespace StudioPlugin.TranslationProvider.Database
             editor.setSource(entry.Languages[0].Terms[0].Value);
             editor.setTarget(entry.Languages[1].Terms[0].Value);
             editor.setProperties(entry.Fields);
-            foreach (IEntryField ief in entry.Fields)
-                if (ief.Name.Equals("Note", StringComparison.CurrentCultureIgnoreCase))
-                    editor.setNote(ief.Value);
+            foreach (IEntryField field in entry.Fields)
+                if (field.Name.Equals("Note", StringComparison.CurrentCultureIgnoreCase))
+                    editor.setNote(field.Value);
         }
 
 

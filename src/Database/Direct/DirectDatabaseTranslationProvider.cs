@@ -14,7 +14,7 @@ using StudioPlugin.TranslationProvider.Common;
 namespace StudioPlugin.TranslationProvider.Database.Direct
 {
     /// <summary>
-    /// This DatabaseTranslaationProvider translates from and to stored database.
+    /// This DatabaseTranslationProvider translates from and to stored database.
     /// It accesses the database directly.
     /// 
     /// </summary>

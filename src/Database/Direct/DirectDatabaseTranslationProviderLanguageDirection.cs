@@ -495,15 +495,15 @@ namespace StudioPlugin.TranslationProvider.Database.Direct
 			}
 			catch
 			{
-                string co = config.Fields["update-failover"];
+                string failoverColumns = config.Fields["update-failover"];
                 string sql = sqlUpdate;
                 bool ret = false;
-                if (co != null && co.Length>0)
+                if (failoverColumns != null && failoverColumns.Length>0)
                 {
-                    foreach (string co1 in co.Split(','))
+                    foreach (string column in failoverColumns.Split(','))
                     {
-                        _logger.log("update", "Failover without " + co1);
-                        sql = Regex.Replace(sql, @",\s*" + co1 + @"\s*=\s*:" + co1 + @"(::\w+)?", "",
+                        _logger.log("update", "Failover without " + column);
+                        sql = Regex.Replace(sql, @",\s*" + column + @"\s*=\s*:" + column + @"(::\w+)?", "",
                             RegexOptions.IgnoreCase);
                         _logger.log("sql-code", "Failover Update sql string = " + sql);
                         ret = false;
@@ -585,15 +585,15 @@ namespace StudioPlugin.TranslationProvider.Database.Direct
 			}
 			catch
 			{
-                string co = config.Fields["update-failover"];
+                string failoverColumns = config.Fields["update-failover"];
                 string sql = sqlInsert;
                 bool ret = false;
-                if (co != null && co.Length > 0)
+                if (failoverColumns != null && failoverColumns.Length > 0)
                 {
-                    foreach (string co1 in co.Split(','))
+                    foreach (string column in failoverColumns.Split(','))
                     {
-                        _logger.log("update", "Failover without " + co1);
-                        sql = Regex.Replace(sql, @",\s*:?" + co1 + @"(::\w+)?", "",
+                        _logger.log("update", "Failover without " + column);
+                        sql = Regex.Replace(sql, @",\s*:?" + column + @"(::\w+)?", "",
                             RegexOptions.IgnoreCase);
                         _logger.log("sql-code", "Failover Insert sql string = " + sql);
                         ret = false;

@@ -187,12 +187,12 @@ namespace StudioPlugin.TranslationProvider.Database.Direct
                 {
                     int pos = newParameters.Count;
 #pragma warning disable CA2100 // Diese SQL-Abfrage erfüllt die Richtlinien für sicheres Coding.
-                    DbParameter field = command.CreateParameter();
+                    DbParameter parameter = command.CreateParameter();
 #pragma warning restore CA2100 // Diese SQL-Abfrage erfüllt die Richtlinien für sicheres Coding.
-                    (field as OdbcParameter).OdbcType = odp.OdbcType;
-                    field.ParameterName = "@parameter" + pos;
-                    field.Value = odp.Value;
-                    newParameters.Add(field);
+                    (parameter as OdbcParameter).OdbcType = odp.OdbcType;
+                    parameter.ParameterName = "@parameter" + pos;
+                    parameter.Value = odp.Value;
+                    newParameters.Add(parameter);
                 }
                 return match.Groups[1].Value + "?";
             });

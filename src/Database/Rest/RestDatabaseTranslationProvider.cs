@@ -69,9 +69,9 @@ namespace StudioPlugin.TranslationProvider.Database.Rest
 				}
 			} else
 				logger.log("config", Options.HostName + " accessed without any proxy");
-			RestDatabaseTranslationOptions o = Options as RestDatabaseTranslationOptions;
-			if (o.URL_FIND == null || o.URL_FIND.Length == 0)
-				o.validate(this, true);
+			RestDatabaseTranslationOptions restOptions = Options as RestDatabaseTranslationOptions;
+			if (restOptions.URL_FIND == null || restOptions.URL_FIND.Length == 0)
+				restOptions.validate(this, true);
 		}
 		
 		public IWebProxy WebProxy { get { return httpProxy; } }
@@ -101,9 +101,8 @@ namespace StudioPlugin.TranslationProvider.Database.Rest
 			logger.log("", "GET " + wr.RequestUri);
             using (WebResponse resp = wr.GetResponse())
             {
-                string ctype = resp.ContentType.ToLower();
                 Stream stream = resp.GetResponseStream();
-                IResultsFormat results = ResultsFormatFactory.ByName(ctype, stream);
+                IResultsFormat results = ResultsFormatFactory.ByName(resp.ContentType.ToLower(), stream);
                 logger.log("", "Receiving response as " + results);
                 results.readTerminologyResults(resList, stream, this, logger);
             }
@@ -114,17 +113,17 @@ namespace StudioPlugin.TranslationProvider.Database.Rest
 		public override void AddTermToGlossary(string src, string tra, string note, ICollection<KeyValuePair<string, string>> properties)
 		{
 			using (WebClient wc = new WebClient()) {
-				RestDatabaseTranslationOptions o = Options as RestDatabaseTranslationOptions;
-				o.addAuthentication(wc.Headers);
+				RestDatabaseTranslationOptions restOptions = Options as RestDatabaseTranslationOptions;
+				restOptions.addAuthentication(wc.Headers);
 				if (httpProxy != null)
 					wc.Proxy = httpProxy;
 				wc.Headers.Set("Content-Type", "application/x-www-form-urlencoded");
 				NameValueCollection data = new NameValueCollection();
 				string secretKey = null;
 				try {
-					if (o.DatabaseSpecificPassword.Left.StartsWith("$")) {
-						secretKey = o.DatabaseSpecificPassword.Left.Substring(1);
-						data[secretKey] = o.DatabaseSpecificPassword.Right;
+					if (restOptions.DatabaseSpecificPassword.Left.StartsWith("$")) {
+						secretKey = restOptions.DatabaseSpecificPassword.Left.Substring(1);
+						data[secretKey] = restOptions.DatabaseSpecificPassword.Right;
 					}
 				} catch { }
 				data["src"] = src;
@@ -136,10 +135,10 @@ namespace StudioPlugin.TranslationProvider.Database.Rest
 				}
 				
 				logger.log("update", new LogProvider(() => { string s = src ; if (s.Length > 50) s = s.Substring(0, 40) + @"..." ; return "Start Insert or update for : " + s ;}));
-				logger.log("http-action", "POST " + o.URL_SAVE);
+				logger.log("http-action", "POST " + restOptions.URL_SAVE);
 				string res;
 				try {
-					res = Encoding.UTF8.GetString(wc.UploadValues(o.URL_SAVE, "POST", data));
+					res = Encoding.UTF8.GetString(wc.UploadValues(restOptions.URL_SAVE, "POST", data));
 					logger.log("http-response", "POST: " + res);
 				} catch (Exception e) {
 					logger.log("", "HTTP: " + e.Message);
@@ -155,7 +154,7 @@ namespace StudioPlugin.TranslationProvider.Database.Rest
 						logger.log("", @"data " + key + @" = " + (key == secretKey ? "***" : data[key]));
 					throw new Exception(DatabaseProviderConfig.PLUGIN_SHORT_NAME + ": " + res.Substring(2));
 				}
-				logger.log("update", new LogProvider(() =>  { string s = data["src"].ToString() ; if (s.Length > 50) s = s.Substring(0, 40) + @"..." ; return "Insert or update OK (" + s + @")" ;}));
+				logger.log("update", new LogProvider(() =>  { string s = data["src"] ; if (s.Length > 50) s = s.Substring(0, 40) + @"..." ; return "Insert or update OK (" + s + @")" ;}));
 			}
 		}
 		

@@ -115,7 +115,7 @@ namespace StudioPlugin.TranslationProvider.Database.Rest
 					if (results.Count >= max)
 						throw new Exception("Too many results");
 					_logger.log("search", "Found " + results.Count + " results");
-					_logger.log("query-time", "Time for query was " + ((1000.0 * (DateTime.Now.Ticks - qStart.Ticks)) / 10000000.0) + " ms");
+					_logger.log("query-time", "Time for query was " + ((1000.0 * (DateTime.Now.Ticks - qStart.Ticks)) / TimeSpan.TicksPerSecond) + " ms");
 					return results;
 				}
 			}			
@@ -148,8 +148,7 @@ namespace StudioPlugin.TranslationProvider.Database.Rest
             {
                 using (System.IO.Stream stm = resp.GetResponseStream())
                 {
-                    string respType = resp.ContentType.ToLower();
-                    IResultsFormat format = ResultsFormatFactory.ByName(respType, stm);
+                    IResultsFormat format = ResultsFormatFactory.ByName(resp.ContentType.ToLower(), stm);
                     _logger.log("http-proto", "Receiving response as " + format);
                     format.readResults(
                         results, 
@@ -161,7 +160,7 @@ namespace StudioPlugin.TranslationProvider.Database.Rest
                 }
             }
             _logger.log("search", "Found " + results.Count + " results");
-            _logger.log("query-time", "Time for query was " + ((1000.0 * (DateTime.Now.Ticks - qStart.Ticks)) / 10000000.0) + " ms");
+            _logger.log("query-time", "Time for query was " + ((1000.0 * (DateTime.Now.Ticks - qStart.Ticks)) / TimeSpan.TicksPerSecond) + " ms");
         }
 
         internal SearchResult CreateSearchResult(Segment searchSegment, int score, string sourceText, string traText, 
@@ -202,11 +201,6 @@ namespace StudioPlugin.TranslationProvider.Database.Rest
                 _logger.log("props-filled", string.Join(" ; ",
                     System.Linq.Enumerable.Select(props.Keys, item => item + " => " + props[item])
                 ));
-                CiTable<string> store = config.PROPERTIES_STORE(
-                    _provider.meta["column-props"] as string, 
-                    _provider.meta["propsStore"] as CiTable<string>,
-                    _provider.Options.HostName
-                );
                 displayInterpolation.PROPERTIES_TO_TRADOS(tu.FieldValues, props);
                 if (score >= 98)
                 {
@@ -216,8 +210,7 @@ namespace StudioPlugin.TranslationProvider.Database.Rest
 					bool contextMatch = false;
 					try
 					{
-						int cHash = int.Parse(context);
-						contextMatch = (cHash == JavaHashCode(myContext));
+						contextMatch = (int.Parse(context) == JavaHashCode(myContext));
 					}
 					catch
 					{
@@ -249,19 +242,19 @@ namespace StudioPlugin.TranslationProvider.Database.Rest
                     remainingSteps = new int[0];
                 else
                 {
-                    HashSet<int> temp = new HashSet<int>();
+                    HashSet<int> reminders = new HashSet<int>();
                     foreach (string step in steps.Split(new char[] { ',' }))
                         if (step.Contains(":"))
                         {
                             string[] nums = step.Split(new char[] { ':' });
                             int limit = int.Parse(nums[0]);
                             for (int inc = int.Parse(nums[1]); limit > 0; limit -= inc)
-                                temp.Add(limit);
+                                reminders.Add(limit);
                         }
                         else
-                            temp.Add(int.Parse(step));
-                    remainingSteps = new int[temp.Count];
-                    temp.CopyTo(remainingSteps);
+                            reminders.Add(int.Parse(step));
+                    remainingSteps = new int[reminders.Count];
+                    reminders.CopyTo(remainingSteps);
                 }
             }
             foreach (int target in remainingSteps)
@@ -324,7 +317,7 @@ namespace StudioPlugin.TranslationProvider.Database.Rest
                 data["tra"] = textBuilder.buildString(translationUnit.TargetSegment);
                 _logger.log("update", new LogProvider(() =>
                 {
-                    string retstr = data["src"].ToString();
+                    string retstr = data["src"];
                     if (retstr.Length > 50) retstr = retstr.Substring(0, 40) + "...";
                     return "Start Insert or update for : " + retstr;
                 }));
@@ -353,13 +346,12 @@ namespace StudioPlugin.TranslationProvider.Database.Rest
                 }
                 _logger.log("update", new LogProvider(() =>
                 {
-                    string retstr = data["src"].ToString();
+                    string retstr = data["src"];
                     if (retstr.Length > 50) retstr = retstr.Substring(0, 40) + "...";
                     return "Insert or update OK (" + retstr + ")";
                 }));
             }
-            ImportResult ret = new ImportResult(Sdl.LanguagePlatform.TranslationMemory.Action.Overwrite);
-			return ret;
+            return new ImportResult(Sdl.LanguagePlatform.TranslationMemory.Action.Overwrite);
         }
 
         public override ImportResult AddTranslationUnit(TranslationUnit translationUnit, ImportSettings settings)

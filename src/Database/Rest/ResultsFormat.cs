@@ -31,15 +31,11 @@ namespace StudioPlugin.TranslationProvider.Database.Rest {
           string cont = sr.ReadToEnd();
           Match msg = Regex.Match(cont, "<div  id=\"content\">\\n*(.+)\\n*</div>", RegexOptions.IgnoreCase);
           if (msg.Success) {
-            string str = msg.Groups[1].Value;
-            str = Regex.Replace(str, "<.+?>", "");
-            throw new Exception(str);
+            throw new Exception(Regex.Replace(msg.Groups[1].Value, "<.+?>", ""));
           }
           msg = Regex.Match(cont, "<title>\\n*(.+)\\n*</title>", RegexOptions.IgnoreCase);
           if (msg.Success) {
-            string str = msg.Groups[1].Value;
-            str = Regex.Replace(str, "<.+?>", "");
-            throw new Exception(str);
+            throw new Exception(Regex.Replace(msg.Groups[1].Value, "<.+?>", ""));
           }
           throw new Exception(cont);
         }
@@ -144,13 +140,13 @@ namespace StudioPlugin.TranslationProvider.Database.Rest {
         }
         string[] cur = line.Split('|');
         for (int i = 0 ; i < cur.Length ; i++) if (i != offp) cur[i] = Uri.UnescapeDataString(cur[i]);
-        CiTable<string> ct = new CiTable<string>();
-        if (offp > 0) readProperties(cur[offp], ct, "", _logger);
-        results.Add((ISearchResult)provider.CreateSearchResult(
+        CiTable<string> properties = new CiTable<string>();
+        if (offp > 0) readProperties(cur[offp], properties, "", _logger);
+        results.Add(provider.CreateSearchResult(
           cur[offs], cur[offt],
           cur[offn],
           (int)(100 * float.Parse(cur[offc], CultureInfo.InvariantCulture)),
-          ct
+          properties
         ));
       }
       sr.Close();

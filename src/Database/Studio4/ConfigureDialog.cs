@@ -240,7 +240,7 @@ namespace StudioPlugin.TranslationProvider.Database
             var vi = new VarInterpolation(AppConfig.commonLogger, new CiTable<string>());
             v = VarInterpolation.Regex_Variables.Replace(v, (match) =>
                 {
-                    if (match.Groups[2].Value.Equals("Field." + fieldName, StringComparison.CurrentCultureIgnoreCase))
+                    if (match.Groups[VarInterpolation.POS_VARNAME].Value.Equals("Field." + fieldName, StringComparison.CurrentCultureIgnoreCase))
                     {
                         vi.Fields["Field." + fieldName] = newValue;
                         return vi.Evaluate(match, vi.Fields, null);
