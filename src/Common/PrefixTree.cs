@@ -50,8 +50,7 @@ namespace StudioPlugin.TranslationProvider.Common
             if (this.isWord) result.Add("");
             foreach (KeyValuePair<char, PrefixTree> pair in this.children)
             {
-                SortedSet<string> subStrings = pair.Value.allExpressions();
-                foreach (string s in subStrings) result.Add(pair.Key + s);
+                foreach (string s in pair.Value.allExpressions()) result.Add(pair.Key + s);
             }
             return result;
         }
@@ -63,8 +62,7 @@ namespace StudioPlugin.TranslationProvider.Common
             PrefixTree sub = this.subtree(prefix);
             if (sub != null)
             {
-                SortedSet<string> subStrings = sub.allExpressions();
-                foreach (string s in subStrings) result.Add(prefix + s);
+                foreach (string s in sub.allExpressions()) result.Add(prefix + s);
             }
             return result;
 

@@ -83,7 +83,7 @@ namespace StudioPlugin.TranslationProvider.Common
             StringBuilder plainString = new StringBuilder();
             while ((tagIndex = traString.IndexOf(inFormat.StartChar)) >= 0) {
                 logger.log("rebuild-seg-tags-detail", "Found potential tag after "+tagIndex+" >> "+ traString.Substring(0, tagIndex)+"***"+traString.Substring(tagIndex, Math.Min(10, traString.Length-tagIndex))+"...");
-                plainString.Append(traString.Substring(0, tagIndex).Replace("&lt;", ((char) inFormat.StartChar).ToString()).Replace("&gt;", ((char) inFormat.EndChar).ToString()));
+                plainString.Append(traString.Substring(0, tagIndex).Replace("&lt;", inFormat.StartChar.ToString()).Replace("&gt;", inFormat.EndChar.ToString()));
                 traString = traString.Substring(tagIndex);
                 Match m=null;
                 foreach(KeyValuePair<TagType, Regex> p in inFormat.TagTypesAsso) if( (m = p.Value.Match(traString)).Success) 
@@ -99,12 +99,12 @@ namespace StudioPlugin.TranslationProvider.Common
                 }
                 if (!m.Success)
                 {
-                    plainString.Append("" + (char) inFormat.StartChar);
+                    plainString.Append("" + inFormat.StartChar);
                     traString = traString.Substring(1);
                 }
             }
             logger.log("rebuild-seg-tags-detail", "No more start-tag sign, ending with " + traString);
-            plainString.Append(traString.Replace("&lt;", ((char)inFormat.StartChar).ToString()).Replace("&gt;", ((char)inFormat.EndChar).ToString()));
+            plainString.Append(traString.Replace("&lt;", inFormat.StartChar.ToString()).Replace("&gt;", inFormat.EndChar.ToString()));
             List<FoundTag> sourceTags = this.SegmentTagSequence(source);
             if (tags.Count == 0)
             {

@@ -98,7 +98,7 @@ namespace StudioPlugin.TranslationProvider.Common
               return GetStandardVariable("ProjectsView." + name, logger);
           }
 
-        var lang = (Language)null;
+        Language lang = null;
         if (name.IndexOf("Src", StringComparison.CurrentCultureIgnoreCase) > 0)
           try
           {
@@ -282,7 +282,7 @@ namespace StudioPlugin.TranslationProvider.Common
         return "";
       if (!expression.Contains("$"))
         return expression;
-      Func<String, String> f = null;
+      Func<String, String> groupFilter = null;
       if (expression.Contains("~~"))
       {
         String filter = Vars_Interpolation(expression.Substring(expression.IndexOf("~~") + 2), propMap, fieldsSpec, logger, variables);
@@ -291,9 +291,9 @@ namespace StudioPlugin.TranslationProvider.Common
         Match m = System.Text.RegularExpressions.Regex.Match(filter, @"s/(.+?)/(.*?)/(i?)");
         if (m.Success)
           if (m.Groups[3].Length == 0)
-            f = delegate(String st) { return Regex.Replace(st, m.Groups[1].Value, m.Groups[2].Value); };
+            groupFilter = delegate(String st) { return Regex.Replace(st, m.Groups[1].Value, m.Groups[2].Value); };
           else
-            f = delegate(String st) { return Regex.Replace(st, m.Groups[1].Value, m.Groups[2].Value, RegexOptions.IgnoreCase); };
+            groupFilter = delegate(String st) { return Regex.Replace(st, m.Groups[1].Value, m.Groups[2].Value, RegexOptions.IgnoreCase); };
       }
       else
         logger.log("var-expression", "Calculating value for " + expression);
@@ -302,9 +302,9 @@ namespace StudioPlugin.TranslationProvider.Common
         logger.log("var-errors", "Error during evaluation of " + expression + " : " + res);
       else
         logger.log("var-value", "Interpolated value for " + expression + " = " + res);
-      if (f != null)
+      if (groupFilter != null)
       {
-        res = f(res);
+        res = groupFilter(res);
         logger.log("var-value", "After filtering: " + res);
       }
       return res;
@@ -575,9 +575,9 @@ namespace StudioPlugin.TranslationProvider.Common
       if (Regex.IsMatch(type, @":(\d+)\s*$"))
       {
         Match mm = Regex.Match(type, @":(\d+)\s*$");
-        int m = Int32.Parse(mm.Groups[1].Value);
+        int max = Int32.Parse(mm.Groups[1].Value);
         type = type.Substring(0, type.LastIndexOf(":"));
-        if (val.Length > m)
+        if (val.Length > max)
         {
           logger.log("var-value-detailed", "Checking " + name + " = " + val + " against " + type + " : too long value (" + val.Length + ")");
           return false;
@@ -601,7 +601,7 @@ namespace StudioPlugin.TranslationProvider.Common
           if (type.StartsWith("int", StringComparison.CurrentCultureIgnoreCase))
           { try
             {
-              Int32 i = Int32.Parse(val);
+              Int32.Parse(val);
               res = true;
             }
             catch { }
@@ -628,9 +628,9 @@ namespace StudioPlugin.TranslationProvider.Common
         foreach (String key in list)
           if (key.Contains("*"))
           { Regex r = new Regex(key.Replace("*","(.+)"), RegexOptions.IgnoreCase);
-            foreach (String ke in keys) 
-              if (r.IsMatch(ke))
-                excluded.Add(ke);
+            foreach (String field in keys) 
+              if (r.IsMatch(field))
+                excluded.Add(field);
 
           }
           else
@@ -706,7 +706,7 @@ namespace StudioPlugin.TranslationProvider.Common
     }
 
     /// <summary>
-    /// Computes all fields from field definitions into Tradox trados properties
+    /// Computes all fields from field definitions into Trados properties
     /// </summary>
     /// <param name="valuesList"></param>
     public static void PROPERTIES_TO_TRADOS(FieldValues valuesList, CiTable<string> propMap, CiTable<string> fieldsSpec, ILogger logger)
@@ -788,7 +788,6 @@ namespace StudioPlugin.TranslationProvider.Common
           value = Vars_Interpolation(value, propMap, fieldsSpec, logger);
       else
         value = "";
-      bool def = value.Length > 0;
       // NULLABLE 
       if (value.Length == 0)
       { String nullable = fieldsSpec["_Nullable_" + field];

@@ -24,12 +24,12 @@ namespace StudioPlugin.TranslationProvider.Common
             {
                 logger.log("autosuggest-parts","Part of segment: \"" + p + "\"");
                 System.Text.RegularExpressions.MatchCollection ms = TranslationProviderAutoSuggest.INSTANCE.wordRe.Matches(p);
-                bool lastWord = true;
-                foreach (System.Text.RegularExpressions.Match m in ms) if ( lastWord ||  m.Length >= TranslationProviderAutoSuggest.INSTANCE.minWordSize) // ignore short words except first one of each part
+                bool firstWord = true;
+                foreach (System.Text.RegularExpressions.Match m in ms) if ( firstWord ||  m.Length >= TranslationProviderAutoSuggest.INSTANCE.minWordSize) // ignore short words except first one of each part
                 {
                     logger.log("autosuggest-words","Word \"" + m.Groups[0].Value + "\" followed by \"" + p.Substring(m.Index+m.Groups[0].Value.Length) + "\"");
                     foundWords.Add(p.Substring(m.Index));
-                    lastWord = false;
+                    firstWord = false;
                 }
             }
         }

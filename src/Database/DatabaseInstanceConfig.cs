@@ -429,43 +429,43 @@ namespace StudioPlugin.TranslationProvider.Database
 
         public ImportSettings TmProxySettings()
         {
-            ImportSettings config = new ImportSettings();
-            config.CheckMatchingSublanguages = false;
-            config.ConfirmationLevels = null;
-            config.ExistingFieldsUpdateMode = ImportSettings.FieldUpdateMode.Merge;
-            config.NewFields = ImportSettings.NewFieldsOption.AddToSetup;
-            config.OverwriteExistingTUs = false;
-            config.TUProcessingMode = ImportSettings.ImportTUProcessingMode.ProcessBothTUs;
-            config.Filter = null;
+            ImportSettings settings = new ImportSettings();
+            settings.CheckMatchingSublanguages = false;
+            settings.ConfirmationLevels = null;
+            settings.ExistingFieldsUpdateMode = ImportSettings.FieldUpdateMode.Merge;
+            settings.NewFields = ImportSettings.NewFieldsOption.AddToSetup;
+            settings.OverwriteExistingTUs = false;
+            settings.TUProcessingMode = ImportSettings.ImportTUProcessingMode.ProcessBothTUs;
+            settings.Filter = null;
 
-            string hv;
-            if ((hv = INI_FILE["Sdltm.Proxy"]["Import.AcronymsAutoSubstitution"]) != null)
+            string value;
+            if ((value = INI_FILE["Sdltm.Proxy"]["Import.AcronymsAutoSubstitution"]) != null)
             {
                 try
                 {
-                    config.AcronymsAutoSubstitution = bool.Parse(hv);
+                    settings.AcronymsAutoSubstitution = bool.Parse(value);
                 }
                 catch { }
             }
-            if ((hv = INI_FILE["Sdltm.Proxy"]["Import.AlignmentQuality"]) != null)
+            if ((value = INI_FILE["Sdltm.Proxy"]["Import.AlignmentQuality"]) != null)
             {
                 try
                 {
-                    config.AlignmentQuality = int.Parse(hv);
+                    settings.AlignmentQuality = int.Parse(value);
                 }
                 catch { }
             }
-            if ((hv = INI_FILE["Sdltm.Proxy"]["Import.CheckMatchingSublanguages"]) != null)
+            if ((value = INI_FILE["Sdltm.Proxy"]["Import.CheckMatchingSublanguages"]) != null)
             {
                 try
                 {
-                    config.CheckMatchingSublanguages = bool.Parse(hv);
+                    settings.CheckMatchingSublanguages = bool.Parse(value);
                 }
                 catch { }
             }
-            if ((hv = INI_FILE["Sdltm.Proxy"]["Import.InvalidTranslationUnitsExportPath"]) != null)
-                config.InvalidTranslationUnitsExportPath = VarInterpolation.Vars_Interpolation(INI_FILE["Sdltm.Proxy"]["Import.InvalidTranslationUnitsExportPath"], new CiTable<string>(), new CiTable<string>(), AppConfig.commonLogger, null);
-            return config;
+            if ((value = INI_FILE["Sdltm.Proxy"]["Import.InvalidTranslationUnitsExportPath"]) != null)
+                settings.InvalidTranslationUnitsExportPath = VarInterpolation.Vars_Interpolation(INI_FILE["Sdltm.Proxy"]["Import.InvalidTranslationUnitsExportPath"], new CiTable<string>(), new CiTable<string>(), AppConfig.commonLogger, null);
+            return settings;
         }
 
         public void FillSearchSettings(SearchSettings settings)
@@ -497,9 +497,9 @@ namespace StudioPlugin.TranslationProvider.Database
         {
             if (alternative != null && alternative.Count > 0)
             {
-                CiTable<string> htmlf = PROPERTIES_STORE(type, null, server);
-                if (htmlf["_Priority"] == null || !htmlf["_Priority"].StartsWith("Config", StringComparison.CurrentCultureIgnoreCase)) return alternative;
-                else return htmlf;
+                CiTable<string> configured = PROPERTIES_STORE(type, null, server);
+                if (configured["_Priority"] == null || !configured["_Priority"].StartsWith("Config", StringComparison.CurrentCultureIgnoreCase)) return alternative;
+                else return configured;
             }
 
             if (type == null) type = "";
@@ -584,12 +584,12 @@ namespace StudioPlugin.TranslationProvider.Database
 
         public ILogger getLogger(DatabaseTranslationOptions config, int id)
         {
-            ILogger AppCommonLogger = getLogger(config);
-            if (id == 0) return AppCommonLogger;
+            ILogger baseLogger = getLogger(config);
+            if (id == 0) return baseLogger;
             try
             {
 
-                if (AppConfig.commonLogger != null) AppConfig.commonLogger.log("", "Creating id log #" + id + " for " + config.ShortName + " based on " + AppCommonLogger);
+                if (AppConfig.commonLogger != null) AppConfig.commonLogger.log("", "Creating id log #" + id + " for " + config.ShortName + " based on " + baseLogger);
                 return new FileLogger(this.getLogger(config) as FileLogger, this.INI_FILE["Logging.Specific"]["Format"],
                     config.ShortName + " #" + id, getLoggerConditions(config, true));
 
@@ -668,10 +668,7 @@ namespace StudioPlugin.TranslationProvider.Database
             foreach (var element in seg.Elements)
             {
                 try {
-                Text t = element as Text;
-                string txt = t.Value;
-                txt = System.Text.RegularExpressions.Regex.Replace(txt, match, replacement);
-                res.Add(new Text(txt));
+                res.Add(new Text(System.Text.RegularExpressions.Regex.Replace((element as Text).Value, match, replacement)));
                 }
                 catch
                 {

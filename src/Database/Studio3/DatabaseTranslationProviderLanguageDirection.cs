@@ -141,8 +141,7 @@ namespace StudioPlugin.TranslationProvider.Database
 			this.tmProxy = config.CreateTmProxy(this, _options, false);
 			string projectPath = VarInterpolation.GetStandardVariable("ProjectsView.CurrentProject.Path", AppConfig.commonLogger);
 			if (projectPath != null && projectPath.Length > 0) {
-				ILogger sup = config.getLogger(_options);
-                _provider.logger = sup;
+                _provider.logger = config.getLogger(_options);
                 _logger = config.getLogger(_options, ++idCount);
 			}
 			else

@@ -249,7 +249,7 @@ namespace StudioPlugin.TranslationProvider.Database
             {
                 if (null == COMMON_INI_FILE["Display"]["PluginLongName"])
                     COMMON_INI_FILE["Display"]["PluginLongName"] = PluginResources.Plugin_NiceName;
-                return COMMON_INI_FILE["Display"]["PluginLongName"].ToString();
+                return COMMON_INI_FILE["Display"]["PluginLongName"];
             }
         }
         /// <summary> Human readable name of plugin for display purposes. </summary>
@@ -259,7 +259,7 @@ namespace StudioPlugin.TranslationProvider.Database
             {
                 if (null == COMMON_INI_FILE["Display"]["PluginShortName"])
                     COMMON_INI_FILE["Display"]["PluginShortName"] = PluginResources.Plugin_NiceName;
-                return COMMON_INI_FILE["Display"]["PluginShortName"].ToString();
+                return COMMON_INI_FILE["Display"]["PluginShortName"];
             }
         }
 

@@ -463,7 +463,7 @@ namespace StudioPlugin.TranslationProvider.Database.Rest
 				data["tra"] = textBuilder.buildString(translationUnit.TargetSegment);
 				#endregion
 				_logger.log("update", new LogProvider(() => {
-				                                      	string	temp = data["src"].ToString();
+				                                      	string	temp = data["src"];
 				                                      	if(temp.Length > 50)
 				                                      		temp = temp.Substring(0, 40)+"...";
 				                                      	return "Start Insert or update for : "+temp;
@@ -489,7 +489,7 @@ namespace StudioPlugin.TranslationProvider.Database.Rest
 					throw new Exception(DatabaseProviderConfig.PLUGIN_SHORT_NAME+": "+responseString.Substring(2));
 				}
 				_logger.log("update", new LogProvider(() => {
-				                                      	string	temp = data["src"].ToString();
+				                                      	string	temp = data["src"];
 				                                      	if(temp.Length > 50)
 				                                      		temp = temp.Substring(0, 40)+"...";
 				                                      	return "Insert or update OK ("+temp+")";
